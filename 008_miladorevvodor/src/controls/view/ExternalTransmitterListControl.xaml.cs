@@ -1,0 +1,19 @@
+using System.Windows.Controls;
+
+namespace milador.evvodor.controls.view
+{
+    /// <summary>
+    /// Interaction logic for ExternalTransmitterListControl.xaml
+    /// </summary>
+    public partial class ExternalTransmitterListControl : UserControl
+    {
+        /// <summary>
+        /// The view keeps no code of its own, so InitializeComponent must run first to build the
+        /// XAML elements and bindings.
+        /// </summary>
+        public ExternalTransmitterListControl()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System.Windows;
+using System.Windows.Controls;
+using milador.evvodor.controls.view;
+using milador.evvodor.controls.model;
+
+namespace milador.evvodor.loaddata.customcontrolfactories
+{
+	/// <summary>
+	/// A factory for the output freeze time part. It returns null when the model rejects its XML
+	/// configuration.
+	/// </summary>
+	public class OutputFreezeTime : ACustomControlFactory
+	{
+		protected override UserControl
+			createControl()
+		{
+			return new OutputFreezeTimeControl();
+		}
+
+		protected override ACustomControlModel aCreateModelFromNode(
+			System.Xml.XPath.XPathNavigator stdnavi,
+			System.Xml.XPath.XPathNavigator rootNavigator)
+		{
+			OutputFreezeTimeModel model =
+				new OutputFreezeTimeModel(
+					ACustomControlFactory.GetName(stdnavi),
+					ACustomControlFactory.GetBaseVisibility(stdnavi));
+			
+			if (model != null && model.ParseXmlConfig(stdnavi, rootNavigator))
+			{
+				return model;
+			}
+
+			return null;
+		}
+	}
+}

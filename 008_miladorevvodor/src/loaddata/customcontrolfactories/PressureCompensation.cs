@@ -1,0 +1,35 @@
+using System.Windows;
+using System.Windows.Controls;
+using milador.evvodor.controls.view;
+using milador.evvodor.controls.model;
+
+namespace milador.evvodor.loaddata.customcontrolfactories
+{
+	/// <summary>
+	/// A factory for the pressure compensation part. It returns null when the model rejects its XML
+	/// configuration.
+	/// </summary>
+	public class PressureCompensation : ACustomControlFactory
+	{
+		protected override UserControl
+			createControl()
+		{
+			return new PressureCompensationControl();
+		}
+
+		protected override ACustomControlModel aCreateModelFromNode(
+			System.Xml.XPath.XPathNavigator stdnavi,
+			System.Xml.XPath.XPathNavigator rootNavigator)
+		{
+			PressureCompensationModel model =
+				new PressureCompensationModel(ACustomControlFactory.GetName(stdnavi), ACustomControlFactory.GetBaseVisibility(stdnavi));
+
+			if (model != null && model.ParseXmlConfig(stdnavi, rootNavigator))
+			{
+				return model;
+			}
+
+			return null;
+		}
+	}
+}
