@@ -42,6 +42,12 @@ namespace QuaviTra.CommProt
             DefaultOffset,
             FixedZero_1_point,
             FreeRange_2_point,
+            None = Default50PctOfRange_1_or_2_points,
+            OnePoint = DefaultOffset,
+            CorrectionFactor = FixedZero_1_point,
+            TwoPoint = FreeRange_2_point,
+            Trim = Default50PctOfRange_1_or_2_points,
+            New = FreeRange_2_point,
         }
 
 
@@ -120,6 +126,10 @@ namespace QuaviTra.CommProt
         Auto = 1,
         Lower = 2, // -2 --> only deserialized old files
         Upper = 3, // -3 --> only deserialized old files
+        Undefined = INVALID,
+        Dflt = Auto,
+        Low = Lower,
+        High = Upper,
     }
 
 
@@ -149,6 +159,7 @@ namespace QuaviTra.CommProt
             SensorHeating = 132,
             ProbeHeating = 137,
             PressureCompensation = 143,
+            ModeHeatOutput = HeatOutputLevel,
         }
 
 

@@ -1,4 +1,48 @@
+using System.IO.Ports;
+
 namespace QuaviTra.CommProt {
+    /// <summary>
+    /// Serial line settings of a port or a device. Two settings are equal when all values are.
+    /// </summary>
+    public class ComPortSettings
+    {
+        public int Baudrate { get; set; } = 9600;
+        public int Databits { get; set; } = 8;
+        public Parity Parity { get; set; } = Parity.None;
+        public StopBits Stopbits { get; set; } = StopBits.One;
+        public Handshake Handshake { get; set; } = Handshake.None;
+        /// <summary>Read timeout of the port; 0 keeps the port's default.</summary>
+        public uint RxTimeoutMSec { get; set; }
+        /// <summary>Write timeout of the port; 0 keeps the port's default.</summary>
+        public uint TxTimeoutMSec { get; set; }
+
+        public ComPortSettings() { }
+
+        public ComPortSettings(ComPortSettings cps)
+        {
+            Baudrate = cps.Baudrate;
+            Databits = cps.Databits;
+            Parity = cps.Parity;
+            Stopbits = cps.Stopbits;
+            Handshake = cps.Handshake;
+            RxTimeoutMSec = cps.RxTimeoutMSec;
+            TxTimeoutMSec = cps.TxTimeoutMSec;
+        }
+
+        public override bool Equals(object obj)
+        {
+            ComPortSettings other = obj as ComPortSettings;
+            return other != null && Baudrate == other.Baudrate && Databits == other.Databits && Parity == other.Parity
+                && Stopbits == other.Stopbits && Handshake == other.Handshake
+                && RxTimeoutMSec == other.RxTimeoutMSec && TxTimeoutMSec == other.TxTimeoutMSec;
+        }
+
+        public override int GetHashCode()
+        {
+            return System.HashCode.Combine(Baudrate, Databits, Parity, Stopbits, Handshake, RxTimeoutMSec, TxTimeoutMSec);
+        }
+    }
+
     /// <summary>
     /// Tells which customer adjustments may be reset on a device. Values start at 1, so 0 never
     /// names a valid limitation.
@@ -20,16 +64,19 @@ namespace QuaviTra.CommProt {
         /// <summary>
         /// Customer adjustments may be deleted for any mv code not only globals.
         /// </summary>
-        NoLimitation = 4
+        NoLimitation = 4,
+        CalibratableMVClassesOnly = 5,
+        TemperatureOnly = 6,
+        NotSupported = Unsupported,
     }
     /// <summary>
     /// INVALID is 0, so a default-initialised value never reads as a real type.
     /// </summary>
-    public enum MVType { INVALID = 0, Any = 1, Raw = 2, Calibrated = 3, };
+    public enum MVType { INVALID = 0, Any = 1, Raw = 2, Calibrated = 3, Measured = Calibrated, Measurand = Calibrated };
     /// <summary>
     /// Which media the media correction applies to.
     /// </summary>
-    public enum MediaCorrectionType { CalibrationMedia, ProcessMedia };
+    public enum MediaCorrectionType { CalibrationMedia, ProcessMedia, MEDIA_CORRECTION_TYPE_OFF = CalibrationMedia, MEDIA_CORRECTION_TYPE_USER = ProcessMedia };
 
     /// <summary>
     /// NO_VALUE is -1 and INVALID is 0, so real variants start at 1.
@@ -42,14 +89,15 @@ namespace QuaviTra.CommProt {
         MinValue,
         MaxValue,
         AvgValue,
-        MeasValRaw
+        MeasValRaw,
+        RawCalibratedData = MeasValRaw,
     }
 
     /// <summary>
     /// Numbering starts at 1. Later members follow on in order, so inserting a member shifts their
     /// numbers.
     /// </summary>
-    public enum PhysOutputType { U = 1, I, f, Relais, Pulse };
+    public enum PhysOutputType { U = 1, I, f, Relais, Pulse, None = 0, Voltage = U, AnalogVoltage = U, Current = I, AnalogCurrent = I, Current_mA = I, Current_4_20mA = I, mA = I, Relais_SimpleLimitSwitch = Relais };
 
     /// <summary>
     /// Specifies the ranges that are assigned to probes.
@@ -64,7 +112,12 @@ namespace QuaviTra.CommProt {
         /// <summary>
         /// Customer limitations or, if not defined, Factory ranges.
         /// </summary>
-        Custom
+        Custom,
+        MinValue = Factory,
+        Max = Factory,
+        REASONABLE = Factory,
+        MaxValue = Custom,
+        Range = Custom,
     }
 
     /// <summary>
@@ -83,7 +136,13 @@ namespace QuaviTra.CommProt {
     {
         Hysteresis = 0,
         Window = 1,
-        ErrorIndication = 2
+        ErrorIndication = 2,
+        SimpleLimitSwitch = Hysteresis,
+        RelaisLimit1_2 = Hysteresis,
+        InWindow = Window,
+        RelaisLimit2_2 = Window,
+        ErrorIndicationOutput = ErrorIndication,
+        Alarm = ErrorIndication,
     }
 
     /// <summary>
@@ -92,7 +151,10 @@ namespace QuaviTra.CommProt {
     public enum RelaisNormalState
     {
         NormallyClosed = 0,
-        NormallyOpen = 1
+        NormallyOpen = 1,
+        ClosedInNormalState = NormallyClosed,
+        OpenInNormalState = NormallyOpen,
+        open = NormallyOpen,
     }
 
     /// <summary>

@@ -1,8 +1,9 @@
-namespace QuaviTra.CommProt
+namespace QuaviTra.Measurement
 {
     using System;
     using System.Globalization;
     using QuaviTra;
+    using QuaviTra.CommProt;
 
     public class Conversions
     {
@@ -46,19 +47,31 @@ namespace QuaviTra.CommProt
         /// <param name="device">The device which provides the conversion strategy.</param>
         /// <param name="mvToConvert"> The measured value to convert.</param>
         /// <returns>Returns a measured value.</returns>
+        public MeasValue ApplyUnitConversionStrategy(Device device, MeasValue mvToConvert)
+        {
+            return this.ApplyUnitConversionStrategy(device.UnitConversion, device.SIUS, mvToConvert);
+        }
+
+        /// <summary>
+        /// Check unit conversion strategy and convert measured value if needed.
+        /// </summary>
+        /// <param name="unitConversion">The conversion strategy.</param>
+        /// <param name="sius">The unit system of the device.</param>
+        /// <param name="mvToConvert"> The measured value to convert.</param>
+        /// <returns>Returns a measured value.</returns>
         /// <seealso cref="ConvertMeasValueByAppLanguage"/>
         /// <seealso cref="ConvertMeasValueToUS"/>
         /// <seealso cref="ConvertMeasValueToSI"/>
-        public MeasValue ApplyUnitConversionStrategy(Device device, MeasValue mvToConvert)
+        public MeasValue ApplyUnitConversionStrategy(UnitConversionStrategy unitConversion, SIUSUnit sius, MeasValue mvToConvert)
         {
-            switch (device.UnitConversion)
+            switch (unitConversion)
             {
                 case UnitConversionStrategy.DeviceOverLanguageSetting:
-                    if (SIUSUnit.Undefined == device.SIUS)
+                    if (SIUSUnit.Undefined == sius)
                     {
                         return this.ConvertMeasValueByAppLanguage(mvToConvert);
                     }
-                    else if (SIUSUnit.SI == device.SIUS)
+                    else if (SIUSUnit.SI == sius)
                     {
                         return this.ConvertMeasValueToSI(mvToConvert);
                     }
@@ -68,11 +81,11 @@ namespace QuaviTra.CommProt
                     }
 
                 case UnitConversionStrategy.DeviceSetting:
-                    if (SIUSUnit.SI == device.SIUS)
+                    if (SIUSUnit.SI == sius)
                     {
                         return ConvertMeasValueToSI(mvToConvert);
                     }
-                    else if (SIUSUnit.US == device.SIUS)
+                    else if (SIUSUnit.US == sius)
                     {
                         return ConvertMeasValueToUS(mvToConvert);
                     }
@@ -93,7 +106,7 @@ namespace QuaviTra.CommProt
 
                 default:
                     return mvToConvert;
-            } //switch( device.UnitConversion )
+            } //switch( unitConversion )
         } // method ApplyUnitConversionStrategy(...)
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuaviTra.Measurement;
-using QuaviTra.BasicHelper;
 using System.Xml.XPath;
 
 namespace QuaviTra.CommProt

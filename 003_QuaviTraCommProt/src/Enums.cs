@@ -25,6 +25,8 @@ namespace QuaviTra.CommProt
 
         BootloaderMode = 174,
         OnlyReportDoNotSwitch = 175,
+        EE31 = EE31Slave,
+        iec62056_21 = CANopen,
     }
 
     /// <summary>
@@ -47,6 +49,9 @@ namespace QuaviTra.CommProt
     {
         Permanent = 0,
         Temporary,
+        NextPowerCycle,
+        Immediately = Permanent,
+        AUTO = Temporary,
     }
 
     /// <summary>
@@ -70,6 +75,9 @@ namespace QuaviTra.CommProt
         /// customer calibrations and plausibility checks
         /// </summary>
         CustomerCalibrations,
+        AdjustmentData = CustomerCalibrations,
+        LastCalibrated = CustomerCalibrations,
+        AdjustmentAndControlData = Full,
     }
 
     /// <summary>
@@ -80,6 +88,7 @@ namespace QuaviTra.CommProt
         INVALID = 0,
         Static = 1,
         Dynamic = 2,
+        DHCP = Dynamic,
     }
 
     /// <summary>
@@ -109,6 +118,8 @@ namespace QuaviTra.CommProt
         /// Reset device settings regarding process conditions.
         /// </summary>
         ResetProcessPressure = 0x100,
+        System = ResetStandardConditions,
+        Partial = ResetProcessPressure,
     }
 
     /// <summary>
@@ -136,6 +147,15 @@ namespace QuaviTra.CommProt
         /// Shows no. 1, no. 2 & no. 3 channel permanently.
         /// </summary>
         ThreeLines = 0x05,
+        Standard = 0x10,
+        History = 0x11,
+        Factory = 0x12,
+        StandardAndHistory = 0x13,
+        Default = Standard,
+        SingleValue = History,
+        MultiValue = Factory,
+        AutoMultiValueSegDefByUser = StandardAndHistory,
+        AutoMultiValueSegDefByDevice = Off,
     }
 
     public enum DisplayOrientation
@@ -145,6 +165,14 @@ namespace QuaviTra.CommProt
         UpsideDown = 2,
         Side270 = 3,
         Side90 = 4,
+        Standard = Normal,
+        Undefined = Normal,
+        Rotated90 = Side90,
+        Portrait = Side90,
+        Rotated180 = UpsideDown,
+        Landscape_SwitchesConnectorSide = UpsideDown,
+        Rotated270 = Side270,
+        Landscape = Side270,
     }
 
     /// <summary>
@@ -172,6 +200,7 @@ namespace QuaviTra.CommProt
         /// The device does not guarantee to produce valid meaured values.
         /// </summary>
         SevereError,
+        DEVICE_SEVERITY_INFO = NormalOperation,
     }
 
     /// <summary>
@@ -189,6 +218,7 @@ namespace QuaviTra.CommProt
         /// *1, *2, *4... of parameter, or *1, *10, *100... of parameter
         /// </summary>
         Active,
+        Value,
     }
 
     /// <summary>
@@ -201,5 +231,8 @@ namespace QuaviTra.CommProt
         Heating = 1,
         Recovery = 2,
         Interval = 3,
+        Humi = 4,
+        Temp = 5,
+        Water = 6,
     }
 }

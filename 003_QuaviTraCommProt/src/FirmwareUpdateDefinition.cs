@@ -14,6 +14,9 @@ namespace QuaviTra.CommProt
             BootloaderCommand = 40, // 0x28
             MemoryContent = 50,     // 0x32
             ProgressInformation = 100, // 0x64
+            SerialNumbers = BootloaderCommand,
+            EEProm = MemoryContent,
+            Flash = ProgressInformation,
         }
 
         public class BlockData

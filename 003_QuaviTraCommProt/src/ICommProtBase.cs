@@ -1,4 +1,3 @@
-using QuaviTra.BasicHelper;
 using QuaviTra.Measurement;
 using System;
 using System.Collections.Generic;

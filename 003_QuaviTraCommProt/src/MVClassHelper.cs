@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 
-namespace QuaviTra.CommProt
+namespace QuaviTra.Measurement
 {
     /// <summary>
     /// Provides helper functions for parsing MVClass enum.

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using QuaviTra.CommProt;
 
-namespace QuaviTra.CommProt
+namespace QuaviTra.Measurement
 {
     /// <summary>
     /// Provides helper functions for parsing MVCode enum.
@@ -190,7 +190,7 @@ namespace QuaviTra.CommProt
                 // add all codes of this class that have not been added already
                 if (mvClass != MVClass.INVALID)
                 {
-                    IEnumerator<MVCode> classCodes = MVEnumerator.GetCodesOfClass(mvClass);
+                    IEnumerator<MVCode> classCodes = MVEnumerator.GetCodesOfClass(mvClass).GetEnumerator();
                     while (classCodes.MoveNext())
                     {
                         MVCode mvcode = classCodes.Current;

@@ -1,7 +1,6 @@
 using System;
-using QuaviTra.Unsorted;
 
-namespace QuaviTra.CommProt
+namespace QuaviTra.Measurement
 {
     /// <summary>
     /// Represents a measurement value (like room temperature) that comes from a <see cref="MVOrigin"/>

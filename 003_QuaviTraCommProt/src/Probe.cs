@@ -13,6 +13,8 @@ namespace QuaviTra.CommProt
         public IList<MVCode> MVCodes { get; internal set; }
         public String SerialNumber { get; internal set; }
 
+        public Probe(int probeId) : this(probeId, new List<MVCode>()) { }
+
         public Probe(int probeId, IList<MVCode> mvCodes)
         {
             ProbeId = probeId;

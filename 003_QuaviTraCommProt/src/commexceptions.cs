@@ -59,7 +59,7 @@ namespace QuaviTra.CommProt
         public CommProtException(
             ACommProtBase commProt,
             string message,
-            object[] stringFormatParams = null)
+            params object[] stringFormatParams)
             : base(message)
         {
             // The protocol object is kept only to localize the message each time Message is read.

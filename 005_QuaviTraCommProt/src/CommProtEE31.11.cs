@@ -1,4 +1,3 @@
-using QuaviTra.BasicHelper;
 using QuaviTra.CRC;
 using QuaviTra.DataTypeConverter;
 using QuaviTra.Measurement;
@@ -159,7 +158,7 @@ namespace QuaviTra.CommProt
             /// <remarks>
             /// Preconfigured unsupported communication commands are removed for the list of commands for discovering device capabilities
             /// </remarks>
-            internal void SetCmdUnsupported(byte cmd, SettingSource settingSource)
+            internal void SetCmdUnsupported(byte cmd, SettingSource settingSource = SettingSource.DeviceResponse)
             {
                 CmdSpecialTreatment specialTreatment = LookupOrCreateCmdSpecialTreatment(cmd);
                 // Only a flag whose source is Default or DeviceResponse can be overwritten. A flag
@@ -178,7 +177,7 @@ namespace QuaviTra.CommProt
             /// cannot undo a configured entry. The return value is true only when the flag was
             /// actually set before this call.
             /// </summary>
-            internal bool UnsetCmdUnsupported(byte cmd, SettingSource settingSource)
+            internal bool UnsetCmdUnsupported(byte cmd, SettingSource settingSource = SettingSource.DeviceResponse)
             {
                 CmdSpecialTreatment specialTreatment = LookupOrCreateCmdSpecialTreatment(cmd);
                 if (settingSource == specialTreatment.Unsupported.Source)
@@ -291,6 +290,7 @@ namespace QuaviTra.CommProt
             Invalid = 0x00,
             ACK = 0x06,
             NAK = 0x15,
+            Nothing = Invalid,
         }
 
         public class EE31CmdResponseData
@@ -420,7 +420,9 @@ namespace QuaviTra.CommProt
             Relais_Window = 0x11,
             Relais_ErrorIndication = 0x12,
             Pulse = 0x20,
-            Inactive = 0xff
+            Inactive = 0xff,
+            AnalogOutput_4_20mA = Current,
+            AnalogOutput_0_20mA = Voltage,
         }
         #endregion private constants
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using QuaviTra.BasicHelper;
 using QuaviTra.CommProt;
 using QuaviTra.DataTypeConverter;
 using QuaviTra.Measurement;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO.Ports;
 using QuaviTra.Measurement;
 using QuaviTra.CRC;
-using QuaviTra.BasicHelper;
 using NLog;
 
 namespace QuaviTra.CommProt

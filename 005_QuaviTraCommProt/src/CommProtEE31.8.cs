@@ -7,7 +7,6 @@ using System.IO.Ports;
 using System.Threading;
 
 using QuaviTra.DataTypeConverter;
-using QuaviTra.BasicHelper;
 using QuaviTra.Measurement;
 
 namespace QuaviTra.CommProt
@@ -310,7 +309,7 @@ namespace QuaviTra.CommProt
                                             {
                                                 param.Add(0x02);                        // operation acknowledged
                                             }
-                                            SendResponseForReceivedCmd(device, txBusAddress, param.ToArray());
+                                            SendResponseForReceivedCmd(device, txBusAddress, param.ToArray(), device.BusAddr);
                                             break;
                                         }
                                     // End-of-operation frame. It is acknowledged first, so the

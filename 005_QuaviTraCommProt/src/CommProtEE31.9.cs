@@ -5,8 +5,6 @@ using System.Text;
 using System.IO.Ports;
 using System.Threading;
 
-using QuaviTra.Hardware;
-using QuaviTra.Measure;
 using QuaviTra.DataTypeConverter;
 using NLog;
 using QuaviTra.CRC;

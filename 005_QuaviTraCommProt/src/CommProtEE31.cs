@@ -10,7 +10,6 @@ using NLog;
 using QuaviTra.Measurement;
 using QuaviTra.DataTypeConverter;
 using QuaviTra.CRC;
-using QuaviTra.BasicHelper;
 
 namespace QuaviTra.CommProt
 {

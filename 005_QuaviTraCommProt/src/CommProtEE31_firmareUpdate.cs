@@ -1,5 +1,6 @@
 using QuaviTra.CRC;
 using QuaviTra.DataTypeConverter;
+using QuaviTra.Measurement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace QuaviTra.CommProt
                 bool firstBootloaderTimedOut = true;
                 addr = fwInfo.Device.BusAddr;
 
-                OnFirmwareUpdateProgress(fwInfo, progress: 0, status: "fw.update.activate.bootloader");
+                OnFirmwareUpdateProgress(fwInfo, pctDone: 0, currentActionText: "fw.update.activate.bootloader");
 
                 // Now check if the device is already in bootloader mode:
                 if (!cmd0xF1(fwInfo.Device, arrBuff, out response, addr))
@@ -173,7 +174,7 @@ namespace QuaviTra.CommProt
                 }
             }
 
-            OnFirmwareUpdateProgress(fwInfo, progress: 0, status: "fw.update.init");
+            OnFirmwareUpdateProgress(fwInfo, pctDone: 0, currentActionText: "fw.update.init");
 
             arrBuff[0] = 0x1E;
             arrBuff[1] = (byte)((targetHwCode) & 0xff);
@@ -246,7 +247,7 @@ namespace QuaviTra.CommProt
             foreach (var fwBlock in fwToApply.DataBlocks)
             {
                 // Progress: 100 % at the end (all blocks sent)
-                OnFirmwareUpdateProgress(fwInfo, progress: Math.Min(100.0, (curr++ / max) * 100.0), status: "fw.update.tx.blocks");
+                OnFirmwareUpdateProgress(fwInfo, pctDone: Math.Min(100.0, (curr++ / max) * 100.0), currentActionText: "fw.update.tx.blocks");
 
                 byte[] blockData = fwBlock.Data;
                 // A block without data counts as length 0, so flash and serial number frames then
@@ -344,7 +345,7 @@ namespace QuaviTra.CommProt
 
             // Wait to let devices some time
             Thread.Sleep(250);
-            OnFirmwareUpdateProgress(fwInfo, progress: 100, status: "fw.update.finishing");
+            OnFirmwareUpdateProgress(fwInfo, pctDone: 100, currentActionText: "fw.update.finishing");
 
             arrBuff = new byte[1];
             arrBuff[0] = 0x5A;
@@ -390,7 +391,7 @@ namespace QuaviTra.CommProt
                 ensureNeededComPortSettings(ctup);
             }
 
-            OnFirmwareUpdateProgress(fwInfo, progress: 100, status: "fw.update.finished");
+            OnFirmwareUpdateProgress(fwInfo, pctDone: 100, currentActionText: "fw.update.finished");
         }
 
         /// <summary>
@@ -897,7 +898,7 @@ namespace QuaviTra.CommProt
         {
             ReadSettingSIUS(device);
 
-            GetMeasCapabilities(device);
+            GetMeasCapabilities(device, MVOrigin.MV_ORIGIN_TOTAL);
             GetPhysicalOutputs(device);
             if (device.ShowDeviceSlaveFwAndSerial || device.ShowDeviceSlaveSerial)
             {

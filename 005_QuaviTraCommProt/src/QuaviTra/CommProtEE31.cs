@@ -69,9 +69,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // The reply layout is a 4-byte float at offset 0 and a 2-byte unsigned
                         // coefficient at offset 4, so at least 6 bytes are required. Longer
                         // replies are accepted and the extra bytes are ignored.
@@ -139,9 +139,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmdData.ToArray(),
+                                         cmd: cmd, param: cmdData.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmdRet);
+                                         response: out cmdRet);
                     }
                     catch (Exception ex)
                     {
@@ -156,8 +156,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmdRet);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmdRet);
                 }
             }
 
@@ -190,9 +190,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // Two floats need 8 bytes: offset at 0 and gain at 4.
                         if ((EE31Result.ACK == result) &&
                             (cmd_data.Length >= 8))
@@ -255,9 +255,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmdData.ToArray(),
+                                         cmd: cmd, param: cmdData.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmdRet);
+                                         response: out cmdRet);
                     }
                     catch (Exception ex)
                     {
@@ -270,8 +270,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmdRet);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmdRet);
                 }
             }
 
@@ -323,9 +323,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: ins_data,
+                                                    cmd: cmd, param: ins_data,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // The layout is the same as the humidity sensor properties: R0 as a float
                         // at offset 0 and a ushort coefficient at offset 4.
                         if ((EE31Result.ACK == result) &&
@@ -416,9 +416,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmd_data.ToArray(),
+                                         cmd: cmd, param: cmd_data.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmd_ret);
+                                         response: out cmd_ret);
                     }
                     catch (Exception ex)
                     {
@@ -431,8 +431,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmd_ret);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmd_ret);
                 }
             }
 
@@ -461,9 +461,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // A single float at offset 0 needs 4 bytes.
                         if ((EE31Result.ACK == result) &&
                             (cmd_data.Length >= 4))
@@ -516,9 +516,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmd_data.ToArray(),
+                                         cmd: cmd, param: cmd_data.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmd_ret);
+                                         response: out cmd_ret);
                     }
                     catch (Exception ex)
                     {
@@ -531,8 +531,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmd_ret);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmd_ret);
                 }
             }
 
@@ -600,9 +600,9 @@ namespace QuaviTra
                         {
                             result = SendCmd(device: device,
                                              cmd: cmd,
-                                             cmdDataBytes: cmd_data.ToArray(),
+                                             param: cmd_data.ToArray(),
                                              busAddr: device.BusAddr,
-                                             outBytes: out cmd_ret);
+                                             response: out cmd_ret);
                         }
                         catch (Exception ex)
                         {
@@ -617,8 +617,8 @@ namespace QuaviTra
 
                         //  Check for unsupported command response
                         CheckForUnsupportedCmdResponse(device: device,
-                                                       cmd: cmd, result: result,
-                                                       cmdRet: cmd_ret);
+                                                       curCmd: cmd, result: result,
+                                                       response: cmd_ret);
                         // The unsupported-command check runs before the result is tested, so an
                         // unsupported reply is handled there first. Any other non-ACK result
                         // simply yields false.
@@ -645,10 +645,10 @@ namespace QuaviTra
                             // duration starts at index 3, so the length check above only
                             // guarantees the header. The decoder must judge whether enough bytes
                             // follow.
-                            if (!ByteArray2CodedDataType(codedDataType: cmd_ret[2],
-                                                         intBytes: cmd_ret,
-                                                         startPos: 3,
-                                                         output: out duration))
+                            if (!ByteArray2CodedDataType(dataType: cmd_ret[2],
+                                                         buffer: cmd_ret,
+                                                         startIdx: 3,
+                                                         value: out duration))
                             {
                                 return false; // invalid
                             }
@@ -680,9 +680,9 @@ namespace QuaviTra
                                     {
                                         result = SendCmd(device: device,
                                                          cmd: cmd,
-                                                         cmdDataBytes: cmd_data.ToArray(),
+                                                         param: cmd_data.ToArray(),
                                                          busAddr: device.BusAddr,
-                                                         outBytes: out cmd_ret);
+                                                         response: out cmd_ret);
                                     }
                                     catch (Exception ex)
                                     {
@@ -695,8 +695,8 @@ namespace QuaviTra
 
                                     //  Check for unsupported command response
                                     CheckForUnsupportedCmdResponse(device: device,
-                                                                   cmd: cmd, result: result,
-                                                                   cmdRet: cmd_ret);
+                                                                   curCmd: cmd, result: result,
+                                                                   response: cmd_ret);
                                     // A reply other than ACK to the activation query is not an
                                     // error. Control falls through to the final return true, with
                                     // the duration already set and enabled left false.
@@ -722,10 +722,10 @@ namespace QuaviTra
                                             return false;
                                         }
                                         double state;
-                                        if (!ByteArray2CodedDataType(codedDataType: cmd_ret[2],
-                                                                     intBytes: cmd_ret,
-                                                                     startPos: 3,
-                                                                     output: out state))
+                                        if (!ByteArray2CodedDataType(dataType: cmd_ret[2],
+                                                                     buffer: cmd_ret,
+                                                                     startIdx: 3,
+                                                                     value: out state))
                                         {
                                             return false; // invalid
                                         }
@@ -826,9 +826,9 @@ namespace QuaviTra
                         // The span is encoded as a total number of seconds. If the chosen coded
                         // type cannot represent it, the exception below is caught by the outer
                         // handler of this method and only logged.
-                        if (!CodedDataType2ByteArray(codedDataType: coded_data_type,
+                        if (!CodedDataType2ByteArray(dataType: coded_data_type,
                                                      value: value.Value.Value.TotalSeconds,
-                                                     output: out coded_value))
+                                                     buffer: out coded_value))
                         {
                             throw new CommProtException(this,
                                                         "Unsupported EE31 data type!"); // for what ever reason
@@ -843,9 +843,9 @@ namespace QuaviTra
                         {
                             result = SendCmd(device: device,
                                              cmd: cmd,
-                                             cmdDataBytes: cmd_data.ToArray(),
+                                             param: cmd_data.ToArray(),
                                              busAddr: device.BusAddr,
-                                             outBytes: out cmd_ret);
+                                             response: out cmd_ret);
                         }
                         catch (Exception ex)
                         {
@@ -861,8 +861,8 @@ namespace QuaviTra
 
                         //  Check for unsupported command response
                         CheckForUnsupportedCmdResponse(device: device,
-                                                       cmd: cmd, result: result,
-                                                       cmdRet: cmd_ret);
+                                                       curCmd: cmd, result: result,
+                                                       response: cmd_ret);
 
                         // The activation flag is written even when the duration write was not
                         // acknowledged. The humidity trigger setter behaves differently.
@@ -887,9 +887,9 @@ namespace QuaviTra
                                 {
                                     result = SendCmd(device: device,
                                                      cmd: cmd,
-                                                     cmdDataBytes: cmd_data.ToArray(),
+                                                     param: cmd_data.ToArray(),
                                                      busAddr: device.BusAddr,
-                                                     outBytes: out cmd_ret);
+                                                     response: out cmd_ret);
                                 }
                                 catch (Exception ex)
                                 {
@@ -902,8 +902,8 @@ namespace QuaviTra
 
                                 //  Check for unsupported command response
                                 CheckForUnsupportedCmdResponse(device: device,
-                                                               cmd: cmd, result: result,
-                                                               cmdRet: cmd_ret);
+                                                               curCmd: cmd, result: result,
+                                                               response: cmd_ret);
                             }
                         }
 
@@ -957,9 +957,9 @@ namespace QuaviTra
                         {
                             result = SendCmd(device: device,
                                              cmd: cmd,
-                                             cmdDataBytes: null,
+                                             param: null,
                                              busAddr: device.BusAddr,
-                                             outBytes: out cmd_ret);
+                                             response: out cmd_ret);
                         }
                         catch (Exception ex)
                         {
@@ -972,8 +972,8 @@ namespace QuaviTra
 
                         //  Check for unsupported command response
                         CheckForUnsupportedCmdResponse(device: device,
-                                                       cmd: cmd, result: result,
-                                                       cmdRet: cmd_ret);
+                                                       curCmd: cmd, result: result,
+                                                       response: cmd_ret);
                         if (EE31Result.ACK != result)
                         {
                             return false;
@@ -1014,9 +1014,9 @@ namespace QuaviTra
                                 {
                                     result = SendCmd(device: device,
                                                      cmd: cmd,
-                                                     cmdDataBytes: cmd_data.ToArray(),
+                                                     param: cmd_data.ToArray(),
                                                      busAddr: device.BusAddr,
-                                                     outBytes: out cmd_ret);
+                                                     response: out cmd_ret);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1029,8 +1029,8 @@ namespace QuaviTra
 
                                 //  Check for unsupported command response
                                 CheckForUnsupportedCmdResponse(device: device,
-                                                               cmd: cmd, result: result,
-                                                               cmdRet: cmd_ret);
+                                                               curCmd: cmd, result: result,
+                                                               response: cmd_ret);
                                 // A non-ACK answer means the device has no activation state for
                                 // this task. The method still returns true with enabled left
                                 // false.
@@ -1055,10 +1055,10 @@ namespace QuaviTra
                                         return false;
                                     }
                                     double state;
-                                    if (!ByteArray2CodedDataType(codedDataType: cmd_ret[2],
-                                                                 intBytes: cmd_ret,
-                                                                 startPos: 3,
-                                                                 output: out state))
+                                    if (!ByteArray2CodedDataType(dataType: cmd_ret[2],
+                                                                 buffer: cmd_ret,
+                                                                 startIdx: 3,
+                                                                 value: out state))
                                     {
                                         return false; // invalid
                                     }
@@ -1129,9 +1129,9 @@ namespace QuaviTra
                         {
                             result = SendCmd(device: device,
                                              cmd: cmd,
-                                             cmdDataBytes: cmd_data.ToArray(),
+                                             param: cmd_data.ToArray(),
                                              busAddr: device.BusAddr,
-                                             outBytes: out cmd_ret);
+                                             response: out cmd_ret);
                         }
                         catch (Exception ex)
                         {
@@ -1144,8 +1144,8 @@ namespace QuaviTra
 
                         //  Check for unsupported command response
                         CheckForUnsupportedCmdResponse(device: device,
-                                                       cmd: cmd, result: result,
-                                                       cmdRet: cmd_ret);
+                                                       curCmd: cmd, result: result,
+                                                       response: cmd_ret);
                         // The activation state is written only after the trigger value itself was
                         // acknowledged. A rejected trigger leaves the flag unchanged.
                         if (EE31Result.ACK != result)
@@ -1172,9 +1172,9 @@ namespace QuaviTra
                                 {
                                     result = SendCmd(device: device,
                                                      cmd: cmd,
-                                                     cmdDataBytes: cmd_data.ToArray(),
+                                                     param: cmd_data.ToArray(),
                                                      busAddr: device.BusAddr,
-                                                     outBytes: out cmd_ret);
+                                                     response: out cmd_ret);
                                 }
                                 catch (Exception ex)
                                 {
@@ -1187,8 +1187,8 @@ namespace QuaviTra
 
                                 //  Check for unsupported command response
                                 CheckForUnsupportedCmdResponse(device: device,
-                                                               cmd: cmd, result: result,
-                                                               cmdRet: cmd_ret);
+                                                               curCmd: cmd, result: result,
+                                                               response: cmd_ret);
                             }
                         }
                     }
@@ -1232,9 +1232,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // Two floats need 8 bytes: A at offset 0 and B at offset 4.
                         if ((EE31Result.ACK == result) &&
                             (cmd_data.Length >= 8))
@@ -1296,9 +1296,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmd_data.ToArray(),
+                                         cmd: cmd, param: cmd_data.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmd_ret);
+                                         response: out cmd_ret);
                     }
                     catch (Exception ex)
                     {
@@ -1311,8 +1311,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmd_ret);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmd_ret);
                 }
             }
 
@@ -1348,9 +1348,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // Four floats at offsets 0, 4, 8 and 12 need 16 bytes. A shorter ACK reply
                         // gives false and leaves all four at 0.0.
                         if ((EE31Result.ACK == result) &&
@@ -1426,9 +1426,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmd_data.ToArray(),
+                                         cmd: cmd, param: cmd_data.ToArray(),
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmd_ret);
+                                         response: out cmd_ret);
                     }
                     catch (Exception ex)
                     {
@@ -1441,8 +1441,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmd_ret);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmd_ret);
                 }
             }
 
@@ -1469,9 +1469,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         if (EE31Result.ACK == result)
                         {
                             // There is no minimum length check here. Whatever the helper extracts
@@ -1524,9 +1524,9 @@ namespace QuaviTra
                     try
                     {
                         result = SendCmd(device: device,
-                                         cmd: cmd, cmdDataBytes: cmd_data,
+                                         cmd: cmd, param: cmd_data,
                                          busAddr: device.BusAddr,
-                                         outBytes: out cmd_ret);
+                                         response: out cmd_ret);
 
                         // A NAK whose first data byte is 252 is reported as a name that is too
                         // long. The exception is logged and rethrown by the handler below, so the
@@ -1552,8 +1552,8 @@ namespace QuaviTra
 
                     //  Check for unsupported command response
                     CheckForUnsupportedCmdResponse(device: device,
-                                                   cmd: cmd, result: result,
-                                                   cmdRet: cmd_ret);
+                                                   curCmd: cmd, result: result,
+                                                   response: cmd_ret);
                 }
             }
 
@@ -1594,9 +1594,9 @@ namespace QuaviTra
                         byte[] cmd_data;
 
                         EE31Result result = SendCmd(device: device,
-                                                    cmd: cmd, cmdDataBytes: null,
+                                                    cmd: cmd, param: null,
                                                     busAddr: device.BusAddr,
-                                                    outBytes: out cmd_data);
+                                                    response: out cmd_data);
                         // The payload must hold six 4-byte floats, 24 bytes in all: a0 to a4 at
                         // offsets 0 to 16 and the temperature at offset 20.
                         if ((EE31Result.ACK == result) &&
