@@ -9,11 +9,11 @@ using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using milador.evvodor.connection;
 using milador.evvodor.controls.connection;
+using milador.framework;
 using milador.evvodor.controls.model;
 using milador.evvodor.core;
 using milador.evvodor.culture;
 using milador.evvodor.loaddata.fileloaders;
-using milador.evvodor.serialization;
 
 namespace milador.evvodor
 {

@@ -8,10 +8,7 @@ namespace milador.evvodor
     using milador.evvodor.controls;
     using milador.evvodor.controls.model;
     using milador.evvodor.core;
-    using milador.evvodor.csview;
     using milador.framework;
-    using milador.evvodor.properties;
-    using milador.evvodor.definition;
 
     /// <summary>
     /// Interaction logic for MainWindow.xaml

@@ -6,7 +6,6 @@ using System.Windows.Markup; // for use of XamlReader and XamlWriter
 
 
 using milador.evvodor.culture;
-using QuaviTra.CommProt.ClassHelper;
 
 namespace milador.evvodor
 {

@@ -419,6 +419,11 @@ namespace milador.evvodor.connection
         }
 
         /// <summary>
+        /// Scan with the protocols' own settings, offering only newer firmware (AppModel's autoconnect).
+        /// </summary>
+        public void Scan() { Scan(null, true); }
+
+        /// <summary>
         /// Tries each protocol in turn with cpsl and stops at the first protocol that produces a
         /// new device. Only if no new device was found is the whole search repeated with
         /// cpslFallback. A null cpsl keeps the protocol's current scan settings.

@@ -3,13 +3,10 @@ using System.Diagnostics;
 using System.Windows.Input;
 using milador.core;
 using milador.evvodor.core;
-using milador.evvodor.device;
 using milador.evvodor.wrapper;
 using DevExpress.Xpf.Charts;
-using milador.evvodor.communication;
 using QuaviTra;
 using milador.evvodor.controls;
-using milador.evvodor.model.protocols;
 
 
 namespace milador.evvodor.connection

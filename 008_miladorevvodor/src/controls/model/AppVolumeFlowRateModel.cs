@@ -3,12 +3,11 @@ using System.ComponentModel;
 using System.Windows.Input;
 using System.Xml.XPath;
 using milador.core;
-using milador.evvodor.controls.helper;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 using QuaviTra.CommProt;
-using QuaviTra.CommProt.EE31ModeConfig;
 using QuaviTra.DataTypeConverter;
+using Index = QuaviTra.CommProt.EE31ModeConfig.Index;
 
 namespace milador.evvodor.controls.model
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows.Input;
 using System.Xml.XPath;
 using milador.core;
-using milador.evvodor.controls.helper;
 using milador.evvodor.loaddata.customcontrolfactories;
 
 namespace milador.evvodor.controls.model

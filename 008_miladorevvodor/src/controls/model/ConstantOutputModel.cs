@@ -14,7 +14,6 @@ using milador.evvodor.connection.model;
 using milador.evvodor.culture;
 using milador.evvodor.viewTypes;
 using milador.evvodor.loaddata.customcontrolfactories;
-using milador.framework.resources;
 
 using MVCode = milador.evvodor.wrapper.MVCode;
 

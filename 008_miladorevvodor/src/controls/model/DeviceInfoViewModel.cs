@@ -8,15 +8,12 @@ using milador.framework;
 using milador.evvodor.connection;
 using milador.evvodor.connection.model;
 using milador.evvodor.controls.connection;
-using milador.evvodor.controls.eeconfigDataLogger;
-using milador.evvodor.controls.logbook;
 using milador.evvodor.core;
 using milador.evvodor.culture;
 using milador.evvodor.viewTypes;
 using milador.evvodor.wrapper;
 using QuaviTra.CommProt;
 using QuaviTra.CRC;
-using QuaviTra.NorveRix;
 using QuaviTra.Measurement;
 using Device = milador.evvodor.connection.model.Device;
 

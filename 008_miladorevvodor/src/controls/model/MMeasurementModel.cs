@@ -10,7 +10,6 @@ using milador.evvodor.wrapper;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 
-using milador.evvodor.resources;
 
 namespace milador.evvodor.controls.model
 {

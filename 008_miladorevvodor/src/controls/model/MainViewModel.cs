@@ -27,7 +27,7 @@ namespace milador.evvodor.controls.model
         {
             try
             {
-                connection.Engine.Instance.Dispose();
+                milador.evvodor.connection.Engine.Instance.Dispose();
                 loaddata.fileloaders.ConfigLoader.Instance.CleanUp();
             }
             catch

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using System.Windows.Interactivity;
 using System.Windows.Media.Animation;
 using System.Xml.XPath;
 

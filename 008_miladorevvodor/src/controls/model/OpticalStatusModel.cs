@@ -7,19 +7,13 @@ using System.Xml.XPath;
 using QuaviTra;
 using QuaviTra.CommProt;
 using QuaviTra.Measurement;
-using QuaviTra.Crypto.Converter;
 using QuaviTra.DataTypeConverter;
-using QuaviTra.QuaviTraHelper;
 
-using TorviVan.FrameWork;
-using TorviVan.FrameWork.UIText;
-using milador.evvodor.controls.edit.calculation;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 using milador.evvodor.wrapper;
 using milador.evvodor.connection;
 using milador.evvodor.connection.model;
-using milador.evvodor.connection.commands;
 using milador.evvodor.culture;
 
 using milador.core;

@@ -1,12 +1,8 @@
-using TorviVan.FrameWork;
-using TorviVan.FrameWork.UIText;
 using milador.core;
 using milador.evvodor.culture;
 using milador.evvodor.loaddata.customcontrolfactories;
 using QuaviTra;
 using QuaviTra.CommProt;
-using QuaviTra.CommProtBase.Diagnosis;
-using QuaviTra.QuaviTraHelper;
 using System;
 using System.Windows;
 using System.Windows.Input;

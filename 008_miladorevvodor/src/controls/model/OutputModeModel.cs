@@ -6,8 +6,6 @@ using System.Windows.Input;
 using QuaviTra;
 using QuaviTra.CommProt;
 
-using TorviVan.FrameWork;
-using TorviVan.FrameWork.UIText;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 using milador.evvodor.wrapper;

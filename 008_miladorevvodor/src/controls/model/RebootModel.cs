@@ -5,8 +5,6 @@ using System.Windows.Input;
 
 using milador.core;
 using milador.evvodor.loaddata.customcontrolfactories;
-using milador.commands;
-using milador.evvodor.remotedeviceproxies;
 
 namespace milador.evvodor.controls.model
 {

@@ -5,16 +5,11 @@ using System.Windows;
 using QuaviTra;
 using milador.core;
 using milador.evvodor.loaddata;
-using milador.evvodor.loaddata.sourcehandler;
 using System.Windows.Input;
 using milador.evvodor.loaddata.customcontrolfactories;
 using System.Xml.XPath;
 
 using System.Xml;
-using milador.myResources.Resources;
-using milador.service.ControlSources;
-using milador.utils;
-using QuaviTra.CommProtBase;
 using QuaviTra.Measurement;
 
 namespace milador.evvodor.controls.model {

@@ -10,7 +10,6 @@ using QuaviTra;
 using QuaviTra.Measurement;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using milador.core.view;
 using MVCode = milador.evvodor.wrapper.MVCode;
 
 namespace milador.evvodor.controls.model

@@ -3,7 +3,6 @@ using milador.evvodor.connection.model;
 using milador.evvodor.controls.model;
 using milador.evvodor.core;
 using milador.evvodor.culture;
-using milador.evvodor.logging;
 using milador.framework;
 using QuaviTra;
 using QuaviTra.Measurement;
