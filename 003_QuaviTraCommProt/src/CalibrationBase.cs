@@ -160,6 +160,11 @@ namespace QuaviTra.CommProt
             ProbeHeating = 137,
             PressureCompensation = 143,
             ModeHeatOutput = HeatOutputLevel,
+            /// <summary>
+            /// The application mode byte, one bit per application: 0x01 differential pressure,
+            /// 0x02 volume flow, 0x04 flow rate, 0x08 filter monitoring, 0x10 fill level.
+            /// </summary>
+            APPLICATION = UserApplication_EE6x0D,
         }
 
 

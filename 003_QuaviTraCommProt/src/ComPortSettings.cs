@@ -76,7 +76,7 @@ namespace QuaviTra.CommProt {
     /// <summary>
     /// Which media the media correction applies to.
     /// </summary>
-    public enum MediaCorrectionType { CalibrationMedia, ProcessMedia, MEDIA_CORRECTION_TYPE_OFF = CalibrationMedia, MEDIA_CORRECTION_TYPE_USER = ProcessMedia };
+    public enum MediaCorrectionType { CalibrationMedia, ProcessMedia, MEDIA_CORRECTION_TYPE_OFF = CalibrationMedia, MEDIA_CORRECTION_TYPE_USER = ProcessMedia, Calibration = CalibrationMedia, Process = ProcessMedia };
 
     /// <summary>
     /// NO_VALUE is -1 and INVALID is 0, so real variants start at 1.

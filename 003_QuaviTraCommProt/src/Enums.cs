@@ -156,6 +156,13 @@ namespace QuaviTra.CommProt
         MultiValue = Factory,
         AutoMultiValueSegDefByUser = StandardAndHistory,
         AutoMultiValueSegDefByDevice = Off,
+        // The names of the display modes of devices with a limit bar, on the same five EE31 codes
+        // (0xBA/0xB9 settings bits 0..2: 0 Standard ... 4 Off).
+        Measurand = Standard,
+        LimitBar = History,
+        Alternating = Factory,
+        AlternatingOnlyFirstAndSecondAV = StandardAndHistory,
+        AlternatingOnlyFirstClassOfFirstAndSecondAV = Off,
     }
 
     public enum DisplayOrientation

@@ -41,7 +41,7 @@ namespace QuaviTra.CommProt
                     byte[] responseData;
                     var cmdParams = new List<byte>();
                     cmdParams.Add((byte)analogOutput.HWPortId); // OP
-                    cmdParams.Add(((PhysOutputType.AnalogCurrent == analogOutput.Type) ? (byte)1 : (byte)0)); // Mode
+                    cmdParams.Add(((PhysOutputType.AnalogCurrent == analogOutput.Type) ? (byte)0 : (byte)1)); // Mode
                     cmdParams.Add(0); // Phys
                     cmdParams.Add(MVCodeToEE31MVIndex(device, analogOutput.Code)); // MV
                     DataTypeConverter.ByteConverter.AppendToList((float)analogOutput.MVRange.Min, cmdParams);

@@ -289,7 +289,9 @@ namespace QuaviTra.CommProt
                                                 // Only the answer for the last record in the block
                                                 // is kept; it decides whether this block is
                                                 // acknowledged or aborted.
-                                                isCancellationSuggested = OnLogDownloadProgress(prgrs);
+                                                // The handlers answer true to go on (and so does
+                                                // OnLogDownloadProgress without any), false to cancel.
+                                                isCancellationSuggested = !OnLogDownloadProgress(prgrs);
                                             }
                                             // Each data block has to be answered with its own
                                             // transaction number, or the device does not send the
@@ -1070,6 +1072,16 @@ namespace QuaviTra.CommProt
                 case 0x04: // INTEGER   2 bytes	Signed integer (16-bit)
                 case 0x05: // SHORT     2 bytes	Unsigned integer (16-bit)
                     return 2;
+
+                // The auto recovery / automatic mode types of EE31Commands.cs: BIT_FIELD_8 is one
+                // byte of flags, SHORT_TIME a duration in seconds as unsigned 16-bit, QUADWORD_TIME
+                // a duration in seconds as unsigned 32-bit (a quad word of bytes).
+                case (int)CodedDataType.BIT_FIELD_8:
+                    return 1;
+                case (int)CodedDataType.SHORT_TIME:
+                    return 2;
+                case (int)CodedDataType.QUADWORD_TIME:
+                    return 4;
             }
             return 0;
         }
@@ -1102,6 +1114,12 @@ namespace QuaviTra.CommProt
                     // One-byte types are sent as 2 bytes, with the value in the low byte, so the
                     // buffer length differs from the 1 byte this type is decoded from.
                     buffer = BitConverter.GetBytes((Int16)((byte)value));   // 2 bytes for port compatibility
+                    return true;
+                case (int)CodedDataType.SHORT_TIME:
+                    buffer = BitConverter.GetBytes((UInt16)value);
+                    return true;
+                case (int)CodedDataType.QUADWORD_TIME:
+                    buffer = BitConverter.GetBytes((UInt32)value);
                     return true;
             }
             return false;
@@ -1141,6 +1159,15 @@ namespace QuaviTra.CommProt
                     // buffer length passes the size check and fails here with an
                     // IndexOutOfRangeException.
                     value = (double)buffer[startIdx];
+                    return true;
+                case (int)CodedDataType.BIT_FIELD_8:
+                    value = (double)buffer[startIdx];
+                    return true;
+                case (int)CodedDataType.SHORT_TIME:
+                    value = (double)BitConverter.ToUInt16(buffer, startIdx);
+                    return true;
+                case (int)CodedDataType.QUADWORD_TIME:
+                    value = (double)BitConverter.ToUInt32(buffer, startIdx);
                     return true;
             }
             return false;

@@ -19,6 +19,8 @@ namespace QuaviTra.CommProt
         WrDevWaterCorrParamsC1ToC4 = 0x7B,
         ReadDevOilName = 0x7C,
         WriteDevOilName = 0x7D,
+        ReadDevWaterCalAAndB = 0x7E,
+        WrDevWaterCalAAndB = 0x7F,
         AutomaticModes = 0x90,
         TimeControl = 0x91,
         HumiSensorProp = 0x92,
@@ -33,8 +35,6 @@ namespace QuaviTra.CommProt
         WriteTempSensorOffset = 0x9B,
         ReadHumiTrigger = 0x9C,
         WriteHumiTrigger = 0x9D,
-        ReadDevWaterCalAAndB = 0x9E,
-        WrDevWaterCalAAndB = 0x9F,
         ReadSorptionIsotherm = 0xAC
     }
 

@@ -10,6 +10,15 @@
 //    0x64 0x37 0x61 0x60 0xF0 0x50, name 0x32/0x3B, errors 0x72, units 0x6A/0x53, measured values
 //    0x33 0xE4 0x30 0x34, range 0xCF, interval 0xD6, display 0xBA 0xB9 0xDF, comm 0xE3 0xE2 0xE6,
 //    factory reset 0x63/0x38, reboot 0x62. Anything else: NAK 0xFE; unknown bus address: silence.
+//    Device jobs (OutputJobs.cs): outputs 0x2D/0x2C, process parameters 0xEB, modes 0xD5 (averaging,
+//    calibration environment), air pressure 0x5E/0x5D, min flux 0xCB/0xCA, customer calibration
+//    0xCD/0x5F 0xE1/0xE0, auto adjustment 0x89 0x8B/0x8A, freeze time 0x8F/0x8E, jumpers 0xC9/0xC8;
+//    after 0xE2 the port takes the new baud rate.
+//    Device jobs (SettingJobs.cs): sensor parameters 0x92-0x9D 0x7A-0x7F 0xAC/0xAD, auto recovery 0x91 0x90,
+//    media correction 0x9F/0x9E, modes 0xD5, logged data 0x25 (download frames sent by the device),
+//    Ethernet 0x26, process parameters 0xEB, production step 0x85/0x84, min/max and consumption
+//    counter 0x30/0x39, firmware update 0xF1 (memory block data raw after its frame).
+//    Address 0 outside discovery (broadcast): answered by a lone device from its own address.
 //  * E2 mode (--e2): the E2 bus adapter with one probe (no address field, payload starts with
 //    status 00): 0x5A 0x54 0x52 0x50 0x51 0x55 0x56 0x57 0x58 over customer / output / EuE memory.
 //
@@ -33,12 +42,13 @@
 //   range.0 = -40 60            interval.0 = 5:15  (EE31 data type : value)
 //   display = 0x20 0x00 0x02    (0xBA bytes, or "none")   displayext = 30 80 50 1  (0xDF)
 //   rebootwait = 10             (100 ms steps)
+//   keys of the device jobs: see the header comments of OutputJobs.cs and SettingJobs.cs
 //   [e2]  adapter = 2.1  type = 16  subtype = 1  fw = 3.2  caps = 0 0 0 0 0x13 0 0  (cust 03..09)
 //         serial = P-1  name = Probe  interval = 150 (0.1 s)  factoryserial = F-1  factoryserialaddr = 0xF0
 //         value1..value4 = physical value, factor1..4 (default 100 100 1000 1), status = 0
 //         cust.<addr> / out.<addr> / eue.<addr> = bytes   (raw memory contents)
-// Factory reset (0x63 [00 FF]) restores name, units, intervals, display, errors and the enabled
-// value list from the config; 0x38 groups: 1 name, 2 intervals (element = index + 1, 0xFFFF all),
+// Factory reset (0x63 [00 FF]) restores name, units, intervals, display, errors, the enabled
+// value list and the SettingJobs.cs state from the config; 0x38 groups: 1 name, 2 intervals (element = index + 1, 0xFFFF all),
 // 3 display, 4 errors, 5 units, 6 enabled values, 0xFFFF all.
 using System.Globalization;
 using System.IO.Ports;
@@ -52,6 +62,7 @@ static class Program
     static readonly List<Ee31Device> devices = new();
     static E2Probe probe;
     static int slotMs = 30;
+    static (Ee31Device dev, int from, byte cmd)? rawFor;   // a device waiting for raw bytes after a frame
 
     static int Main(string[] args)
     {
@@ -99,8 +110,20 @@ static class Program
         int addrLen = e2 ? 0 : 2;
         void DispatchAll()
         {
-            while (TryTakeFrame(rx, addrLen, out var frame))
+            while (true)
+            {
+                if (rawFor is { } rf)   // bytes sent raw right after a frame (0xF1 memory block)
+                {
+                    if (rx.Count < rf.dev.RawWanted) return;
+                    var raw = rx.Take(rf.dev.RawWanted).ToArray();
+                    rx.RemoveRange(0, raw.Length);
+                    rawFor = null;
+                    lock (gate) { Log("RX raw " + raw.Length + " bytes"); if (rf.dev.TakeRaw(raw) is { } r) Send(Frame(rf.from, rf.cmd, r.ack, r.payload)); }
+                    continue;
+                }
+                if (!TryTakeFrame(rx, addrLen, out var frame)) return;
                 lock (gate) { if (e2) DispatchE2(frame); else DispatchEe31(frame); }
+            }
         }
         try
         {
@@ -114,6 +137,7 @@ static class Program
                     lastRx = DateTime.UtcNow;
                 }
                 DispatchAll();
+                if (rawFor != null && (DateTime.UtcNow - lastRx).TotalMilliseconds > 100) { Log("raw bytes missing"); rawFor.Value.dev.RawWanted = 0; rawFor = null; }
                 // Nothing new for 100 ms (the library writes a frame in one go): what is left
                 // cannot complete, so slide by one byte at a time and look again.
                 while (rx.Count > 0 && (DateTime.UtcNow - lastRx).TotalMilliseconds > 100)
@@ -219,11 +243,17 @@ static class Program
             }
             return;
         }
-        var dev = devices.FirstOrDefault(d => d.Addr == addr);
+        // Address 0 outside discovery is a broadcast: a lone device answers it from its own address
+        // (several devices stay silent: their replies would collide).
+        var dev = addr == 0 ? (devices.Count == 1 ? devices[0] : null) : devices.FirstOrDefault(d => d.Addr == addr);
         if (dev == null || dev.SilentUntil > now) return;
-        var reply = dev.Handle(cmd, p);
-        if (reply == null) return;
-        Send(Frame(addr, cmd, reply.Value.ack, reply.Value.payload));
+        int from = addr == 0 ? dev.Addr : addr;
+        var reply = dev.Handle(cmd, p);   // a null payload: handled, no reply
+        if (dev.RawWanted > 0) { rawFor = (dev, from, cmd); return; }   // the reply follows the raw bytes
+        if (reply?.payload != null) Send(Frame(from, cmd, reply.Value.ack, reply.Value.payload));
+        foreach (var u in dev.TakeUnsolicited()) Send(Frame(from, cmd, u[0], u.Skip(1).ToArray()));   // frames without ack byte, sent by the device
+        if (reply?.payload == null) return;
+        dev.SwitchBaud(port, cmd, reply.Value.ack, p);
         if (dev.SilenceMs > 0) { dev.SilentUntil = DateTime.UtcNow.AddMilliseconds(dev.SilenceMs); dev.SilenceMs = 0; }
     }
 
@@ -391,7 +421,7 @@ sealed class MeasuredValue
 }
 
 /// <summary>One EE31 device on the shared line with its state; Handle answers one request.</summary>
-sealed class Ee31Device
+sealed partial class Ee31Device
 {
     public readonly Dictionary<string, string> Cfg;   // the configuration = the factory defaults
     public int Addr;
@@ -493,7 +523,9 @@ sealed class Ee31Device
             case "displayext": DisplayExt = Config.Bytes(v); break;
             case "rebootwait": { int r = Config.Int(v); RebootWaitLo = (byte)r; RebootWaitHi = (byte)(r >> 8); break; }
             case "enabled": Enabled = new SortedSet<byte>(Config.Bytes(v).Where(Values.ContainsKey)); break;
-            default: throw new FormatException("unknown device key " + key);
+            default:
+                if (!ApplyOutputJobKey(key, v) && !ApplySettingJobKey(key, v)) throw new FormatException("unknown device key " + key);
+                break;
         }
     }
 
@@ -516,6 +548,7 @@ sealed class Ee31Device
         if (all || group == 4) { Errors = new List<byte[]>(); Again(k => k == "errors"); }
         if (all || group == 5) { Units = 0; Again(k => k == "units"); }
         if (all || group == 6) { Enabled = new SortedSet<byte>(Values.Keys); Again(k => k == "enabled"); }
+        if (all) ResetSettingJobs();
         return true;
     }
 
@@ -587,6 +620,7 @@ sealed class Ee31Device
                 return Ack();
             case 0x30:   // [(index, type) x k] -> [units, (type, value) x k]; answered in the value's own type
             {
+                if (HandleSettingJobs(cmd, p) is { } minMax) return minMax;   // min / max / consumption counter
                 if (p.Length == 0 || p.Length % 2 != 0) return Nak(0xFC);
                 var r = new List<byte> { Units };
                 for (int i = 0; i < p.Length; i += 2)
@@ -651,7 +685,10 @@ sealed class Ee31Device
             }
             case 0xE6:
                 return ProtocolKind == null ? Nak(0xFE) : Ack((byte)ProtocolKind.Value);
-            default: UnknownCount++; return Nak(0xFE);
+            default:
+                if ((HandleOutputJobs(cmd, p) ?? HandleSettingJobs(cmd, p)) is { } job) return job;
+                UnknownCount++;
+                return Nak(0xFE);
         }
     }
 
@@ -666,7 +703,7 @@ sealed class Ee31Device
         $"enabled={string.Join(" ", Enabled)}", $"display={(Display == null ? "none" : Program.Hex(Display))}",
         $"displayext={Program.Hex(DisplayExt)}", $"unknown={UnknownCount}"
     }.Concat(Intervals.Select(i => $"interval.{i.Key}={Program.Hex(i.Value)}"))
-     .Concat(Values.Select(v => $"value.{v.Key}={v.Value.Value.ToString(CultureInfo.InvariantCulture)}")));
+     .Concat(Values.Select(v => $"value.{v.Key}={v.Value.Value.ToString(CultureInfo.InvariantCulture)}")).Concat(OutputJobsDump()).Concat(DumpSettingJobs()));
 }
 
 /// <summary>The E2 bus adapter with one probe behind it, backed by three 256-byte memories.</summary>

@@ -24,13 +24,6 @@ serial = SN-0007
 fw = 2.1
 ";
 
-        private static (StandIn standIn, CommProtEE31 prot, Device device) ScanOne(string config, params string[] options)
-        {
-            var standIn = new StandIn(config, options);
-            var prot = StandIn.Protocol<CommProtEE31>();
-            return (standIn, prot, prot.Scan(standIn.Port).First());
-        }
-
         [Fact]
         public void ScanFindsEveryDeviceWithItsIdentity()
         {
@@ -64,7 +57,7 @@ fw = 2.1
         [InlineData(MVCode.TEMP__DEG_F, 70.7)]
         public void MeasuredValuesComeBackWithTheirCodes(MVCode temperatureCode, double temperature)
         {
-            var (standIn, prot, device) = ScanOne("[device]\nvalue.0 = 21.5\nvalue.2 = 40.25");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nvalue.0 = 21.5\nvalue.2 = 40.25");
             using (standIn)
             {
                 MeasValue t = prot.GetMeasValue(device, MVType.Measured, 1, temperatureCode, MVOrigin.Any);
@@ -80,7 +73,7 @@ fw = 2.1
         [Fact]
         public void DeviceNameIsWrittenAndReadBackAndTooLongIsRefused()
         {
-            var (standIn, prot, device) = ScanOne("[device]\nname = Lab\nnamemax = 16");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nname = Lab\nnamemax = 16");
             using (standIn)
             {
                 Assert.Equal("Lab", prot.GetDeviceName(device));
@@ -96,7 +89,7 @@ fw = 2.1
         [Fact]
         public void MeasurementIntervalIsWrittenAndReadBack()
         {
-            var (standIn, prot, device) = ScanOne("[device]\ninterval.0 = 5:15");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\ninterval.0 = 5:15");
             using (standIn)
             {
                 Assert.Equal(15.0, prot.GetMeasurementIntervals(device).Single().Value);
@@ -110,7 +103,7 @@ fw = 2.1
         [Fact]
         public void AcknowledgedErrorLeavesTheList()
         {
-            var (standIn, prot, device) = ScanOne("[device]\nerrors = 5:0x02:0x0102, 9:0x83:0");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nerrors = 5:0x02:0x0102, 9:0x83:0");
             using (standIn)
             {
                 var errors = prot.GetDeviceErrorList(device);
@@ -128,7 +121,7 @@ fw = 2.1
         [Fact]
         public void FactoryResetRestoresTheDefaultsAndRebootKeepsTheDeviceSilentForItsWait()
         {
-            var (standIn, prot, device) = ScanOne("[device]\nname = Lab\nrebootwait = 10");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nname = Lab\nrebootwait = 10");
             using (standIn)
             {
                 prot.SetDeviceName(device, "Changed");
@@ -146,7 +139,7 @@ fw = 2.1
         [Fact]
         public void DisplaySettingsAreChangedAndReadBack()
         {
-            var (standIn, prot, device) = ScanOne("[device]\ndisplay = 0x80 0x01 0x03\ndisplayext = 30 80 50 0");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\ndisplay = 0x80 0x01 0x03\ndisplayext = 30 80 50 0");
             using (standIn)
             {
                 DisplaySettings settings = prot.GetDisplaySettings(device);
@@ -195,7 +188,7 @@ fw = 2.1
         [Fact]
         public void UnknownCommandIsMarkedUnsupportedAndNotSentAgain()
         {
-            var (standIn, prot, device) = ScanOne("[device]");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]");
             using (standIn)
             {
                 string before = standIn.Command("dump")[0];

@@ -59,6 +59,14 @@ namespace QuaviTra.CommProt.Tests
             return prot;
         }
 
+        /// <summary>Starts a stand-in with the given configuration and scans it; the first device found is returned.</summary>
+        public static (StandIn standIn, CommProtEE31 prot, Device device) ScanOne(string config, params string[] options)
+        {
+            var standIn = new StandIn(config, options);
+            var prot = Protocol<CommProtEE31>();
+            return (standIn, prot, prot.Scan(standIn.Port).First());
+        }
+
         public static XPathNavigator Description()
         {
             return new XPathDocument(Path.Combine(AppContext.BaseDirectory, "data", "description.xml")).CreateNavigator();
