@@ -60,6 +60,8 @@ namespace milador.evvodor
 
         private void CommandBinding_OpenAppSettings_Executed(object sender, ExecutedRoutedEventArgs e)
         {
+            // The window shows itself and closes when a theme is chosen (AppConfigurationModel).
+            new AppConfiguration();
             e.Handled = true;
         }
 

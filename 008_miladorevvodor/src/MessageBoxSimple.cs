@@ -1,6 +1,7 @@
 using System.Windows;
 using milador.evvodor.core;
 using milador.evvodor.viewTypes;
+using MessageBox = System.Windows.MessageBox;
 
 namespace milador.evvodor {
     /// <summary>

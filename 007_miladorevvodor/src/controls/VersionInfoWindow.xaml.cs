@@ -1,5 +1,5 @@
 using System.Windows;
-using milador.evvodor.controls.model;
+using milador.evvodor.connection;
 
 namespace milador.evvodor.controls
 {

@@ -22,6 +22,7 @@ using MVCode = milador.evvodor.wrapper.MVCode;
 using MVClass = milador.evvodor.wrapper.MVClass;
 using MeasValue = QuaviTra.Measurement.MeasValue;
 using TimeSpanObj = QuaviTra.CommProt.TimeSpanObj;
+using PipeDiameterOption = QuaviTra.CommProt.PipeDiameterOption;
 
 namespace milador.evvodor.connection
 {
@@ -293,7 +294,7 @@ namespace milador.evvodor.connection
                     var res = CustomMessageBox.ShowInfo("#CAW:heatingmode.heatoutputupdate.text", MessageBoxButton.OK);
                     if(res == MessageBoxResult.OK)
                     {
-                        if (device.Port.SetModeConfiguration(device, EE31ModeConfig.Index.HeatOutput, device.CommProtDevice.UpdateHeatOutputNeeded.Value))
+                        if (device.Port.SetModeConfiguration(device, EE31ModeConfig.Index.ModeHeatOutput, device.CommProtDevice.UpdateHeatOutputNeeded.Value))
                         {
                             device.CommProtDevice.UpdateHeatOutputNeeded = null;
                         }
@@ -416,6 +417,17 @@ namespace milador.evvodor.connection
         public bool ChangeCommParameter(Device device, int busAddress, ComPortSettingsWithValidItems commPortSettings)
         {
             return _protocol.CommProtBase.ChangeCommParameters(device.CommProtDevice, busAddress, commPortSettings);
+        }
+
+        /// <summary>
+        /// Whether the customer interface field fieldId ("busaddress", "baudrate", "databits",
+        /// "parity", "stopbits") may change, with its choices (busaddress: [min, max]). Reads only
+        /// the device description; false when no protocol is connected.
+        /// </summary>
+        public bool MayChangeCommParameters(Device device, string fieldId, out IList<object> validItems)
+        {
+            validItems = null;
+            return _protocol != null && _protocol.CommProtBase.MayChangeCommParameters(device.CommProtDevice, fieldId, out validItems);
         }
 
         /// <summary>
@@ -1181,7 +1193,7 @@ namespace milador.evvodor.connection
                     {
                         if (mvCode != null)
                         {
-                            return _protocol.CommProtBase.GetMeasValue(device.CommProtDevice, MVType.ENVIRONMENT,
+                            return _protocol.CommProtBase.GetMeasValue(device.CommProtDevice, MVType.Measured,
                                 probeId, mvCode.CommProtMvCode, MVOrigin.MEASVALUE, allowAgeMSec);
                         }
 
@@ -1250,7 +1262,7 @@ namespace milador.evvodor.connection
                     if (mvCode != null)
                     {
                         retVal = _protocol.CommProtBase.GetMeasValueRange(device.CommProtDevice, probeId,
-                            mvCode.CommProtMvCode, RangeType.ANY, out value1, out value2);
+                            mvCode.CommProtMvCode, RangeType.Custom, out value1, out value2);
                     }
                     argsArray[0] = value1;
                     argsArray[1] = value2;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using milador.core;
-using CommProt;
 using milador.framework;
 using milador.evvodor.connection;
 using milador.evvodor.culture;
@@ -13,7 +12,7 @@ namespace milador.evvodor.wrapper {
     /// language and the selected device's product.
     /// </summary>
     public class RelaisState : PropertyNotificationObject {
-        private readonly CommProt.RelaisOutput.RelaisState _commProtState;
+        private readonly QuaviTra.CommProt.RelaisNormalState _commProtState;
         private const string __prefix = "relaisstate.";
         private string _stringRepresentation;
         public string StringRepresentation {
@@ -21,14 +20,14 @@ namespace milador.evvodor.wrapper {
             set { this.SetNotifyValue(ref this._stringRepresentation, value); }
         }
 
-        private RelaisState(CommProt.RelaisOutput.RelaisState commProtState) {
+        private RelaisState(QuaviTra.CommProt.RelaisNormalState commProtState) {
             this._commProtState = commProtState;
             this.loadStringRepresentationOfSelectedLocale();
             // The handler is never removed, so each cached instance stays subscribed to the
             // culture loader for the life of the process.
             CultureLoader.Instance.PropertyChanged += (param0, param1) => { this.loadStringRepresentationOfSelectedLocale(); };
         }
-        public CommProt.RelaisOutput.RelaisState CommProtState
+        public QuaviTra.CommProt.RelaisNormalState CommProtState
         {
             get { return this._commProtState; }
         }
@@ -37,9 +36,9 @@ namespace milador.evvodor.wrapper {
             return this._stringRepresentation;
         }
 
-        private static readonly Dictionary<CommProt.RelaisOutput.RelaisState,RelaisState> _cache = new Dictionary<CommProt.RelaisOutput.RelaisState, RelaisState>();
+        private static readonly Dictionary<QuaviTra.CommProt.RelaisNormalState,RelaisState> _cache = new Dictionary<QuaviTra.CommProt.RelaisNormalState, RelaisState>();
 
-        public static RelaisState FromCommProtState(CommProt.RelaisOutput.RelaisState state) {
+        public static RelaisState FromCommProtState(QuaviTra.CommProt.RelaisNormalState state) {
             // Lookup and insert happen under one lock so two threads cannot create or add the same
             // state twice.
             lock (_cache) {
@@ -57,7 +56,7 @@ namespace milador.evvodor.wrapper {
         /// any caller asks for one.
         /// </summary>
         static RelaisState() {
-            foreach (var val in (CommProt.RelaisOutput.RelaisState[]) System.Enum.GetValues(typeof (CommProt.RelaisOutput.RelaisState))) {
+            foreach (var val in (QuaviTra.CommProt.RelaisNormalState[]) System.Enum.GetValues(typeof (QuaviTra.CommProt.RelaisNormalState))) {
                 FromCommProtState(val);
             }
         }

@@ -76,6 +76,8 @@ namespace milador.evvodor.loaddata.fileloaders
                     using (ZipOutputStream zipOStream = new ZipOutputStream(fs))
                     {
                         zipOStream.Password = password;
+                        // Entry names keep their backslashes, which the readers' patterns expect.
+                        zipOStream.NameTransform = null;
                         Crc32 crc32 = new Crc32();
                         foreach (string filename in InternalFilenames)
                         {

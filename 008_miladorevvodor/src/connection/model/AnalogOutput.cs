@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using milador.evvodor.wrapper;
 using milador.evvodor.connection.model;
 using QuaviTra.CommProt;
+using PhysOutputType = milador.evvodor.wrapper.PhysOutputType;
 
 namespace milador.evvodor.connection.model
 {

@@ -1,6 +1,8 @@
 using System;
 using milador.evvodor.wrapper;
 using QuaviTra.CommProt;
+using PhysOutputType = milador.evvodor.wrapper.PhysOutputType;
+using RelaisNormalState = milador.evvodor.wrapper.RelaisNormalState;
 
 namespace milador.evvodor.connection.model
 {

@@ -1,6 +1,9 @@
 using System;
 using milador.evvodor.wrapper;
 using QuaviTra.CommProt;
+using PhysOutputType = milador.evvodor.wrapper.PhysOutputType;
+using RelaisNormalState = milador.evvodor.wrapper.RelaisNormalState;
+using RelaisMode = milador.evvodor.wrapper.RelaisMode;
 
 namespace milador.evvodor.connection.model
 {

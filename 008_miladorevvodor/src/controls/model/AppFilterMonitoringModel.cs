@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.Windows.Input;
 using System.Xml.XPath;
 using milador.evvodor.loaddata.customcontrolfactories;
+using ByteConverter = QuaviTra.DataTypeConverter.ByteConverter;
 
 namespace milador.evvodor.controls.model
 {

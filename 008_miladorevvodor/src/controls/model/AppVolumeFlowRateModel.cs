@@ -7,6 +7,7 @@ using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 using QuaviTra.CommProt;
 using QuaviTra.DataTypeConverter;
+using ByteConverter = QuaviTra.DataTypeConverter.ByteConverter;
 using Index = QuaviTra.CommProt.EE31ModeConfig.Index;
 
 namespace milador.evvodor.controls.model
@@ -214,7 +215,7 @@ namespace milador.evvodor.controls.model
 			{
 				return false;
 			}
-			Device.Port.GetModeConfiguration(Device, Index.MeasuringMode, out byte value);
+			Device.Port.GetModeConfiguration(Device, Index.APPLICATION, out byte value);
 			// Bit 1 of the measuring-mode byte marks this application as active; e.g. 0x03 selects
 			// it, 0x01 does not.
 			IsSelected = (value & 2) == 2;
@@ -243,7 +244,7 @@ namespace milador.evvodor.controls.model
 		{
 			// Only the result of the mode switch goes into e.Result; the two parameter writes
 			// below do not change it.
-			bool flag = Device.Port.SetModeConfiguration(Device, Index.MeasuringMode, 2);
+			bool flag = Device.Port.SetModeConfiguration(Device, Index.APPLICATION, 2);
 			// Runs after switching the mode and before writing the parameters, which keeps that
 			// order on the device.
 			Device.UpdateApplication();

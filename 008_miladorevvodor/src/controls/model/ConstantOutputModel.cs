@@ -125,7 +125,7 @@ namespace milador.evvodor.controls.model
             foreach (MeasureCapability cap in Device.MeasureCapabilities)
                 if (!cap.IsCalculated)
                 {
-                    MeasValue mv = Device.ReadMeasValue(cap.Code.MVClass, cap.Code.MvUnit, cap.ProbeId);
+                    MeasValue mv = Device.ReadMeasValue(cap.Code.MVClass, cap.Code.MvUnit, cap.ProbeId, 0);
                     if (mv != null)
                     {
                         ushort modbusAddr = 0;

@@ -322,23 +322,23 @@ namespace milador.evvodor.controls.model
                 // select icon
                 switch( source.Severity )
                 {
-                    case DeviceErrorSeverity.NormalOp:
+                    case DeviceErrorSeverity.NormalOperation:
                         BackgroundColor = new SolidColorBrush( Colors.White );
                         Icon = new System.Windows.Media.Imaging.BitmapImage( new System.Uri( "pack://application:,,,/NorveRix;component/Images/icErrorNormalOp.png", System.UriKind.Absolute ) );
                         break;
-                    case DeviceErrorSeverity.Subnormal:
+                    case DeviceErrorSeverity.SubNormalOperation:
                         BackgroundColor = new SolidColorBrush( Colors.Moccasin );
                         Icon = new System.Windows.Media.Imaging.BitmapImage( new System.Uri( "pack://application:,,,/NorveRix;component/Images/icErrorSubnormal.png", System.UriKind.Absolute ) );
                         break;
-                    case DeviceErrorSeverity.Service:
+                    case DeviceErrorSeverity.ServiceRecommended:
                         BackgroundColor = new SolidColorBrush( Colors.Yellow );
                         Icon = new System.Windows.Media.Imaging.BitmapImage( new System.Uri( "pack://application:,,,/NorveRix;component/Images/icErrorService.png", System.UriKind.Absolute ) );
                         break;
-                    case DeviceErrorSeverity.Warning:
+                    case DeviceErrorSeverity.UserManageableError:
                         BackgroundColor = new SolidColorBrush( Colors.Orange );
                         Icon = new System.Windows.Media.Imaging.BitmapImage( new System.Uri( "pack://application:,,,/NorveRix;component/Images/icErrorWarning.png", System.UriKind.Absolute ) );
                         break;
-                    case DeviceErrorSeverity.Severe:
+                    case DeviceErrorSeverity.SevereError:
                         BackgroundColor = new SolidColorBrush( Colors.Red );
                         Icon = new System.Windows.Media.Imaging.BitmapImage( new System.Uri( "pack://application:,,,/NorveRix;component/Images/icErrorSevere.png", System.UriKind.Absolute ) );
                         break;

@@ -16,6 +16,9 @@ using QuaviTra.CommProt;
 using QuaviTra.CRC;
 using QuaviTra.Measurement;
 using Device = milador.evvodor.connection.model.Device;
+using PhysOutput = milador.evvodor.connection.model.PhysOutput;
+using AnalogOutput = milador.evvodor.connection.model.AnalogOutput;
+using MVCode = QuaviTra.Measurement.MVCode;
 
 namespace milador.evvodor.controls.model
 {
@@ -534,7 +537,7 @@ namespace milador.evvodor.controls.model
         private bool UpdateSelectedApplication(Device device)
         {
             byte modeValue;
-            if (device.Port.GetModeConfiguration(device, EE31ModeConfig.Index.ConfigurationOfApplication, out modeValue))
+            if (device.Port.GetModeConfiguration(device, EE31ModeConfig.Index.UserApplication_EE6x0D, out modeValue))
             {
                 // Each key in SupportedApplications is a bit position; key 2 matches mode value 4
                 // (1 << 2). A value with several bits set matches no key.
@@ -621,8 +624,7 @@ namespace milador.evvodor.controls.model
                     {
                         _displayValues[_displayValues.Count - 1].Index++;
                     }
-                    _displayValues.Add(displayLine);
-                    _displayValues.OrderBy(dil => dil.Index);
+                    _displayValues.Insert(Math.Max(displayLine.Index, 0), displayLine);
                 }
                 else
                 {
@@ -653,8 +655,7 @@ namespace milador.evvodor.controls.model
                 {
                     _displayValues[_displayValues.Count - 1].Index++;
                 }
-                _displayValues.Add(displayLine2);
-                _displayValues.OrderBy(dil => dil.Index);
+                _displayValues.Insert(Math.Max(displayLine2.Index, 0), displayLine2);
                 displayLine2.Add(value);
             }
         }

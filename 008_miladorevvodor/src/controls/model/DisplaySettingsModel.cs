@@ -14,6 +14,7 @@ using QuaviTra;
 using QuaviTra.CommProt;
 using QuaviTra.DataTypeConverter;
 using QuaviTra.Measurement;
+using ByteConverter = QuaviTra.DataTypeConverter.ByteConverter;
 using MVCode = QuaviTra.Measurement.MVCode;
 
 namespace milador.evvodor.controls.model
@@ -211,7 +212,7 @@ namespace milador.evvodor.controls.model
             if (SupportsLimitBar)
             {
                 byte modeConfig;
-                if (Device.Port.GetModeConfiguration(Device, EE31ModeConfig.Index.Application, out modeConfig))
+                if (Device.Port.GetModeConfiguration(Device, EE31ModeConfig.Index.APPLICATION, out modeConfig))
                 {
                     _selectedApplication = "Application";
                     // The index of the lowest set bit is appended to the name. For example,
@@ -1208,9 +1209,9 @@ namespace milador.evvodor.controls.model
 
                 if (value != null)
                 {
-                    // Any mode whose enum name contains "alternating", in any case, counts as
-                    // alternating.
-                    IsAlternatingDisplayMode = value.Enm.ToString().IndexOf("alternating", StringComparison.OrdinalIgnoreCase) >= 0;
+                    // Any mode with a name containing "alternating", in any case, counts as
+                    // alternating; all names of the value count (DisplayMode has aliases).
+                    IsAlternatingDisplayMode = Enum.GetNames(value.Enm.GetType()).Any(n => n.IndexOf("alternating", StringComparison.OrdinalIgnoreCase) >= 0 && Enum.Parse(value.Enm.GetType(), n).Equals(value.Enm));
                     // Selecting a mode switches the limit bar area on or off. ShowLimitBar still
                     // stays false unless the limit bar is supported.
                     ShowLimitBar = (DisplayMode)value.Enm == DisplayMode.LimitBar;

@@ -354,7 +354,7 @@ namespace milador.evvodor.controls.model
 
                     // The communication settings page is always left out for devices without a
                     // customer bus interface, even when no hide conditions exist.
-                    if ((d.CommProtDevice.BusProtocolCustomerInterface == BusProtocolKind.NONE)
+                    if ((d.CommProtDevice.BusProtocolCustomerInterface == BusProtocolKind.INVALID)
                         && (nbim.ViewId == "group.hwconfig.commsettings"))
                     {
                         continue;

@@ -20,6 +20,16 @@ namespace milador.evvodor.controls.model
     public class EnvSettingsModel : ACustomControlModel
 	{
 		/// <summary>
+		/// Probe ids passed to the port (Location.LOCAL below): LOCAL is the device's own
+		/// measurement, probe 0 (the id the library itself uses for it, e.g. in ACommProtBase's
+		/// range checks). Hides the Location UserControl, which has no such member.
+		/// </summary>
+		private static class Location
+		{
+			public const int LOCAL = 0;
+		}
+
+		/// <summary>
 		/// Working-pressure limits from the config, keyed by unit code. They replace the device
 		/// range for that unit only.
 		/// </summary>
@@ -235,11 +245,12 @@ namespace milador.evvodor.controls.model
 					PipeDiameterSelectedUnit = code;
 					PipeDiameterValue = mvPipeDia.Value;
 
-					IList<PipeDiameterOption> options;
+					IList<QuaviTra.CommProt.PipeDiameterOption> options;
 					MeasValue dflDiameter;
 					Device.Port.GetPossiblePipeDiameters(Device, Location.LOCAL, out options, out dflDiameter);
 					// Options are appended to the existing collection.
-					PipeDiameters.AddRange(options);
+					foreach (var option in options ?? new List<QuaviTra.CommProt.PipeDiameterOption>())
+						PipeDiameters.Add(new PipeDiameterOption { FriendlyName = option.FriendlyName, Value = option.Value });
 					// This is an exact double match. If the device value is not among the options,
 					// the selection stays null and saving leaves the diameter out.
 					PipeDiameterSelected =

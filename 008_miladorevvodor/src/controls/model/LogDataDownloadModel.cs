@@ -733,7 +733,7 @@ namespace milador.evvodor.controls.model
               }
               writer.WriteLine(s);
 
-              foreach (LogEntry entry in entries)
+              foreach (LogEntry entry in entries ?? new List<LogEntry>()) // none after a failed read: header only
               {
                 DateTime dt = entry.TimestampUtc;
                 dt = dt.ToLocalTime();

@@ -138,6 +138,8 @@ namespace milador.evvodor.controls.model
             // Without a parent, no timer drives this model, and PullValue must be called directly.
             if (parent != null)
             {
+                // The parent passes later changes on; this takes the factor it already holds.
+                FilterCoefficient = parent.FilterCoefficient;
                 parent.DispatcherTimer.Tick += _dispatcherTimer_Tick;
                 parent.TimerStarted += parent_TimerStarted;
                 parent.TimerStopped += parent_TimerStopped;

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
+using Device = milador.evvodor.connection.model.Device;
 
 namespace milador.evvodor.controls.model
 {

@@ -81,7 +81,7 @@ namespace milador.evvodor.controls.model
                     mvCode = null;
                     // An entry may name a single code or a whole class; ParseMVClass fills mvCode
                     // only for a single code.
-                    MVClass mvClass = Device.CommProtDevice.ParseMVClass(singleMeasurand, ref mvCode);
+                    MVClass mvClass = Device.CommProtDevice.ParseMVClass(singleMeasurand, out mvCode);
                     // A concrete code takes precedence; only when no usable code is found does a
                     // known class hide all of its codes.
                     if (mvCode.HasValue && (mvCode != MVCode.Unknown))

@@ -547,6 +547,8 @@ namespace milador.evvodor.controls.model
                 }
                 else if (SetNotifyValue(ref _FilterCoefficient, value, "FilterCoefficient"))
                 {
+                    // Kept in Engine, so the next page with a chart starts with this factor.
+                    Engine.MultiPeriodicMeasurement_LastFilterCoefficient = value;
                     foreach (MMeasurementModel mm in MeasurementLines)
                     {
                         mm.FilterCoefficient = value;

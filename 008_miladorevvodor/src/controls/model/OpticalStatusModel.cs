@@ -18,6 +18,7 @@ using milador.evvodor.culture;
 
 using milador.core;
 using System.Collections.ObjectModel;
+using Device = milador.evvodor.connection.model.Device;
 
 namespace milador.evvodor.controls.model
 {

@@ -49,7 +49,7 @@ namespace milador.evvodor.controls.model
 
 			// Unlike ParseXmlConfig, the constructor uses Device without a null check and reads
 			// the device's current setting as the starting value for both fields.
-			Device.Port.GetModeConfiguration(Device, EE31ModeConfig.Index.FreezeTimeAfterPowerUp, out byte OldConfiguration);
+			Device.Port.GetModeConfiguration(Device, EE31ModeConfig.Index.DigitalAnalogSwitch, out byte OldConfiguration);
 
 			_usedPowerOnSwitchToAnlaogSec = _devicePowerOnSwitchToAnlaogSec = OldConfiguration;
 		}
@@ -200,7 +200,7 @@ namespace milador.evvodor.controls.model
 		{
 			// The save result is the device call's own return value, so a failed write is reported
 			// as an unsuccessful save.
-			e.Result = Device.Port.SetModeConfiguration(Device, EE31ModeConfig.Index.FreezeTimeAfterPowerUp, _usedPowerOnSwitchToAnlaogSec);
+			e.Result = Device.Port.SetModeConfiguration(Device, EE31ModeConfig.Index.DigitalAnalogSwitch, _usedPowerOnSwitchToAnlaogSec);
 		}
 
 		#endregion

@@ -10,6 +10,7 @@ using milador.evvodor.connection.model;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.wrapper;
 using System.Windows.Input;
+using MVCode = milador.evvodor.wrapper.MVCode;
 
 namespace milador.evvodor.controls.model
 {

@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Xml.XPath;
+using milador.evvodor.controls.custom.model;
 using milador.evvodor.controls.model;
 using milador.evvodor.controls.view;
 

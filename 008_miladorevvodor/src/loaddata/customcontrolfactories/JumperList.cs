@@ -1,3 +1,4 @@
+using milador.evvodor.controls.custom.model;
 using milador.evvodor.controls.model;
 using milador.evvodor.controls.view;
 using System.Windows.Controls;

@@ -18,6 +18,7 @@ using milador.evvodor.connection.model;
 using QuaviTra;
 using MVClass = QuaviTra.Measurement.MVClass;
 using MVCode = QuaviTra.Measurement.MVCode;
+using Device = milador.evvodor.connection.model.Device;
 
 namespace milador.evvodor.loaddata.customcontrolfactories
 {
@@ -98,7 +99,7 @@ namespace milador.evvodor.loaddata.customcontrolfactories
 					foreach (string s in dynSetting.Split(new char[] { ',' }))
 					{
 						MVCode? mvc = null;
-						MVClass mvCl = device.CommProtDevice.ParseMVClass(s, ref mvc);
+						MVClass mvCl = device.CommProtDevice.ParseMVClass(s, out mvc);
 						// Tokens the device cannot parse come back as NoClass and are dropped
 						// silently.
 						if (mvCl != MVClass.NoClass)

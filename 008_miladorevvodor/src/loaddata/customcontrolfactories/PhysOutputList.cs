@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using milador.evvodor.controls.view;
+using milador.evvodor.controls.custom.model;
 using milador.evvodor.controls.model;
 
 namespace milador.evvodor.loaddata.customcontrolfactories

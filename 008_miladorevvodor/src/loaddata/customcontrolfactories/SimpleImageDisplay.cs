@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Xml.XPath;
+using milador.evvodor.controls.custom.model;
 using milador.evvodor.controls.model;
 using milador.evvodor.controls.view;
 using milador.evvodor.core;

@@ -1,5 +1,6 @@
 using System.Xml.XPath;
 using System.Windows.Controls;
+using milador.evvodor.controls.custom.model;
 using milador.evvodor.controls.model;
 using milador.evvodor.controls.view;
 using milador.evvodor.loaddata;

@@ -254,7 +254,7 @@ namespace milador.evvodor.loaddata.customcontrolfactories
                 // The factory class name must equal the XML element name, placed in this namespace
                 // inside the executing assembly. Any creation failure yields null.
                 return Activator.CreateInstance(Assembly.GetExecutingAssembly().FullName,
-                    @"milador.eeconfig.loaddata.customcontrolfactories." + name).Unwrap() as ACustomControlFactory;
+                    @"milador.evvodor.loaddata.customcontrolfactories." + name).Unwrap() as ACustomControlFactory;
             }
             catch
             {

@@ -15,6 +15,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Xml.XPath;
+using milador.evvodor.controls.model;
+using Device = QuaviTra.CommProt.Device;
 
 namespace milador.evvodor.loaddata.fileloaders
 {

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml.XPath;
-using CommProt;
+using QuaviTra;
+using QuaviTra.CommProt;
+using QuaviTra.Measurement;
 using System.Collections.ObjectModel;
 
 using milador.evvodor.controls.model;
@@ -33,7 +35,7 @@ namespace milador.evvodor.controls.custom.model
         /// ShowProbeId and SharedUnits are false when the attribute is missing.
         /// </summary>
         public PhysOutputListControlModel(XPathNavigator stdnavi, string name, bool baseVisibility)
-            : this(name, XmlHelper.GetAttributeAsBoolean(stdnavi, "ShowProbeId", false), XmlHelper.GetAttributeAsBoolean(stdnavi, "SharedUnits", false), baseVisibility)
+            : this(name, stdnavi.GetAttributeAsBool("ShowProbeId", false), stdnavi.GetAttributeAsBool("SharedUnits", false), baseVisibility)
         {
         } 
 
@@ -48,6 +50,7 @@ namespace milador.evvodor.controls.custom.model
             AddLocalizedString("physoutput.controltype.relais", "LabelControltypeRelais");
             AddLocalizedString("physoutput.controltype.pulse", "LabelControltypePulse");
             AddLocalizedString("physoutput.resetbutton", "LabelResetButton");
+            AddLocalizedString("physoutput.savebutton", "LabelSaveButton");
             _probeIdColumnVisible = probeIdColumnVisible;
             _sharedUnits = sharedUnits;
         }
@@ -80,6 +83,14 @@ namespace milador.evvodor.controls.custom.model
         {
             get { return _labelResetButton; }
             set { SetNotifyValue(ref _labelResetButton, value); }
+        }
+
+        private string _labelSaveButton;
+
+        public string LabelSaveButton
+        {
+            get { return _labelSaveButton; }
+            set { SetNotifyValue(ref _labelSaveButton, value); }
         }
 
         protected override void dispose()
@@ -248,15 +259,15 @@ namespace milador.evvodor.controls.custom.model
             PhysOutputViewModel povm = null;
             switch (newType.Type)
             {
-                case CommProt.PhysOutputType.Constant:
-                case CommProt.PhysOutputType.Transparent:
-                    CommProt.AnalogOutput oldCommProtOutput = null;
+                case QuaviTra.CommProt.PhysOutputType.U:
+                case QuaviTra.CommProt.PhysOutputType.I:
+                    QuaviTra.CommProt.AnalogOutput oldCommProtOutput = null;
                     // These ranges stay 0 to 0 when the old output was not analog.
                     MinMax<double> physRangeAo = new MinMax<double>(0, 0);
                     MinMax<double> mvRangeAo = new MinMax<double>(0, 0);
-                    if (origin.PhysOutput.CommProtOutput is CommProt.AnalogOutput)
+                    if (origin.PhysOutput.CommProtOutput is QuaviTra.CommProt.AnalogOutput)
                     {
-                        oldCommProtOutput = origin.PhysOutput.CommProtOutput as CommProt.AnalogOutput;
+                        oldCommProtOutput = origin.PhysOutput.CommProtOutput as QuaviTra.CommProt.AnalogOutput;
                         physRangeAo = oldCommProtOutput.PhysRange;
                         mvRangeAo = oldCommProtOutput.MVRange;
                     }
@@ -264,7 +275,7 @@ namespace milador.evvodor.controls.custom.model
 
                     // The new output keeps the OutputId, the unit and the probe of the row it
                     // replaces, so SelectedMvUnit must not be null here.
-                    CommProt.AnalogOutput newCommProtAo = new CommProt.AnalogOutput(device.CommProtDevice, newType.Type, origin.OutputId,
+                    QuaviTra.CommProt.AnalogOutput newCommProtAo = new QuaviTra.CommProt.AnalogOutput(device.CommProtDevice, newType.Type, origin.OutputId,
                         origin.SelectedMvUnit.Code, origin.SourceProbeId, physRangeAo, mvRangeAo);
 
                     // Constant-output settings are copied only when switching from one analog type
@@ -279,32 +290,32 @@ namespace milador.evvodor.controls.custom.model
 
                     break;
 
-                case CommProt.PhysOutputType.Relais:
+                case QuaviTra.CommProt.PhysOutputType.Relais:
 
 
-                    // A new relay starts open, in working-current mode, with both numeric settings
-                    // at 0.
-                    CommProt.RelaisOutput newCommProtRo = new CommProt.RelaisOutput(device.CommProtDevice, newType.Type, origin.OutputId,
-                        origin.SelectedMvUnit.Code, origin.SourceProbeId, CommProt.RelaisOutput.RelaisState.Open, CommProt.RelaisOutput.RelaisMode.WorkingCurrent, 0, 0);
+                    // A new relay starts normally open, in the default mode of the device
+                    // description (DefaultRelaisMode), with both switch points at 0.
+                    QuaviTra.CommProt.RelaisOutput newCommProtRo = new QuaviTra.CommProt.RelaisOutput(device.CommProtDevice, newType.Type, origin.OutputId,
+                        origin.SelectedMvUnit.Code, origin.SourceProbeId, QuaviTra.CommProt.RelaisNormalState.NormallyOpen, null) { SwitchPoint1 = 0, SwitchPoint2 = 0 };
 
                     newPhysOutput = new RelaisOutput(device, newCommProtRo, origin.PhysOutput.PossibleTypes);
 
                     povm = new RelaisOutputViewModel(newPhysOutput as RelaisOutput, origin.PhysOutputOriginal);
                     break;
 
-                case CommProt.PhysOutputType.Pulse:
+                case QuaviTra.CommProt.PhysOutputType.Pulse:
 
 
                     // A new pulse output starts with both numeric settings at 0.
-                    CommProt.PulseOutput newCommProtPo = new CommProt.PulseOutput(device.CommProtDevice, newType.Type, origin.OutputId,
-                        origin.SelectedMvUnit.Code, origin.SourceProbeId, 0, 0);
+                    QuaviTra.CommProt.PulseOutput newCommProtPo = new QuaviTra.CommProt.PulseOutput(device.CommProtDevice, newType.Type, origin.OutputId,
+                        origin.SelectedMvUnit.Code, origin.SourceProbeId, null) { PulseWidth = 0, PulseWeight = 0 };
 
                     newPhysOutput = new PulseOutput(device, newCommProtPo, origin.PhysOutput.PossibleTypes);
 
                     povm = new PulseOutputViewModel(newPhysOutput as PulseOutput, origin.PhysOutputOriginal);
                     break;
 
-                case CommProt.PhysOutputType.Frequency:
+                case QuaviTra.CommProt.PhysOutputType.f:
                     throw new NotSupportedException("Frequency is not supported as output type yet.");
 
 

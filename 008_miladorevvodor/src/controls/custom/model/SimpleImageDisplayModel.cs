@@ -1,6 +1,7 @@
 using System.Xml.XPath;
 using System.Windows.Media;
 using milador.evvodor.controls;
+using milador.evvodor.controls.model;
 using milador.evvodor.loaddata.customcontrolfactories;
 
 namespace milador.evvodor.controls.custom.model

@@ -1,12 +1,13 @@
 using System;
+using System.Globalization;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.XPath;
 using milador.core;
-using milador.evvodor.controls.custom.properties;
+using milador.evvodor.controls.model;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
-using CommProt;
+using QuaviTra;
 
 namespace milador.evvodor.controls.custom.model
 {
@@ -34,7 +35,7 @@ namespace milador.evvodor.controls.custom.model
         private RelayCommand _startTimer;
 
         public SimpleTimerModel(XPathNavigator stdnavi, string name, bool baseVisibility)
-            : this(name, XmlHelper.GetAttributeAsTimeSpan(stdnavi, "Duration"), baseVisibility)
+            : this(name, TimeSpan.Parse(stdnavi.GetAttribute("Duration", string.Empty), CultureInfo.InvariantCulture), baseVisibility)
         {
 
         }
@@ -72,7 +73,7 @@ namespace milador.evvodor.controls.custom.model
             {
                 //ok no button text attribute set
             }
-            AllowSkip = XmlHelper.GetAttributeAsBoolean(stdnavi, "AllowSkip", false);
+            AllowSkip = stdnavi.GetAttributeAsBool("AllowSkip", false);
             return true;
         }
 

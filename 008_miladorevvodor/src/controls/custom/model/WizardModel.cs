@@ -1,11 +1,12 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
 using milador.core;
+using milador.evvodor.controls.model;
 using milador.evvodor.core;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
 using System.Xml.XPath;
-using CommProt;
+using QuaviTra;
 using System;
 
 namespace milador.evvodor.controls.custom.model
@@ -71,11 +72,11 @@ namespace milador.evvodor.controls.custom.model
             ExecuteType executetype;
             // If ExecuteType is absent or cannot be read as the enum, the wizard falls back to
             // forward-only.
-            if (!XmlHelper.GetAttributeAsEnum(stdnavi, "ExecuteType", out executetype))
+            if (!stdnavi.GetAttributeAsEnum("ExecuteType", out executetype))
                 executetype = ExecuteType.WIZARD_FORWARD_ONLY;
             string endMessagestrid = stdnavi.GetAttribute("EndMessage_strid", string.Empty);
-            bool showFinalizeButton = XmlHelper.GetAttributeAsBoolean(stdnavi, "ShowFinalizeButton", false);
-            bool showPageCount = XmlHelper.GetAttributeAsBoolean(stdnavi, "ShowPageCount", false);
+            bool showFinalizeButton = stdnavi.GetAttributeAsBool("ShowFinalizeButton", false);
+            bool showPageCount = stdnavi.GetAttributeAsBool("ShowPageCount", false);
 
             Footer = new CultureAwareString(footerstrid);
             EndMessageKey = endMessagestrid;
