@@ -71,6 +71,18 @@ fw = 2.1
         }
 
         [Fact]
+        public void UsDeviceReportsItsValuesUnderTheUsCodes()
+        {
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nunits = us\nvalue.0 = 70.7\nvalue.1 = 50\nvalue.2 = 40.25");
+            using (standIn)
+            {
+                Assert.Contains(MVCode.Tdp, device.MVCodesTotal);
+                Assert.Equal(70.7, prot.GetMeasValue(device, MVType.Measured, 1, MVCode.TEMP__DEG_F, MVOrigin.Any).Value, 3);
+                Assert.Equal(50.0, prot.GetMeasValue(device, MVType.Measured, 1, MVCode.Tdp, MVOrigin.Any).Value, 3);
+            }
+        }
+
+        [Fact]
         public void DeviceNameIsWrittenAndReadBackAndTooLongIsRefused()
         {
             var (standIn, prot, device) = StandIn.ScanOne("[device]\nname = Lab\nnamemax = 16");

@@ -363,7 +363,6 @@ namespace QuaviTra.Measurement
         WaterActivity = Aw__1,
         TD = Td__DEG_C,
         Td = Td__DEG_C,
-        Tdp = Td__DEG_C,
         DewPoint = Td__DEG_C,
         DewPointF = Td__DEG_F,
         FrostPoint = TdTf__DEG_C,
@@ -376,17 +375,22 @@ namespace QuaviTra.Measurement
         RatioGrains = r__GR_LB,
         AbsHumidity = dv__G_M3,
         AbsHumidityGr = dv__GR_FT3,
-        pv = e__MBAR,
         VaporPressure = e__MBAR,
         VaporPressurePsi = e__PSI,
         Enthalpy = h__KJ_KG,
         EnthalpyBtu = h__BTU_LB,
 
+        // EE31 built-in indices 1, 10, 11 and 13 give these codes in both unit systems
+        // (CommProtEE31.10.cs), so they stand apart from the unit-specific codes.
+        Tdp = 3,
+        pamb = 5,
+        pv = 11,
+        v = 16,
+
         // aliases: pressure
         P = Pressure__MBAR,
         HPA = Pressure__MBAR,
         hPaa = Pressure__MBAR,
-        pamb = Pressure__MBAR,
         AbsPress = Pressure__MBAR,
         Airpressure = Pressure__MBAR,
         AbsPressPsi = Pressure__PSI,
@@ -398,7 +402,6 @@ namespace QuaviTra.Measurement
         MV_U_PRESSURE_PA = Pa,
 
         // aliases: velocity
-        v = V__M_PER_SEC,
         AirVelocity = V__M_PER_SEC,
         MV_U_WINDSPEED_MS = V__M_PER_SEC,
         AirVelocityFpm = V__FT_PER_MIN,

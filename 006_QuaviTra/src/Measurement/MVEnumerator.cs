@@ -41,6 +41,7 @@ namespace QuaviTra.Measurement
             SI(MVCode.Td__DEG_C, MVClass.DEWPOINT_TEMPERATURE, MVCode.Td__DEG_F),
             US(MVCode.Td__DEG_F, MVClass.DEWPOINT_TEMPERATURE, MVCode.Td__DEG_C),
             SI(MVCode.Td__DEG_K, MVClass.DEWPOINT_TEMPERATURE, MVCode.Td__DEG_F),
+            N(MVCode.Tdp, MVClass.DEWPOINT_TEMPERATURE),
             SI(MVCode.Tdp_C, MVClass.DEWPOINT_TEMPERATURE, MVCode.Tdp_G),
             US(MVCode.Tdp_G, MVClass.DEWPOINT_TEMPERATURE, MVCode.Tdp_C),
             SI(MVCode.TdTf__DEG_C, MVClass.FrostPoint, MVCode.TdTf__DEG_F),
@@ -66,6 +67,7 @@ namespace QuaviTra.Measurement
             US(MVCode.cgr7_NCMf3, MVClass.AbsHumidity, MVCode.cgr7_SCFf3),
             SI(MVCode.e__MBAR, MVClass.VaporPressure, MVCode.e__PSI),
             US(MVCode.e__PSI, MVClass.VaporPressure, MVCode.e__MBAR),
+            N(MVCode.pv, MVClass.VaporPressure),
             SI(MVCode.SaturationPressure, MVClass.SaturationPressure, MVCode.SaturationPressurePsi),
             US(MVCode.SaturationPressurePsi, MVClass.SaturationPressure, MVCode.SaturationPressure),
             SI(MVCode.h__KJ_KG, MVClass.Enthalpy, MVCode.h__BTU_LB),
@@ -81,6 +83,7 @@ namespace QuaviTra.Measurement
 
             SI(MVCode.Pressure__MBAR, MVClass.Pressure, MVCode.Pressure__PSI),
             US(MVCode.Pressure__PSI, MVClass.Pressure, MVCode.Pressure__MBAR),
+            N(MVCode.pamb, MVClass.Pressure),
             SI(MVCode.Pressure__BAR, MVClass.Pressure, MVCode.Pressure__PSI),
             N(MVCode.Pabs, MVClass.Pressure),
             SI(MVCode.Pabs_mb_1000, MVClass.Pressure, MVCode.Pabs_InHg_100),
@@ -109,6 +112,7 @@ namespace QuaviTra.Measurement
 
             SI(MVCode.V__M_PER_SEC, MVClass.FlowVelocity, MVCode.V__FT_PER_MIN),
             US(MVCode.V__FT_PER_MIN, MVClass.FlowVelocity, MVCode.V__M_PER_SEC),
+            N(MVCode.v, MVClass.FlowVelocity),
             SI(MVCode.FlowVelocity, MVClass.FlowVelocity, MVCode.FlowVelocityFpm),
             US(MVCode.FlowVelocityFpm, MVClass.FlowVelocity, MVCode.FlowVelocity),
             N(MVCode.MV_U_WINDSPEED, MVClass.FlowVelocity),

@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Reflection;
 using milador.evvodor.connection;
 using milador.framework;
 
@@ -14,6 +17,16 @@ namespace milador.evvodor.wrapper
             string text = ResourceAccessor.GetStringResource(key, Engine.Instance.SafeProductIdOfSelectedDevice);
             return string.IsNullOrEmpty(text) ? fallback : text;
         }
+
+        /// <summary>
+        /// The first declared name of an enum value. The measurand enums give one value several
+        /// names, and ToString may pick any of them, so resource keys use this one.
+        /// </summary>
+        internal static string Name(Enum value)
+        {
+            FieldInfo field = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null).Equals(value));
+            return field != null ? field.Name : value.ToString();
+        }
     }
 
     public partial class MVClass
@@ -23,12 +36,12 @@ namespace milador.evvodor.wrapper
         /// </summary>
         public string GetStringResourceKey()
         {
-            return __prefix + _commProtmvClass;
+            return __prefix + WrapperStringRepresentation.Name(_commProtmvClass);
         }
 
         private void loadStringRepresentationOfSelectedLocale()
         {
-            StringRepresentation = WrapperStringRepresentation.Get(GetStringResourceKey(), _commProtmvClass.ToString());
+            StringRepresentation = WrapperStringRepresentation.Get(GetStringResourceKey(), WrapperStringRepresentation.Name(_commProtmvClass));
         }
     }
 
@@ -36,7 +49,7 @@ namespace milador.evvodor.wrapper
     {
         private void loadStringRepresentationOfSelectedLocale()
         {
-            StringRepresentation = WrapperStringRepresentation.Get(__prefix + _code, _code.ToString());
+            StringRepresentation = WrapperStringRepresentation.Get(__prefix + WrapperStringRepresentation.Name(_code), WrapperStringRepresentation.Name(_code));
         }
     }
 
