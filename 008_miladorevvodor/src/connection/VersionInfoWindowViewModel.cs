@@ -105,7 +105,7 @@ namespace milador.evvodor.connection
         {
             try
             {
-                Process.Start(TranslationKeyHolder.APP_URL);
+                Process.Start(new ProcessStartInfo(TranslationKeyHolder.APP_URL) { UseShellExecute = true });
             }
             catch (Exception er)
             {

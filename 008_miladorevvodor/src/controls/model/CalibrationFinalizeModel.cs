@@ -5,6 +5,7 @@ using System.Xml.XPath;
 using milador.core;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
+using milador.framework;
 using MVClass = milador.evvodor.wrapper.MVClass;
 
 namespace milador.evvodor.controls.model
@@ -95,7 +96,8 @@ namespace milador.evvodor.controls.model
             if (mvClass == null && Device.CalibrationInitializeData != null)
                 mvClass = MVClass.FromCommProtMvClass(Device.CalibrationInitializeData.MVClass);
 
-            Device.TryFinalizeCalibration();
+            // On the UI thread: finalizing also updates the device info panel's bound lists.
+            UiDispatcherHolder.Instance.BlockingUiExecute(() => { Device.TryFinalizeCalibration(); return true; });
 
             e.Result = mvClass == null ? null : CalibrationInitModel.ReadCalibrationState(Device, mvClass);
         }

@@ -5,6 +5,7 @@ using System.Xml.XPath;
 using milador.core;
 using milador.evvodor.loaddata.customcontrolfactories;
 using milador.evvodor.viewTypes;
+using milador.framework;
 using MVClass = milador.evvodor.wrapper.MVClass;
 
 namespace milador.evvodor.controls.model
@@ -81,8 +82,9 @@ namespace milador.evvodor.controls.model
         /// </summary>
         protected override void _bgw_DoWork(object sender, DoWorkEventArgs e)
         {
+            // On the UI thread: resetting also updates the device info panel's bound lists.
             if ((bool)e.Argument)
-                Device.ResetCalibration(_mvClass);
+                UiDispatcherHolder.Instance.BlockingUiExecute(() => { Device.ResetCalibration(_mvClass); return true; });
             e.Result = CalibrationInitModel.ReadCalibrationState(Device, _mvClass);
         }
 
