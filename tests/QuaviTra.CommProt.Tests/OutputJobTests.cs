@@ -11,13 +11,16 @@ namespace QuaviTra.CommProt.Tests
     /// </summary>
     public class OutputJobTests
     {
+        /// <summary>A device with an analog (T), a relay (rH) and a pulse (rH) output.</summary>
+        internal const string ThreeOutputs = @"[device]
+output.1 = 0x00 0 0 -40 60 4 20 1
+output.2 = 0x10 1 2 0 100 70 4 1
+output.3 = 0x20 2 2 0 100 0.5 10 1";
+
         [Fact]
         public void PhysicalOutputsAreReadAndAnAnalogOutputIsChangedAndReadBack()
         {
-            var (standIn, prot, device) = StandIn.ScanOne(@"[device]
-output.1 = 0x00 0 0 -40 60 4 20 1
-output.2 = 0x10 1 2 0 100 70 4 1
-output.3 = 0x20 2 2 0 100 0.5 10 1");
+            var (standIn, prot, device) = StandIn.ScanOne(ThreeOutputs);
             using (standIn)
             {
                 var outputs = prot.GetPhysicalOutputs(device);
