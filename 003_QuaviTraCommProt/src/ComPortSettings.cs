@@ -116,6 +116,7 @@ namespace QuaviTra.CommProt {
         MinValue = Factory,
         Max = Factory,
         REASONABLE = Factory,
+        ANY = Factory,
         MaxValue = Custom,
         Range = Custom,
     }

@@ -723,6 +723,14 @@ namespace QuaviTra.Measurement
                             pfPres_mbar = mv.Value * 1000;
                             continue;
 
+                        case MVCode.kPa:
+                            pfPres_mbar = mv.Value * 10;
+                            continue;
+
+                        case MVCode.Pa:
+                            pfPres_mbar = mv.Value / 100;
+                            continue;
+
                         default:
                             continue;
                     } // switch( mv.Code )
@@ -1514,6 +1522,30 @@ namespace QuaviTra.Measurement
                         if (FLOAT_MAX != pfPres_mbar)
                         {
                             result = new MeasValue(nUnit, MVOrigin.Calculated, pfPres_mbar / 1000);
+
+                            return true;
+                        }
+                    }
+
+                    break;
+
+                case MVCode.kPa:
+                    {
+                        if (FLOAT_MAX != pfPres_mbar)
+                        {
+                            result = new MeasValue(nUnit, MVOrigin.Calculated, pfPres_mbar / 10);
+
+                            return true;
+                        }
+                    }
+
+                    break;
+
+                case MVCode.Pa:
+                    {
+                        if (FLOAT_MAX != pfPres_mbar)
+                        {
+                            result = new MeasValue(nUnit, MVOrigin.Calculated, pfPres_mbar * 100);
 
                             return true;
                         }

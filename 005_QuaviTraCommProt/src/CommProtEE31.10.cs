@@ -227,7 +227,7 @@ namespace QuaviTra.CommProt
             IList<MVCode> retMVCodeCalculated = new List<MVCode>();
             MeasValue dummy;
 
-            foreach (MVCode mv in Enum.GetValues(typeof(MVCode)))
+            foreach (MVCode mv in Enum.GetValues(typeof(MVCode)).Cast<MVCode>().Distinct())
             {
                 // Asks the converter whether each MVCode can be derived from the given values. The
                 // cost grows with the enum size, and measVals is copied to an array on every pass.

@@ -28,11 +28,13 @@ namespace QuaviTra.CommProt.Tests
         [Fact]
         public void RangesAndVisibilityComeFromTheDeviceAndItsDescription()
         {
-            var (standIn, prot, device) = StandIn.ScanOne("[device]\nvalue.0 = 21\nrange.0 = -20 80\nvalue.2 = 40");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nvalue.0 = 21\nrange.0 = -25 85\nvalue.2 = 40\nrange.2 = 5 95");
             using (standIn)
             {
-                Assert.True(prot.GetMeasValueRange(device, 0, MVCode.TEMP__DEG_C, RangeType.Factory, out double min, out double max));
-                Assert.Equal((-20.0, 80.0), (min, max));
+                // the range type Port.GetMeasureValueRange passes
+                Assert.True(prot.GetMeasValueRange(device, 0, MVCode.TEMP__DEG_C, RangeType.ANY, out double min, out double max));
+                Assert.True(prot.GetMeasValueRange(device, 0, MVCode.RH__PCT, RangeType.ANY, out double rhMin, out double rhMax));
+                Assert.Equal((-25.0, 85.0, 5.0, 95.0), (min, max, rhMin, rhMax));
 
                 MinMax<double> interval = prot.GetMeasurementIntervalRange(device, MVClass.GLOBAL);
                 Assert.Equal((1.0, 65535.0), (interval.Min, interval.Max));

@@ -109,22 +109,25 @@ output.3 = 0x20 2 2 0 100 0.5 10 1";
         [Fact]
         public void TwoPointHumidityAdjustmentIsWrittenDatedAndReset()
         {
-            var (standIn, prot, device) = StandIn.ScanOne("[device]\nvalue.0 = 21.5\nvalue.2 = 50");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nvalue.0 = 21.5\nvalue.2 = 12.5");
             using (standIn)
             {
                 Assert.True(prot.IsCustomerCalibrationSupported(device, MVClass.Humidity));
                 Assert.False(prot.IsCustomerCalibrated(device, MVClass.Humidity, out _));
 
+                // As Port.CalibrationSetPoint calls it: the reference only, the device's value is read.
                 var cal = prot.MultiPointCalibrationInit(device, MVClass.Humidity, MultiPtCalData.CalibrationTypeEnum.TwoPoint, 2, false);
-                prot.MultiPointCalibrationSetPoint(cal, 1, new MeasValue(MVCode.RH, MVOrigin.Customer, 10), new MeasValue(MVCode.RH, MVOrigin.Measured, 12), CalibrationPointType.Low);
-                prot.MultiPointCalibrationSetPoint(cal, 2, new MeasValue(MVCode.RH, MVOrigin.Customer, 80), new MeasValue(MVCode.RH, MVOrigin.Measured, 78), CalibrationPointType.High);
+                prot.MultiPointCalibrationSetPoint(cal, 1, new MeasValue(MVCode.RH, MVOrigin.REFERENCE, 10, false), null, CalibrationPointType.Low);
+                standIn.Command("set 1 value.2 78");
+                Thread.Sleep(1500);   // past the measured values' cache age
+                prot.MultiPointCalibrationSetPoint(cal, 2, new MeasValue(MVCode.RH, MVOrigin.REFERENCE, 80, false), null, CalibrationPointType.High);
                 prot.MultiPointCalibrationFinalize(cal);
 
                 Assert.True(prot.IsCustomerCalibrated(device, MVClass.Humidity, out DateTime? date));
                 Assert.Equal(DateTime.Today, date);
                 var adjusted = (CalData00)prot.Backup(device, BackupRestoreMode.AdjustmentData).CalDatas[MVClass.Humidity];
-                Assert.Equal(70.0 / 66.0, adjusted.gain, 5);
-                Assert.Equal(10 - 12 * 70.0 / 66.0, adjusted.offset, 4);
+                Assert.Equal(1.0687, adjusted.gain, 4);
+                Assert.Equal(-3.3588, adjusted.offset, 4);
 
                 prot.ResetCustomerCalibration(device, MVClass.Humidity);
 

@@ -23,8 +23,6 @@ namespace QuaviTra.Measurement
         TEMP_C = 6,
         /// <summary>Temperature in any unit (range placeholder).</summary>
         Temp_AnyUnit = 7,
-        /// <summary>Norm (reference) temperature of a flow device.</summary>
-        NormTemperature = 8,
         /// <summary>Temperature difference.</summary>
         DT = 9,
         /// <summary>Temperature difference in °C.</summary>
@@ -139,8 +137,6 @@ namespace QuaviTra.Measurement
         Pabs_Torr_760 = 38,
         /// <summary>Gauge pressure in hPa.</summary>
         hPag = 39,
-        /// <summary>Pressure of a flow device (norm and process pressure).</summary>
-        Pressure = 41,
         /// <summary>Pressure in Pa.</summary>
         Pa = 42,
         /// <summary>Pressure in kPa.</summary>
@@ -149,8 +145,6 @@ namespace QuaviTra.Measurement
         mmHg = 44,
         /// <summary>Pressure in inches of water column.</summary>
         inWC = 45,
-        /// <summary>Pressure (UI unit P_A).</summary>
-        P_A = 46,
         /// <summary>Partial pressure of N2 (old EE31 index 40).</summary>
         pp_N2 = 47,
         /// <summary>Differential pressure.</summary>
@@ -354,6 +348,8 @@ namespace QuaviTra.Measurement
         MV_TEMPERATURE_K = TEMP__DEG_K,
         Kelvin = TEMP__DEG_K,
         MV_U_TEMP2_K = TEMP__DEG_K,
+        // norm (reference) temperature of a flow device, kept by the device in °C
+        NormTemperature = TEMP__DEG_C,
 
         // aliases: humidity
         RH = RH__PCT,
@@ -400,6 +396,9 @@ namespace QuaviTra.Measurement
         PA = Pa,
         P_PA = Pa,
         MV_U_PRESSURE_PA = Pa,
+        // norm and process pressure of a flow device, kept by the device in kPa (CommProtEE31.6.cs)
+        Pressure = kPa,
+        P_A = kPa,
 
         // aliases: velocity
         AirVelocity = V__M_PER_SEC,

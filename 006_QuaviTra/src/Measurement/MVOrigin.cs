@@ -41,15 +41,16 @@ namespace QuaviTra.Measurement
         local,
 
         // aliases
-        InvalidOrg = MV_ORIGIN_NONDEFINED,
         MEASURED = Measured,
         MV_ORIGIN_MEASURED = Measured,
         Physical = Measured,
         MES = Measured,
-        MEASVALUE = Measured,
         MVORG_SENSOR = Measured,
         MV_ORIGIN_CALCULATED = Calculated,
         MV_ORIGIN_TOTAL = Any,
+        // no origin asked for (the program's value reads, a calibration point's own read): any origin
+        MEASVALUE = Any,
+        InvalidOrg = Any,
         Current = Any,
         device = Device,
         DEVICE = Device,

@@ -1262,7 +1262,7 @@ namespace milador.evvodor.connection
                     if (mvCode != null)
                     {
                         retVal = _protocol.CommProtBase.GetMeasValueRange(device.CommProtDevice, probeId,
-                            mvCode.CommProtMvCode, RangeType.Custom, out value1, out value2);
+                            mvCode.CommProtMvCode, RangeType.ANY, out value1, out value2);
                     }
                     argsArray[0] = value1;
                     argsArray[1] = value2;
