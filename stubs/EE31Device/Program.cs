@@ -22,7 +22,7 @@
 //  * E2 mode (--e2): the E2 bus adapter with one probe (no address field, payload starts with
 //    status 00): 0x5A 0x54 0x52 0x50 0x51 0x55 0x56 0x57 0x58 over customer / output / EuE memory.
 //
-// Usage: dotnet EE31Device.dll <ptyPath> [configFile] [--e2] [--log] [--set [addr:]key=value]...
+// Usage: dotnet EE31Device.dll <ptyPath> [configFile] [--e2] [--log]
 // Prints "ready" on stdout once the port is open. Log to stderr: --log or EE31DEVICE_LOG=1.
 // Stdin (optional): "set <addr|e2> <key> <value>" changes live state (answers "ok"/"error ...");
 // "dump" prints one line of state per device ("key=value; key=value; ..."), then "end".
@@ -67,23 +67,21 @@ static class Program
     static int Main(string[] args)
     {
         var pos = new List<string>();
-        var sets = new List<string>();
         bool e2 = false;
         log = Environment.GetEnvironmentVariable("EE31DEVICE_LOG") is string ev && ev != "" && ev != "0";
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--e2") e2 = true;
             else if (args[i] == "--log") log = true;
-            else if (args[i] == "--set" && i + 1 < args.Length) sets.Add(args[++i]);
             else pos.Add(args[i]);
         }
         if (pos.Count < 1)
         {
-            Console.Error.WriteLine("usage: EE31Device <ptyPath> [configFile] [--e2] [--log] [--set [addr:]key=value]");
+            Console.Error.WriteLine("usage: EE31Device <ptyPath> [configFile] [--e2] [--log]");
             return 2;
         }
 
-        try { Setup(pos.Count > 1 ? Config.Read(File.ReadAllLines(pos[1])) : new(), sets, ref e2); }
+        try { Setup(pos.Count > 1 ? Config.Read(File.ReadAllLines(pos[1])) : new(), ref e2); }
         catch (Exception ex)
         {
             Console.Error.WriteLine("EE31Device: bad configuration: " + ex.Message);
@@ -155,7 +153,7 @@ static class Program
         }
     }
 
-    static void Setup(List<(string, Dictionary<string, string>)> sections, List<string> sets, ref bool e2)
+    static void Setup(List<(string, Dictionary<string, string>)> sections, ref bool e2)
     {
         var global = sections.FirstOrDefault(s => s.Item1 == "").Item2 ?? new Dictionary<string, string>();
         if (global.TryGetValue("slotms", out var sm)) slotMs = Config.Int(sm);
@@ -174,16 +172,6 @@ static class Program
                 nextAddr = d.Addr + 1;
             }
             if (devices.Count == 0) devices.Add(new Ee31Device(new Dictionary<string, string>(), 1));
-        }
-        foreach (var s in sets)
-        {
-            string target = e2 ? "e2" : devices[0].Addr.ToString(CultureInfo.InvariantCulture), kv = s;
-            int colon = s.IndexOf(':'), eq = s.IndexOf('=');
-            if (colon > 0 && colon < eq) { target = s.Substring(0, colon); kv = s.Substring(colon + 1); }
-            eq = kv.IndexOf('=');
-            string err = "(expected key=value)";
-            if (eq < 1 || !ApplySet(target, kv.Substring(0, eq).Trim(), kv.Substring(eq + 1).Trim(), true, out err))
-                throw new FormatException("--set " + s + " " + err);
         }
     }
 
@@ -314,14 +302,14 @@ static class Program
                     Console.Out.WriteLine("end");
                 }
                 else if (parts[0] == "set" && parts.Length >= 3)
-                    Console.Out.WriteLine(ApplySet(parts[1], parts[2], parts.Length > 3 ? parts[3] : "", false, out var err) ? "ok" : "error " + err);
+                    Console.Out.WriteLine(ApplySet(parts[1], parts[2], parts.Length > 3 ? parts[3] : "", out var err) ? "ok" : "error " + err);
                 else Console.Out.WriteLine("error unknown command");
             }
         }
     }
 
-    /// <summary>persist: also the new factory default (--set); stdin "set" changes live state only.</summary>
-    static bool ApplySet(string target, string key, string value, bool persist, out string err)
+    /// <summary>stdin "set": changes live state only.</summary>
+    static bool ApplySet(string target, string key, string value, out string err)
     {
         err = null;
         try
@@ -330,7 +318,6 @@ static class Program
             var d = devices.FirstOrDefault(x => x.Addr == Config.Int(target));
             if (d == null) { err = "no device " + target; return false; }
             d.Apply(key.ToLowerInvariant(), value);
-            if (persist) d.Cfg[key.ToLowerInvariant()] = value;
             return true;
         }
         catch (Exception ex) { err = ex.Message; return false; }
@@ -455,7 +442,7 @@ sealed partial class Ee31Device
         Reset(0xFFFF);
     }
 
-    /// <summary>Sets one config key on the live state (config file, --set and stdin "set").</summary>
+    /// <summary>Sets one config key on the live state (config file and stdin "set").</summary>
     public void Apply(string key, string v)
     {
         string[] w = Config.Words(v);

@@ -173,15 +173,17 @@ fw = 2.1
         [Fact]
         public void E2BusProbeIsFoundThroughTheAdapterAndMeasures()
         {
-            using var standIn = new StandIn("[e2]\ntype = 8\nserial = P-77\nvalue1 = 55.5\nvalue2 = 295.9");
-            var prot = StandIn.Protocol<CommProtE2Bus>();
+            using var standIn = new StandIn("[e2]\nserial = P-77\nvalue1 = 55.5\nvalue2 = 295.9");
+            var prot = StandIn.Protocol<CommProtE2Bus>(package: "EE016");
 
             Device probe = Assert.Single(prot.Scan(standIn.Port));
-            MeasValue t = prot.GetMeasValue(probe, MVType.Measured, 1, MVCode.TEMP__DEG_C, MVOrigin.Any);
+            // as Port.ReadMeasureValue reads them for the package's measurement page
+            MeasValue t = prot.GetMeasValue(probe, MVType.Measured, 1, MVCode.TEMP__DEG_C, MVOrigin.MEASVALUE, 0);
+            MeasValue rh = prot.GetMeasValue(probe, MVType.Measured, 1, MVCode.RH__PCT, MVOrigin.MEASVALUE, 0);
 
-            Assert.Equal("EE08", probe.ProductId);
+            Assert.Equal("EE16", probe.ProductId);
             Assert.Equal("P-77", probe.SerialNumber);
-            Assert.Equal(22.75, t.Value, 2);
+            Assert.Equal((22.75, 55.5), (Math.Round(t.Value, 2), Math.Round(rh.Value, 2)));
         }
 
         [Fact]

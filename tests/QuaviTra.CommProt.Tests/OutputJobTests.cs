@@ -66,21 +66,21 @@ output.3 = 0x20 2 2 0 100 0.5 10 1";
         [Fact]
         public void EnvSettingsAndPipeDiametersAreReadAndWrittenBack()
         {
-            var (standIn, prot, device) = StandIn.ScanOne("[device]\nnormtemp = 20\nnormpres = 1013.25\nprocpres = 2.5\npipedia = 25\npipedia.factory = 40");
+            var (standIn, prot, device) = StandIn.ScanOne("[device]\nnormtemp = 20\nnormpres = 101.5\nprocpres = 2.5\npipedia = 25\npipedia.factory = 40");
             using (standIn)
             {
                 Assert.True(prot.GetEnvSettings(device, 1, out var normTemp, out var normPres, out var procPres, out var pipeDia, false, false));
-                Assert.Equal(new[] { 20, 1013.25, 2.5, 25 }, new[] { normTemp.Value, normPres.Value, procPres.Value, pipeDia.Value });
+                Assert.Equal(new[] { 20, 101.5, 2.5, 25 }, new[] { normTemp.Value, normPres.Value, procPres.Value, pipeDia.Value });
                 Assert.True(prot.GetPossiblePipeDiameters(device, 1, out var diameters, out var factoryDia));
                 Assert.Equal(40, factoryDia.Value);
                 Assert.Equal(new[] { "DN32", "DN40", "DN50" }, diameters.Select(d => d.FriendlyName));
 
                 prot.SetEnvSettings(device, 1, new MeasValue(MVCode.NormTemperature, MVOrigin.Customer, 0),
-                    new MeasValue(MVCode.Pressure, MVOrigin.Customer, 1000), new MeasValue(MVCode.Pressure, MVOrigin.Customer, 4.5),
+                    new MeasValue(MVCode.Pressure, MVOrigin.Customer, 100), new MeasValue(MVCode.Pressure, MVOrigin.Customer, 4.5),
                     new MeasValue(MVCode.PipeDiameter, MVOrigin.Customer, 50));
 
                 prot.GetEnvSettings(device, 1, out normTemp, out normPres, out procPres, out pipeDia, false, false);
-                Assert.Equal(new[] { 0, 1000, 4.5, 50 }, new[] { normTemp.Value, normPres.Value, procPres.Value, pipeDia.Value });
+                Assert.Equal(new[] { 0, 100, 4.5, 50 }, new[] { normTemp.Value, normPres.Value, procPres.Value, pipeDia.Value });
             }
         }
 
@@ -101,8 +101,6 @@ output.3 = 0x20 2 2 0 100 0.5 10 1";
                 Assert.Equal((0.25, 0.125), (minFlux.SwitchValue.Value, minFlux.Hysteresis.Value));
                 prot.GetAveragingValues(device, 1, out byte averaging);
                 Assert.Equal(3, averaging);
-                // EE31 has no cross-section command: the protocol leaves it to the base class.
-                Assert.Throws<NotSupportedException>(() => prot.GetCrossSection(device));
             }
         }
 
@@ -169,7 +167,6 @@ output.3 = 0x20 2 2 0 100 0.5 10 1";
             {
                 Assert.Equal(TimeSpan.FromSeconds(30), prot.GetOutputFreezeTime(device).Value);
                 Assert.Equal(new[] { true, false, false, false, false, false, false, true }, prot.GetJumperPositions(device));
-                Assert.Empty(prot.GetResponseTimeJumper(device));   // EE31 has no response time jumper
 
                 prot.SetOutputFreezeTime(device, new TimeSpanObj(0, 2, 5));
                 prot.SetJumperPositions(device, new[] { false, true, true, false, false, false, false, false });

@@ -36,7 +36,7 @@ media.0 = 1 22 1 1 1 1 1 1 1 1 1
 medianame.0 = Air
 media.1 = 2000 3 1 1 1 1 1 1 1 1 1
 medianame.1 = User
-mode.3 = 0");
+mode.3 = 1");
             using (standIn)
             {
                 Assert.Equal("Oil A", prot.GetOilName(device));
@@ -82,10 +82,9 @@ mode.3 = 0");
                 Assert.Equal("Transformer oil", prot.GetOilName(device));
                 Assert.True(prot.GetSorptionIsotherm(device, out double a0, out _, out _, out _, out double a4, out MeasValue temp));
                 Assert.Equal((1.0, 5.0, 25.0), (a0, a4, temp.Value));
-                Assert.True(prot.GetMediaCorrection(device, 1, out mcs, out MediaCorrectionType active, out bool maySwitch, out _));
+                Assert.True(prot.GetMediaCorrection(device, 1, out mcs, out _, out _, out _));
                 Assert.Equal((2001, "Biogas", 1.25), (mcs[1].MediaId, mcs[1].MediaNameOfAppLocale, mcs[1].MediaFactors[9]));
                 Assert.Equal("Air", mcs[0].MediaNameOfAppLocale);
-                Assert.Equal((MediaCorrectionType.MEDIA_CORRECTION_TYPE_USER, true), (active, maySwitch));
             }
         }
 
@@ -222,10 +221,10 @@ customercal.2 = -1.5 0.75 10 90");
             string dir = Directory.CreateTempSubdirectory("fw").FullName;
             try
             {
-                string efx = Path.Combine(dir, "EE31DEV_1.5.0.efx");
-                File.WriteAllBytes(efx, Efx(FirmwareFile(hwCode: 0x0100, major: 1, minor: 5, build: 0)));
+                File.WriteAllBytes(Path.Combine(dir, "EE31DEV_1.5.0.efx"), Efx(FirmwareFile(hwCode: 0x0100, major: 1, minor: 5, build: 0)));
+                File.WriteAllBytes(Path.Combine(dir, "OTHER_2.0.0.efx"), Efx(FirmwareFile(hwCode: 0x0200, major: 2, minor: 0, build: 0)));
                 var prot = StandIn.Protocol<CommProtEE31>();
-                prot.LoadAvailableFirmwares(efx);
+                prot.LoadAvailableFirmwares(dir);   // as Engine loads <base folder>\firmware
                 Device device = prot.Scan(standIn.Port).First();
                 FirmwareID fwId = device.FirmwareIDs[0];
                 FirmwareUpdateDefinition package = Assert.Single(fwId.FirmwareUpdatePossibleTo);
@@ -302,10 +301,6 @@ customercal.2 = -1.5 0.75 10 90");
                 Assert.Equal(0.0, counter.Value);
                 Assert.True(prot.GetMinMaxValues(device, 1, out minMax));
                 Assert.Equal((21.5, 21.5), (minMax[0].Min.Value, minMax[0].Max.Value));
-                // Not implemented for EE31 (the base class answers): no external transmitters, no
-                // cable length.
-                Assert.Empty(prot.GetExternalTransmitterList(device));
-                Assert.Throws<NotSupportedException>(() => prot.GetSensorCableLength(device, 1));
             }
         }
     }

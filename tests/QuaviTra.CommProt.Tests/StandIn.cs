@@ -51,11 +51,11 @@ namespace QuaviTra.CommProt.Tests
             return answer;
         }
 
-        /// <summary>A protocol as the application sets it up: the device description is attached when the library asks for it.</summary>
-        public static T Protocol<T>(uint timeoutMSec = 2000) where T : ACommProtBase, new()
+        /// <summary>A protocol as the application sets it up: the description of the device package is attached when the library asks for it.</summary>
+        public static T Protocol<T>(uint timeoutMSec = 2000, string package = "EE31DEV") where T : ACommProtBase, new()
         {
             var prot = new T { CmdTimeoutMSec = timeoutMSec };
-            prot.RequestAttachConfig += (p, device) => p.AttachConfig(device, Description());
+            prot.RequestAttachConfig += (p, device) => p.AttachConfig(device, Description(package));
             return prot;
         }
 
@@ -67,9 +67,10 @@ namespace QuaviTra.CommProt.Tests
             return (standIn, prot, prot.Scan(standIn.Port).First());
         }
 
-        public static XPathNavigator Description()
+        /// <summary>description.xml of data/devices/&lt;package&gt;.</summary>
+        public static XPathNavigator Description(string package = "EE31DEV")
         {
-            return new XPathDocument(Path.Combine(AppContext.BaseDirectory, "data", "description.xml")).CreateNavigator();
+            return new XPathDocument(Path.Combine(AppContext.BaseDirectory, "data", package, "description.xml")).CreateNavigator();
         }
 
         private static string DeviceDll()

@@ -69,6 +69,7 @@ namespace milador.evvodor.connection
 
         private const string _mediaCorrectionFolder = "mediacorrection";
         private const string _efParameterFolder = "efparameters";
+        private const string _firmwareFolder = "firmware";
 
         private readonly List<Protocol> _protocols = new List<Protocol>();
         private readonly ObservableCollection<Port> _ports = new ObservableCollection<Port>();
@@ -96,7 +97,8 @@ namespace milador.evvodor.connection
         #region construction
 
         /// <summary>
-        /// Creates the protocols (EE31 first, then E2 bus) and one Port per serial port present now.
+        /// Creates the protocols (EE31 first, then E2 bus), each with the firmware packages of
+        /// &lt;base folder&gt;\firmware, and one Port per serial port present now.
         /// </summary>
         private Engine()
         {
@@ -114,6 +116,7 @@ namespace milador.evvodor.connection
             commProt.LocalizeStringMethod = localizeProtocolString;
             commProt.RequestAttachConfig += prot_RequestAttachConfig;
             commProt.RequestUpdateDeviceInfo += prot_RequestUpdateDeviceInfo;
+            commProt.LoadAvailableFirmwares(dataFolder(_firmwareFolder));
             _protocols.Add(new Protocol(commProt));
         }
 
@@ -692,8 +695,7 @@ namespace milador.evvodor.connection
         /// </summary>
         private static IEnumerable<XElement> readDataFiles(string folder, string elementName)
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
-                                       OEMHelper.GetBasePathRelativeToCommonDocs(), folder);
+            string path = dataFolder(folder);
             List<XElement> elements = new List<XElement>();
             if (!Directory.Exists(path))
             {
@@ -708,6 +710,15 @@ namespace milador.evvodor.connection
                 catch { }
             }
             return elements;
+        }
+
+        /// <summary>
+        /// The given folder under the base folder (%PUBLIC%\Documents\&lt;BasePathRelativeToCommonDocs&gt;).
+        /// </summary>
+        private static string dataFolder(string folder)
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
+                                OEMHelper.GetBasePathRelativeToCommonDocs(), folder);
         }
 
         /// <summary>

@@ -9,7 +9,8 @@ using QuaviTra;
 namespace milador.evvodor.controls.model
 {
     /// <summary>
-    /// Button that restores the factory settings of the device (FactoryResetControl). Attributes:
+    /// Button (or the wizard's ExecuteAction) that restores the factory settings of the device
+    /// (FactoryResetControl). Attributes:
     /// ResetGroup and ResetElement (default 0: every setting; otherwise only that group and
     /// element, see ICommProtBase.FactoryReset). The reset runs on the background worker:
     /// Device.FactoryReset -> Port.FactoryReset -> ICommProtBase.FactoryReset; afterwards the
@@ -91,6 +92,15 @@ namespace milador.evvodor.controls.model
             startBackgroundWorker(arg);
         }
 
+        /// <summary>
+        /// On a wizard page: the same reset as the button; ExecutionFinished follows when the
+        /// device is done.
+        /// </summary>
+        public override void ExecuteAction()
+        {
+            startReset(null);
+        }
+
         protected override void _bgw_DoWork(object sender, DoWorkEventArgs e)
         {
             Device.FactoryReset(_resetGroup, _resetElement);
@@ -101,6 +111,8 @@ namespace milador.evvodor.controls.model
         {
             ShowSuccess = e.Error == null;
             ShowFail = e.Error != null;
+            if (e.Error == null)
+                ThrowExecutionFinishedEvent(this, EventArgs.Empty);
         }
     }
 }
