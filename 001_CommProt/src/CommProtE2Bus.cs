@@ -955,7 +955,7 @@ namespace CommProt
             {
                 // Two little-endian words, min then max, are stored raw and scaled by the factor.
                 // For example, 5000 with factor 100 gives 50.0 before unit conversion.
-                output_range_min = (float)ByteConverter.ToUInt16(data, 0);
+                output_range_min = (float)ByteConverter.ToInt16(data, 0);
                 output_range_min /= sourceMVFactor;
                 output_range_max = (float)ByteConverter.ToUInt16(data, 2);
                 output_range_max /= sourceMVFactor;
@@ -2148,7 +2148,7 @@ namespace CommProt
             switch (mvCode)
             {
                 case MVCode.Temp: // unit: DegC * 100
-                    fValue = wE2Value / 100.0; // 0.01 DegC res to float
+                    fValue = (short)wE2Value / 100.0; // 0.01 DegC res to float
                     break;
                 case MVCode.RH: // unit: * 100
                     fValue = wE2Value / 100.0; // 0.01 %RH res to float
