@@ -489,7 +489,7 @@ namespace QuaviTra.CommProt
             uint scanTimeoutMSec = 0, ComPortInfoBase comPortInfo = null)
         {
             ensureConnection(port);
-            return busScan(minBusAddr, maxBusAddr, out fwNeeded, scanTimeoutMSec);
+            return busScan(minBusAddr, maxBusAddr, out fwNeeded, scanTimeoutMSec, comPortInfo);
         }
 
         public Device QueryDevice(string port, int busAddr, string productId, string productVariationId, ComPortSettings cps, ComPortInfoBase comPortInfo = null)

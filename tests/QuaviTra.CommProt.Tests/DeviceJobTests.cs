@@ -44,10 +44,13 @@ fw = 2.1
             using var standIn = new StandIn(TwoDevices);
             var prot = StandIn.Protocol<CommProtEE31>();
 
-            var found = prot.BusScan(standIn.Port, 6, 8, out FirmwareUpdateProcessInfo fwNeeded);
+            var portInfo = new ComPortInfoBase();
+
+            var found = prot.BusScan(standIn.Port, 6, 8, out FirmwareUpdateProcessInfo fwNeeded, 0, portInfo);
             Device queried = prot.QueryDevice(standIn.Port, 3, null, null, new ComPortSettings());
 
             Assert.Equal("SN-0007", Assert.Single(found).SerialNumber);
+            Assert.Same(portInfo, found[0].ComPortInfo);
             Assert.Null(fwNeeded);
             Assert.Equal("SN-0003", queried.SerialNumber);
         }
