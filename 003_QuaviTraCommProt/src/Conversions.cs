@@ -170,7 +170,8 @@ namespace QuaviTra.Measurement
             if (mvToConvert != null)
             {
                 // Extreme values are collected in fInf so that any non-NaN content of fInf diverts
-                // to the NaN result below instead of feeding the marker value into arithmetic.
+                // to the early result below (infinity stays infinity, others become NaN) instead of
+                // feeding the marker value into arithmetic.
                 if (Double.IsInfinity(mvToConvert.Value))
                 {
                     fInf = mvToConvert.Value;
@@ -193,7 +194,7 @@ namespace QuaviTra.Measurement
             {
                 // Every failure, including an unconvertible code, ends as NaN under the SI code
                 // rather than as null or an exception.
-                return (new MeasValue(mvcReturn, MVOrigin.Any, Double.NaN));
+                return (new MeasValue(mvcReturn, MVOrigin.Any, Double.IsInfinity(fInf) ? fInf : Double.NaN));
             }
             else
             {
