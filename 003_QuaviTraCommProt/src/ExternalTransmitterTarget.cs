@@ -38,7 +38,7 @@ namespace QuaviTra.CommProt
                 int hash = 13;
                 // Mixes the same two fields Equals compares; unchecked lets the multiplication
                 // wrap on overflow instead of throwing.
-                hash = (hash * 7 + Type.GetHashCode()) * 7 + Limit.GetHashCode();
+                hash = (hash * 7 + Type.GetHashCode()) * 7 + (Limit == null ? 0 : Limit.GetHashCode());
                 return hash;
             }
         }
