@@ -174,9 +174,8 @@ namespace QuaviTra.CommProt
                         // Unformatted: append parameters.
                         foreach (object param in StringFormatParams)
                         {
-                            // A null entry in StringFormatParams throws NullReferenceException
-                            // here, since ToString is called on each element.
-                            message += " [" + param.ToString() + "]";
+                            // A null entry in StringFormatParams is appended as empty brackets.
+                            message += " [" + Convert.ToString(param) + "]";
                         }
                     }
                 }
