@@ -489,12 +489,13 @@ namespace QuaviTra.CommProt
                 // now create item, fill data an append to list ...
                 var curMeasInterval = new EE31MeasurementIntervalData();
                 // Parsing is culture invariant, so "1.5" is read the same on every system locale.
-                // DataType has no fallback default here, unlike the other optional attributes.
+                // DataType keeps the constructor default when the attribute is not set.
                 curMeasInterval.EE31Index = Int32Converter.ParseInvariantCulture(ee31Index, null);
                 curMeasInterval.MVClass = MVClassHelper.ParseSafe(mvClassStr);
                 curMeasInterval.MinValue = DoubleConverter.ParseInvariantCulture(minVal, null);
                 curMeasInterval.MaxValue = DoubleConverter.ParseInvariantCulture(maxVal, null);
-                curMeasInterval.DataType = Int32Converter.ParseInvariantCulture(dataTypeR, null);
+                if (!string.IsNullOrEmpty(dataTypeR))
+                { curMeasInterval.DataType = Int32Converter.ParseInvariantCulture(dataTypeR, null); }
                 curMeasInterval.FromEE31Factor = DoubleConverter.ParseInvariantCulture(fromeFactorR, null);
 
                 measIntervalData.Add(curMeasInterval);
