@@ -153,8 +153,8 @@ namespace QuaviTra.CommProt
                         output1 = analogOutput;
                         if (device.PhysicalOutputs.Count < 2)
                         {
-                            if (null != ((AnalogOutput)device.PhysicalOutputs[1]).DummyOutputForTwoOutputCommand)
-                                output2 = ((AnalogOutput)device.PhysicalOutputs[1]).DummyOutputForTwoOutputCommand;
+                            if (null != ((AnalogOutput)device.PhysicalOutputs[0]).DummyOutputForTwoOutputCommand)
+                                output2 = ((AnalogOutput)device.PhysicalOutputs[0]).DummyOutputForTwoOutputCommand;
                             else
                                 output2 = analogOutput;
                         }
