@@ -173,6 +173,7 @@ namespace QuaviTra.CommProt
                 // passed through from the device unchanged.
                 try
                 {
+                    txRes = EE31Result.Invalid;
                     txRes = SendCmd(
                         device, 0xBA, null, device.BusAddr, out rxData);
                 }
@@ -296,6 +297,7 @@ namespace QuaviTra.CommProt
                 // stimulate device
                 try
                 {
+                    txRes = EE31Result.Invalid;
                     txRes = SendCmd(device, cmdCode, txData, device.BusAddr, out rxData);
                 }
                 catch (Exception ex)
@@ -429,6 +431,7 @@ namespace QuaviTra.CommProt
                     txData[9] = 00;
                     try
                     {
+                        txRes = EE31Result.Invalid;
                         txRes = SendCmd(device, cmdCode, txData, device.BusAddr, out rxData);
                     }
                     catch (Exception ex)
@@ -439,8 +442,8 @@ namespace QuaviTra.CommProt
                                 "Exception: " + ex.Message);
                         }
                     }
-                    // txRes still holds the result of the previous read if SendCmd throws before
-                    // assigning it.
+                    // txRes is set to Invalid before the send, so a throwing SendCmd leaves it
+                    // not acknowledged.
                     if (EE31Result.ACK == txRes)
                     {
                         if (rxData.Length < 5)
@@ -478,6 +481,7 @@ namespace QuaviTra.CommProt
                     txData[9] = 00;
                     try
                     {
+                        txRes = EE31Result.Invalid;
                         txRes = SendCmd(device, cmdCode, txData, device.BusAddr, out rxData);
                     }
                     catch (Exception ex)
@@ -620,6 +624,7 @@ namespace QuaviTra.CommProt
                     ByteConverter.AppendToList((float)mvProcPres.Value, data);
                     try
                     {
+                        txRes = EE31Result.Invalid;
                         txRes = SendCmd(device, cmdCode, data.ToArray<byte>(), device.BusAddr, out rxData);
                     }
                     catch (Exception ex)
@@ -657,6 +662,7 @@ namespace QuaviTra.CommProt
                     ByteConverter.AppendToList((float)mvPipeDia.Value, data);
                     try
                     {
+                        txRes = EE31Result.Invalid;
                         txRes = SendCmd(device, cmdCode, data.ToArray<byte>(), device.BusAddr, out rxData);
                     }
                     catch (Exception ex)
@@ -1184,6 +1190,7 @@ namespace QuaviTra.CommProt
                         = rxData[3];
 
                     avgValues = avg;
+                    return true;
                 }
             }
 
@@ -1303,6 +1310,7 @@ namespace QuaviTra.CommProt
                     ushort func = 0x0000;
                     // 0x0004 becomes the bytes 0x04 and 0x00.
                     func |= 0x0004; // inform that parameter data is invalid
+                    txRes = EE31Result.Invalid;
 
                     txData = new byte[] {
                         0x01,

@@ -99,7 +99,7 @@ output.3 = 0x20 2 2 0 100 0.5 10 1";
                 Assert.Equal(955.5, prot.GetAirPressure(device).Value, 3);
                 MinFlux minFlux = prot.GetMinFlux(device, 1, MVCode.v);
                 Assert.Equal((0.25, 0.125), (minFlux.SwitchValue.Value, minFlux.Hysteresis.Value));
-                prot.GetAveragingValues(device, 1, out byte averaging);
+                Assert.True(prot.GetAveragingValues(device, 1, out byte averaging));
                 Assert.Equal(3, averaging);
             }
         }
