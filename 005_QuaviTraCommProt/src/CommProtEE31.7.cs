@@ -130,6 +130,7 @@ namespace QuaviTra.CommProt
                 for (byte b = 0; 2 > b; b++)
                 {
                     paraOut[0] = b;
+                    res = EE31Result.Invalid;
                     try
                     {
                         res = SendCmd(device, dn, paraOut, device.BusAddr, out dataIn);
@@ -140,8 +141,8 @@ namespace QuaviTra.CommProt
                             DiagnosticMsg("getMediaCorrection/" + b, "Exception: " + ex.Message);
                     }
 
-                    // res keeps its value from the previous iteration or command when SendCmd
-                    // throws. A stale ACK can therefore let an earlier dataIn be parsed again.
+                    // res is reset before each send, so a send that throws leaves it Invalid and
+                    // no earlier dataIn is parsed again.
                     if (EE31Result.ACK == res)
                     {
                         // The record is media id (2) + parameter version (2) + name (20) + nine
@@ -181,6 +182,7 @@ namespace QuaviTra.CommProt
                 paraOut[0] = 0;
                 paraOut[1] = 3;
                 dn = 213;
+                res = EE31Result.Invalid;
                 try
                 {
                     res = SendCmd(device, dn, paraOut, device.BusAddr, out dataIn);
@@ -239,6 +241,7 @@ namespace QuaviTra.CommProt
                 paraOut[7] = 2;
                 paraOut[8] = 2; // inhomogeneous flow
                 paraOut[9] = 0;
+                res = EE31Result.Invalid;
                 try
                 {
                     res = SendCmd(device, dn, paraOut, device.BusAddr, out dataIn);
@@ -281,6 +284,7 @@ namespace QuaviTra.CommProt
                 paraOut[7] = 2;
                 paraOut[8] = 2; // inhomogeneous flow
                 paraOut[9] = 0;
+                res = EE31Result.Invalid;
                 try
                 {
                     res = SendCmd(device, dn, paraOut, device.BusAddr, out dataIn);
@@ -387,6 +391,7 @@ namespace QuaviTra.CommProt
                 paraOut[2] = 7;
                 // Only the user type maps to 1. Every other type, including off, is sent as 0.
                 paraOut[3] = (byte)(MediaCorrectionType.MEDIA_CORRECTION_TYPE_USER == mcActiveType ? 1 : 0);
+                res = EE31Result.Invalid;
                 try
                 {
                     res = SendCmd(device, dn, paraOut, device.BusAddr, out dataIn);
@@ -432,6 +437,7 @@ namespace QuaviTra.CommProt
                         ByteConverter.AppendToList(eff.kE, para);
                         ByteConverter.AppendToList(eff.expE, para);
                     }
+                    res = EE31Result.Invalid;
                     try
                     {
                         res = SendCmd(device, dn, para.ToArray(), device.BusAddr, out dataIn);
@@ -466,6 +472,7 @@ namespace QuaviTra.CommProt
                         ByteConverter.AppendToList(eff.kF, para);
                         ByteConverter.AppendToList(eff.expF, para);
                     }
+                    res = EE31Result.Invalid;
                     try
                     {
                         res = SendCmd(device, dn, para.ToArray(), device.BusAddr, out dataIn);
