@@ -983,8 +983,8 @@ namespace QuaviTra.CommProt
 
         /// <summary>
         /// Reads a process parameter. paramData receives the reply without its echo byte. The
-        /// method returns true even when the command is unsupported or not acknowledged; paramData
-        /// then stays empty, so callers must check its length.
+        /// method returns true even when the command is unsupported, and false when the read
+        /// fails or is not acknowledged; paramData then stays empty, so callers must check its length.
         /// </summary>
         protected override bool getProcessParameter(Device device, ushort paramClass, ushort paramCat, byte paramNr, uint paramId, out byte[] paramData)
         {
@@ -1035,6 +1035,10 @@ namespace QuaviTra.CommProt
                     }
                     paramData = new byte[readBack.Length - 1];
                     Array.Copy(readBack, 1, paramData, 0, paramData.Length);
+                }
+                else
+                {
+                    return false;
                 }
             }
             #endregion

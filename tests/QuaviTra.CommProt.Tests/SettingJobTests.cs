@@ -169,6 +169,8 @@ ethernet.dns = 192.168.0.2");
                 Assert.Equal(3, heat);
                 Assert.True(prot.GetProcessParameter(device, 0x0B, 1, 0, 0x400, out byte[] data));
                 Assert.Equal(new byte[] { 5 }, data);
+                // the display's limit bar parameter, which this device lacks
+                Assert.False(prot.GetProcessParameter(device, 0x7, 0x4, 0x00, 0x400, out data));
 
                 Assert.True(prot.SetModeConfiguration(device, EE31ModeConfig.Index.ModeHeatOutput, 1));
                 Assert.True(prot.SetModeConfiguration(device, EE31ModeConfig.Index.UserApplication_EE6x0D, 2));
