@@ -260,7 +260,10 @@ namespace QuaviTra.CommProt
                 // and its device-addr can be read out with the scan cmd.
                 Thread.Sleep(50);
                 DeviceEE31 dev = null;
-                dev = IdentifyDevice(RegisteredPort, comPortInfo, rd, devices_found, out fwNeeded);
+                FirmwareUpdateProcessInfo fwNeededDev = null;
+                dev = IdentifyDevice(RegisteredPort, comPortInfo, rd, devices_found, out fwNeededDev);
+                if (null != fwNeededDev)
+                  fwNeeded = fwNeededDev;
                 if (null != dev)
                 {
                   devices_found.Add(dev);
@@ -369,7 +372,10 @@ namespace QuaviTra.CommProt
             // and its device-addr can be read out with the scan cmd.
             Thread.Sleep(50);
             DeviceEE31 dev = null;
-            dev = IdentifyDevice(RegisteredPort, comPortInfo, rd, devices_found, out fwNeeded);
+            FirmwareUpdateProcessInfo fwNeededDev = null;
+            dev = IdentifyDevice(RegisteredPort, comPortInfo, rd, devices_found, out fwNeededDev);
+            if (null != fwNeededDev)
+              fwNeeded = fwNeededDev;
             if (null != dev)
             {
               devices_found.Add(dev);
@@ -664,9 +670,9 @@ namespace QuaviTra.CommProt
                 int idVarLength = startIdx_hexIdVarId;
                 string hwCode = null;
                 if (3 == idVarLength)
-                  hwCode = ByteConverter.ToUInt16(responseData.Response, startIdx_hexIdVarId, false).ToString();
+                  hwCode = ByteConverter.ToUInt16(responseData.Response, startIdx_hexIdVarId - 2, false).ToString();
                 if (5 == idVarLength)
-                  hwCode = UInt16Converter.Parse("0x" + StringHelper.ExtractStringContent(responseData.Response, startIdx_hexIdVarId, 4)).ToString();
+                  hwCode = UInt16Converter.Parse("0x" + StringHelper.ExtractStringContent(responseData.Response, startIdx_hexIdVarId - 4, 4)).ToString();
                 if (null != hwCode)
                 {
                   // The online check runs before the local firmware lookup. Its result only
