@@ -1213,11 +1213,11 @@ namespace QuaviTra.CommProt
             if (null != analogOut && analogOut.SharePhysOutputType)
             {
                 // The type is pushed only when it actually changed. It goes only to the other
-                // analog outputs that do not have SharePhysOutputType set.
+                // analog outputs that have SharePhysOutputType set.
                 if (null != poAnalogOut && analogOut.Type != poAnalogOut.Type) 
                 {
                     var arrAnalogOutput = device.PhysicalOutputs
-                                             .Where(x => (x is AnalogOutput) && x.PortId != output.PortId && !((AnalogOutput)x).SharePhysOutputType);
+                                             .Where(x => (x is AnalogOutput) && x.PortId != output.PortId && ((AnalogOutput)x).SharePhysOutputType);
                     foreach (AnalogOutput AnalogOutput in arrAnalogOutput.Cast<AnalogOutput>())
                     {
                         AnalogOutput.Type = output.Type;
