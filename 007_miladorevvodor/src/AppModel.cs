@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media.Imaging;
+using System.Xml;
 using milador.evvodor.connection;
 using milador.evvodor.controls.connection;
 using milador.framework;
@@ -98,10 +99,7 @@ namespace milador.evvodor
                 if (filename.StartsWith("CustomerResources_"))
                 {
                     string langCode = filename.Split('_')[1].Split('.')[0];
-                    using (MemoryStream ms = new MemoryStream(zcdp.DataByName(filename)))
-                    {
-                        CultureLoader.LocalizedCustomerResources.Add(langCode, XamlReader.Load(ms) as ResourceDictionary);
-                    }
+                    CultureLoader.LocalizedCustomerResources.Add(langCode, loadCustomerXaml(zcdp.DataByName(filename)));
                 }
             }
             byte[] xaml = zcdp.DataByName("CustomerResources.xaml");
@@ -121,11 +119,8 @@ namespace milador.evvodor
             }
             try
             {
-                using (MemoryStream ms = new MemoryStream(xaml))
-                {
-                    ResourceDictionary res = XamlReader.Load(ms) as ResourceDictionary;
-                    Application.Current.Resources.MergedDictionaries.Add(res);
-                }
+                ResourceDictionary res = loadCustomerXaml(xaml);
+                Application.Current.Resources.MergedDictionaries.Add(res);
                 using (MemoryStream ms = new MemoryStream(splashScreen))
                 {
                     BitmapImage bi = new BitmapImage();
@@ -147,6 +142,46 @@ namespace milador.evvodor
                 }
             }
             catch { }
+        }
+
+        private static readonly string[] _allowedXamlNamespaces =
+        {
+            "http://schemas.microsoft.com/winfx/2006/xaml/presentation",
+            "http://schemas.microsoft.com/winfx/2006/xaml",
+            "clr-namespace:System;assembly=mscorlib"
+        };
+
+        private static ResourceDictionary loadCustomerXaml(byte[] data)
+        {
+            using (MemoryStream ms = new MemoryStream(data))
+            using (XmlReader xr = XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
+            {
+                while (xr.Read())
+                {
+                    if (xr.NodeType != XmlNodeType.Element)
+                    {
+                        continue;
+                    }
+                    string typeName = xr.LocalName.Split('.')[0];
+                    if (!_allowedXamlNamespaces.Contains(xr.NamespaceURI) || typeName == "ObjectDataProvider" || typeName == "Code" || xr.LocalName == "ResourceDictionary.Source")
+                    {
+                        throw new XamlParseException(xr.Name);
+                    }
+                    while (xr.MoveToNextAttribute())
+                    {
+                        Uri uri;
+                        if ((xr.Value.TrimStart().StartsWith("clr-namespace:", StringComparison.OrdinalIgnoreCase) && !_allowedXamlNamespaces.Contains(xr.Value.Trim()))
+                            || (typeName == "ResourceDictionary" && xr.LocalName == "Source" && Uri.TryCreate(xr.Value, UriKind.Absolute, out uri) && uri.Scheme != "pack"))
+                        {
+                            throw new XamlParseException(xr.Name);
+                        }
+                    }
+                }
+            }
+            using (MemoryStream ms = new MemoryStream(data))
+            {
+                return XamlReader.Load(ms) as ResourceDictionary;
+            }
         }
 
         static void CultureLoader_LanguageChanged(CultureLoader cl)
