@@ -44,8 +44,10 @@ namespace milador.evvodor.command
                 {
                     // Before the control is loaded, attaching the click handler waits for the
                     // Loaded event.
-                    navBar.Loaded += (s, e) =>
+                    RoutedEventHandler onLoaded = null;
+                    onLoaded = (s, e) =>
                     {
+                        navBar.Loaded -= onLoaded;
                         navBar.View.Click += (sender, args) =>
                         {
                             // Clicks that yield no item, a null command, or a CanExecute of false
@@ -57,6 +59,7 @@ namespace milador.evvodor.command
                             }
                         };
                     };
+                    navBar.Loaded += onLoaded;
                 }
                 else
                 {
