@@ -53,9 +53,9 @@ namespace milador.evvodor.connection.model
                                                                      new MinMax<double>(mvRangeMin, mvRangeMax),
                                                                      errorIndicationMode, errorIndicationValue_Sub
                     );
-                // The Has flags here are the main output's, not the old sub output's, and the
-                // constant measured value settings are the main output's too.
-                newCombinedOutput.SetConstantOutputProperties(CommProtAnalogOutput.HasConstantPhysOutput, isConstantPhysOutputActive_Sub, constantPhysOutputValue_Sub,
+                // The constant physical output Has flag here is the old sub output's, while the
+                // constant measured value settings are the main output's.
+                newCombinedOutput.SetConstantOutputProperties(oldSubOutput.HasConstantPhysOutput, isConstantPhysOutputActive_Sub, constantPhysOutputValue_Sub,
              CommProtAnalogOutput.HasConstantMeasValOutput, isConstantMeasValOutputActive, constantMeasValOutputValue);
                 newOutput.CombinedOutput = newCombinedOutput;
             }
