@@ -531,9 +531,10 @@ namespace milador.evvodor.connection.model
                        PhysicalCapabs.Any(cpCap => cpCap.MVCodes.Any(mvCode => mvCode == capab.Code.CommProtMvCode)))
                     {
                         capab.IsCalculated = false;
-                        // Dictionary.Add throws if two capabilities of the same class switch to
-                        // measured in one call.
-                        dic.Add(capab.Code.MVClass, capab.Code);
+                        // When two capabilities of the same class switch to measured in one call,
+                        // only the first code is remembered.
+                        if (!dic.ContainsKey(capab.Code.MVClass))
+                            dic.Add(capab.Code.MVClass, capab.Code);
                     }
                 }
 
