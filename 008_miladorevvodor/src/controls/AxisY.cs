@@ -45,7 +45,7 @@ namespace milador.evvodor.controls
                         // through the same path as later additions.
                         modelList_ListChanged(mmcam, new ListChangedEventArgs(ListChangedType.ItemAdded, newModels.IndexOf(model)));
                     }
-                    newModels.ListChanged += new ListChangedEventHandler(modelList_ListChanged);
+                    newModels.ListChanged += delegate(object s, ListChangedEventArgs args) { if (ReferenceEquals(mmcam.DataSource, newModels)) modelList_ListChanged(mmcam, args); };
                 }
             }   
         }
