@@ -27,8 +27,7 @@ namespace milador.evvodor.controls
         public static readonly DependencyProperty EEContentProperty = DependencyProperty.Register("EEContent", typeof(TorvivanBindingList<ACustomControlModel>), typeof(CustomGrid),
                                                                           new FrameworkPropertyMetadata(OnCustomPropertyChanged));
 
-        public static readonly DependencyProperty WidthProperty = DependencyProperty.Register("Width", typeof(double), typeof(CustomGrid),
-                                                                          new FrameworkPropertyMetadata());
+        public static readonly DependencyProperty WidthProperty = FrameworkElement.WidthProperty.AddOwner(typeof(CustomGrid));
 
         [field: NonSerialized]
         public event PropertyChangedEventHandler PropertyChanged;
@@ -69,6 +68,8 @@ namespace milador.evvodor.controls
         {
             try
             {
+                if (oldSource != null)
+                    oldSource.ListChanged -= new ListChangedEventHandler(rowSourceChanged);
                 RowDefinitions.Clear();
                 if (newSource != null)
                 {
@@ -163,6 +164,8 @@ namespace milador.evvodor.controls
         /// </summary>
         private void columnSourceChanged(TorvivanBindingList<EEColumnDefinition> oldSource, TorvivanBindingList<EEColumnDefinition> newSource)
         {
+            if (oldSource != null)
+                oldSource.ListChanged -= new ListChangedEventHandler(columnSourceChanged);
             this.ColumnDefinitions.Clear();
             if (newSource != null)
             {
@@ -309,8 +312,7 @@ namespace milador.evvodor.controls
         #endregion
 
         /// <summary>
-        /// Hides FrameworkElement.Width with a separate property. Values set through it do not
-        /// reach the base Width used by layout.
+        /// Shares FrameworkElement.Width, so values set through it reach the layout.
         /// </summary>
         public new double Width
         {
