@@ -137,6 +137,11 @@ namespace milador.evvodor.controls
             // The handler is attached here only when the new list is a TorvivanBindingList.
             TorvivanBindingList<MeasureValue> pdataobv = e.NewValue as TorvivanBindingList<MeasureValue>;
             var cc = d as EEChartControl;
+            var oldList = e.OldValue as BindingList<MeasureValue>;
+            if (oldList != null)
+            {
+                oldList.ListChanged -= cc.bl_ListChanged;
+            }
             if (pdataobv != null)
             {
                 // add eventhandler for list changed events.
@@ -182,7 +187,8 @@ namespace milador.evvodor.controls
                 }
                 else
                 {
-                    throw new Exception("Item not found.");
+                    // Items without a drawn point have nothing to update.
+                    return;
                 }
             }
             else if (e.ListChangedType == ListChangedType.ItemAdded)
@@ -274,7 +280,8 @@ namespace milador.evvodor.controls
                             // Other series bound to the same axis name share one range, so every
                             // line on that axis fits.
                             if (series != keyval.Value  // skip self
-                                && keyval.Key.ChartAxisName.Equals(axisY.Name))
+                                && keyval.Key.ChartAxisName.Equals(axisY.Name)
+                                && keyval.Value.Points.Count > 0)
                             {
                                 double max_stor = keyval.Value.Points.Max(p => p.Value);
                                 double min_stor = keyval.Value.Points.Min(p => p.Value);
@@ -338,12 +345,12 @@ namespace milador.evvodor.controls
                         // Duration mode prunes by age: a value is removed once its CreateDt lies
                         // further back than the configured number of seconds before the current
                         // UTC time. CreateDt is compared against UTC.
-                        DateTime expiryDate = DateTime.UtcNow.AddSeconds(-1 * this.SamplingLength ?? 30);
+                        DateTime expiryDate = DateTime.UtcNow.AddSeconds(-1 * (this.SamplingLength ?? 30));
                         foreach (var item in _link.Keys.Where(mv => mv.CreateDt < expiryDate).ToList())
                         {
                             var p = _link[item];
                             _pointsByAppearance.Remove(p);
-                            series.Points.Remove(p);
+                            p.Series.Points.Remove(p);
                             // A pruned value is disposed only after its point has been taken off
                             // the chart, and it is then dropped from _link.
                             item.Dispose();
@@ -368,6 +375,7 @@ namespace milador.evvodor.controls
                             {
                                 MeasureValue mv = kvp.Key;
                                 SeriesPoint point = kvp.Value;
+                                _pointsByAppearance.Remove(point);
                                 series.Points.Remove(point);
                                 mv.Dispose();
                                 _link.Remove(mv);
@@ -392,6 +400,7 @@ namespace milador.evvodor.controls
                             {
                                 MeasureValue mv = kvp.Key;
                                 SeriesPoint point = kvp.Value;
+                                _pointsByAppearance.Remove(point);
                                 series.Points.Remove(point);
                                 mv.Dispose();
                                 _link.Remove(mv);
