@@ -44,9 +44,13 @@ namespace milador.evvodor.controls.custom.control
                     // item twice.
                     modelList_ListChanged(axis, new ListChangedEventArgs(ListChangedType.ItemAdded, modelList.IndexOf(model)));
                 }
-                // The subscription captures the list and is never removed, so assigning a new
-                // DataSource leaves the old list still raising events.
-                modelList.ListChanged += (sender, args) => modelList_ListChanged(axis, args);
+                // The subscription captures the list and is never removed; after a new DataSource
+                // is assigned, the old list's events are ignored.
+                modelList.ListChanged += (sender, args) =>
+                {
+                    if (ReferenceEquals(axis.DataSource, modelList))
+                        modelList_ListChanged(axis, args);
+                };
             }
         }
 
