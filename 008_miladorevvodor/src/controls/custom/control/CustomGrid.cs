@@ -33,7 +33,7 @@ namespace milador.evvodor.controls.custom.control
         public static readonly DependencyProperty ColumnSourceProperty;
         public static readonly DependencyProperty EEContentProperty;
         /// <summary>
-        /// Registered on CustomGrid with no change callback, so setting it raises no
+        /// Shares FrameworkElement's width with no change callback here, so setting it raises no
         /// PropertyChanged and rebuilds nothing.
         /// </summary>
         public static readonly DependencyProperty WidthProperty;       
@@ -50,7 +50,7 @@ namespace milador.evvodor.controls.custom.control
             EEContentProperty = DependencyProperty.Register("EEContent",
                     typeof(TorvivanBindingList<ACustomControlModel>), typeof(CustomGrid),
                     new FrameworkPropertyMetadata(new PropertyChangedCallback(OnCustomPropertyChanged)));
-            WidthProperty = DependencyProperty.Register("Width", typeof(double), typeof(CustomGrid), new FrameworkPropertyMetadata());
+            WidthProperty = FrameworkElement.WidthProperty.AddOwner(typeof(CustomGrid));
             // Makes the grid look up a theme style keyed by its own type instead of by Grid.
             DefaultStyleKeyProperty.OverrideMetadata(typeof(CustomGrid), new FrameworkPropertyMetadata(typeof(CustomGrid)));
         }
@@ -79,6 +79,8 @@ namespace milador.evvodor.controls.custom.control
         private void rowSourceChanged(TorvivanBindingList<EERowDefinition> oldSource, TorvivanBindingList<EERowDefinition> newSource) {
             try {
                 this.RowDefinitions.Clear();
+                if (oldSource != null)
+                    oldSource.ListChanged -= rowSourceChanged;
                 if (newSource != null) {
                     newSource.ToList().ForEach(eerd => {
                         RowDefinition rowDefinition = new RowDefinition();
@@ -161,6 +163,8 @@ namespace milador.evvodor.controls.custom.control
         /// </summary>
         private void columnSourceChanged(TorvivanBindingList<EEColumnDefinition> oldSource, TorvivanBindingList<EEColumnDefinition> newSource) {
             this.ColumnDefinitions.Clear();
+            if (oldSource != null)
+                oldSource.ListChanged -= columnSourceChanged;
             if (newSource != null) {
                 newSource.ToList().ForEach(eecd => {
                     ColumnDefinition columnDefinition = new ColumnDefinition();
