@@ -185,6 +185,10 @@ namespace milador.evvodor.controls.custom.control {
 
 			EEChartControl chart = d as EEChartControl;
 
+			var oldvalue = e.OldValue as BindingList<MeasureValue>;
+
+			if (oldvalue != null) oldvalue.ListChanged -= chart.bl_ListChanged;
+
 			if (newvalue != null) {
 
 				newvalue.ListChanged += chart.bl_ListChanged;
@@ -238,8 +242,8 @@ namespace milador.evvodor.controls.custom.control {
 					} else {
 
 						// ItemChanged is only valid for values that already have a point. A value
-						// that never got a point, or was already trimmed, throws here.
-						throw new Exception("Item not found.");
+						// that never got a point, or was already trimmed, is ignored here.
+						return;
 
 					}
 
@@ -313,7 +317,7 @@ namespace milador.evvodor.controls.custom.control {
 
 
 					// A second value with the same Age in the same series gets no new point and no
-					// entry in _link, so a later ItemChanged for it throws "Item not found."
+					// entry in _link, so a later ItemChanged for it is ignored.
 					if (_pointsByAppearance.Any(sp => sp.NumericalArgument == changedItem.Age && sp.Series == series)) {
 
 						SeriesPoint valueToUpdate = _pointsByAppearance.FirstOrDefault(sp => sp.NumericalArgument == changedItem.Age && sp.Series == series);
@@ -422,7 +426,7 @@ namespace milador.evvodor.controls.custom.control {
 
 									_pointsByAppearance.Remove(spToRemove);
 
-									series.Points.Remove(spToRemove);
+									spToRemove.Series.Points.Remove(spToRemove);
 
 									mvToRemove.Dispose();
 
@@ -449,6 +453,8 @@ namespace milador.evvodor.controls.custom.control {
 										var mvToRemove = pair.Key;
 
 										SeriesPoint spToRemove = pair.Value;
+
+										_pointsByAppearance.Remove(spToRemove);
 
 										series.Points.Remove(spToRemove);
 
@@ -481,6 +487,8 @@ namespace milador.evvodor.controls.custom.control {
 									var mvToRemove = pair.Key;
 
 									SeriesPoint spToRemove = pair.Value;
+
+									_pointsByAppearance.Remove(spToRemove);
 
 									series.Points.Remove(spToRemove);
 
