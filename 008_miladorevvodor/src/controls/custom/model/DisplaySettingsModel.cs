@@ -115,6 +115,8 @@ namespace milador.evvodor.controls.custom.model
 
         private void CultureLoader_LanguageChanged(CultureLoader cl)
         {
+            if (null == _stdnavi || null == Settings)
+                return;
             // The measurand list is rebuilt because it is sorted by the localized display text, so
             // the order depends on the language. This also replaces AssignedMeasurands with fresh
             // holders built from Settings.
@@ -673,9 +675,9 @@ namespace milador.evvodor.controls.custom.model
         /// </summary>
         private void save()
         {
-            if (null != _settings.DisplayMode)
+            if (null != _settings.DisplayMode && null != SelectedDisplayMode)
                 Settings.DisplayMode = (DisplayMode)SelectedDisplayMode.Enm;
-            if (null != _settings.DisplayOrientation)
+            if (null != _settings.DisplayOrientation && null != SelectedDisplayOrientation)
                 Settings.DisplayOrientation = (DisplayOrientation)SelectedDisplayOrientation.Enm;
             // The cast to int truncates rather than rounds. For example, 2.5 s gives 2500, but
             // 0.0015 s gives 1.
