@@ -17,6 +17,7 @@ namespace milador.evvodor.controls.custom.model
         readonly MMeasurementModel _source;
         readonly DateTime _createDt;
         readonly BackgroundWorker bgw = new BackgroundWorker();
+        bool _convertAgain;
         public MeasureValue(CommProt.MeasValue value, double age, string axisName, MVUnit unit, MMeasurementModel source)
         {
             Age = age;
@@ -44,6 +45,11 @@ namespace milador.evvodor.controls.custom.model
         {
             if (!e.Cancelled && e.Error == null)
                 CommProtValue = e.Result as CommProt.MeasValue;
+            if (_convertAgain)
+            {
+                _convertAgain = false;
+                bgw.RunWorkerAsync(_unit);
+            }
         }
 
         void bgw_DoWork(object sender, DoWorkEventArgs e)
@@ -89,9 +95,12 @@ namespace milador.evvodor.controls.custom.model
             {
                 if (_unit != value)
                 {
-                    // The conversion starts before the unit is announced, so listeners see the new
-                    // unit first and the converted value later.
-                    bgw.RunWorkerAsync(value);
+                    // The conversion starts (or is queued behind a running one) before the unit is
+                    // announced, so listeners see the new unit first and the converted value later.
+                    if (bgw.IsBusy)
+                        _convertAgain = true;
+                    else
+                        bgw.RunWorkerAsync(value);
                     SetNotifyValue(ref _unit, value);
                 }
             }
