@@ -75,6 +75,9 @@ namespace milador.evvodor.controls.custom.model
 
 			try { Engine.Instance.SelectedDeviceChanged -= selectedDeviceChanged; }
 			catch { }
+
+			try { MainViewModel.Instance.PropertyChanged -= MainViewModel_PropertyChanged; }
+			catch { }
 		}
 
 		private void MainViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
