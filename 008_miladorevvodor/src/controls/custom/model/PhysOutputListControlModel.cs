@@ -188,9 +188,9 @@ namespace milador.evvodor.controls.custom.model
                 else
                 {
                     // With no system of its own, this output follows the first output that has a
-                    // non-neutral unit, so shared outputs start in the same system. This expects
-                    // every listed row to have a SelectedMvUnit.
-                    var sharedUnits = _viewModel.PhysOutputViewModels.Where(povm => SIUSUnit.UnitSystemNeutral != MVEnumerator.GetUnitSystem(povm.SelectedMvUnit.Code)).Select(povm => povm.SelectedMvUnit);
+                    // non-neutral unit, so shared outputs start in the same system. Rows without
+                    // a SelectedMvUnit are skipped.
+                    var sharedUnits = _viewModel.PhysOutputViewModels.Where(povm => null != povm.SelectedMvUnit && SIUSUnit.UnitSystemNeutral != MVEnumerator.GetUnitSystem(povm.SelectedMvUnit.Code)).Select(povm => povm.SelectedMvUnit);
                     MVUnit sharedUnit = sharedUnits.FirstOrDefault();
                     if (null != sharedUnit)
                     {
