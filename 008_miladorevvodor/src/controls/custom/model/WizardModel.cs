@@ -444,6 +444,11 @@ namespace milador.evvodor.controls.custom.model
         /// </summary>
         void pageNext()
         {
+            if (CurrentNode.Next == null)
+            {
+                ExecuteAction();
+                return;
+            }
             var pageObject = CurrentNode.Value.ExecuteParam;
             CurrentNode = CurrentNode.Next;
             CurrentNode.Value.ExecuteParam = pageObject;
