@@ -57,7 +57,24 @@ namespace milador.evvodor.controls.model
         }
 
         /// <summary>Specific dispose method of the constructed UI control</summary>
-        protected override void dispose() { }
+        protected override void dispose()
+        {
+            releaseErrorItems();
+        }
+
+        /// <summary>Detach the current error items from the culture event</summary>
+        private void releaseErrorItems()
+        {
+            if( ErrorList == null )
+            {
+                return;
+            }
+
+            foreach( ErrorItem item in ErrorList )
+            {
+                item.Detach();
+            }
+        }
 
         #region implementing ACustomControlModel()
 
@@ -104,6 +121,7 @@ namespace milador.evvodor.controls.model
             // The device returns a fresh list on each call; a null list would throw in the loop
             // below.
             IList<DeviceErrorItem> errItemDevL = Device.Port.GetDeviceErrorList( Device );
+            releaseErrorItems();
             // A new list is assigned instead of clearing the old one, so bindings only see the
             // change through the notification that follows.
             ErrorList = new List<ErrorItem>();
@@ -351,6 +369,12 @@ namespace milador.evvodor.controls.model
             void CultureLoader_LanguageChanged( CultureLoader cl )
             {
                 NotifyPropertyChanged( "Description" );
+            }
+
+            /// <summary>Stop listening to the culture event</summary>
+            internal void Detach()
+            {
+                CultureLoader.Instance.LanguageChanged -= CultureLoader_LanguageChanged;
             }
         }
     }
