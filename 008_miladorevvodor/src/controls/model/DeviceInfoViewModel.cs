@@ -413,8 +413,8 @@ namespace milador.evvodor.controls.model
                     }
                 }
 
-                // Range handlers are attached on every refresh and never detached, so a capability
-                // shown again gets one more handler each time.
+                // Range handlers are detached before being attached, so a capability shown again
+                // keeps a single handler.
                 if (d.Port.MayShowUIControl(d.CommProtDevice, "showdevicemvcoderanges", null))
                 {
                     try
@@ -439,6 +439,7 @@ namespace milador.evvodor.controls.model
                                     if (capi != null && !capi.IsCalculated)
                                     {
                                         Put(_key_measval_ranges, capi);
+                                        capi.PropertyChanged -= capability_PropertyChanged;
                                         capi.PropertyChanged += capability_PropertyChanged;
                                     }
                                 }
@@ -454,6 +455,7 @@ namespace milador.evvodor.controls.model
                                         if (d.CommProtDevice.ShowDeviceMVCodeRanges==null || d.CommProtDevice.ShowDeviceMVCodeRanges.ContainsKey(mc.Code.CommProtMvCode))
                                         {
                                             Put(_key_measval_ranges, mc);
+                                            mc.PropertyChanged -= capability_PropertyChanged;
                                             mc.PropertyChanged += capability_PropertyChanged;
                                         }
                                     }
@@ -544,6 +546,7 @@ namespace milador.evvodor.controls.model
                 string configOfAppl = device.CommProtDevice.SupportedApplications.FirstOrDefault(x => modeValue == (byte)(1 << x.Key)).Value;
                 if (!string.IsNullOrEmpty(configOfAppl))
                 {
+                    RemoveAll(_key_application);
                     Put(_key_application, new CultureAwareString(configOfAppl));
                     return true;
                 }
