@@ -197,8 +197,8 @@ namespace milador.evvodor.controls.model
             }
             set
             {
-                // A missing reading shows as steady rather than keeping the last direction.
-                if (value == null)
+                // A missing or NaN reading shows as steady rather than keeping the last direction.
+                if (value == null || Double.IsNaN((double)value))
                 {
                     Tendency = TendencyEnum.EQUAL;
                 }
@@ -248,7 +248,7 @@ namespace milador.evvodor.controls.model
                         }
                     }
 
-                    // Set only for non-null readings, so a null reading leaves the last average
+                    // Set only for non-null, non-NaN readings, so such a reading leaves the last average
                     // and its text on display.
                     AverageValue = _meanValue;
                 }
