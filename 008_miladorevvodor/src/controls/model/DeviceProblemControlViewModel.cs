@@ -219,6 +219,7 @@ namespace milador.evvodor.controls.model
 				{
 					// before doing anything try to assign device and port if exception is derived exactly from device
 					QuaviTra.CommProt.Device sourceDevice = null;
+					_deviceOfSourceException = null;
 
 					// A new problem clears any progress left from an earlier firmware update.
 					IsIdle = true;
@@ -576,6 +577,8 @@ namespace milador.evvodor.controls.model
 						// SelectedPort is read when the action runs, not now.
 						UiDispatcherHolder.Instance.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => ComputerTopologyViewModel.Instance.SelectedPort.DoScan(cpsList, null)));
 					}
+					else
+						IsIdle = true;
 				}
 			}
 		}
@@ -621,6 +624,8 @@ namespace milador.evvodor.controls.model
 						// above.
 						UiDispatcherHolder.Instance.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() => ComputerTopologyViewModel.Instance.SelectedPort.DoBusScan()));
 					}
+					else
+						IsIdle = true;
 				}
 			}
 		}
