@@ -133,6 +133,11 @@ namespace milador.evvodor.controls.model
         {
             // The list is rebuilt because entry texts and the sort order depend on the current
             // language.
+            if (_stdnavi == null)
+            {
+                return;
+            }
+
             BuildSupportedMeasurands();
             OnPropertyChanged("SupportedMVCodes");
         }
