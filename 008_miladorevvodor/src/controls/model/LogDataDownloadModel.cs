@@ -536,6 +536,11 @@ namespace milador.evvodor.controls.model
 
     private void CultureLoader_LanguageChanged(CultureLoader cl)
     {
+      if (Device == null)
+      {
+        return;
+      }
+
       BuildSupportedMeasurands();
     }
 
