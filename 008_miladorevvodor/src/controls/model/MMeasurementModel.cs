@@ -556,6 +556,11 @@ namespace milador.evvodor.controls.model
                     return;
                 }
 
+                if (bgw != null && bgw.CancellationPending) //Abbruch angefordert, Wert verwerfen
+                {
+                    return;
+                }
+
                 if (e.Result == null) //kein Wert ermittelt
                 {
                     return;
@@ -579,7 +584,7 @@ namespace milador.evvodor.controls.model
                     // N=10, previous 20.0, reading 30.0 gives 18.0 + 3.0 = 21.0. Smoothing begins
                     // with the third reading since the last Clear. mv.Value is overwritten, so the
                     // stored reading and the chart get the smoothed value.
-                    if (_allowFilter && FilterCoefficient > 1 && MeasureValues.Count > 1)
+                    if (_allowFilter && FilterCoefficient > 1 && MeasureValues.Count > 1 && _meanValue.HasValue)
                     {
                         mv.Value = ((FilterCoefficient - 1.0) / (FilterCoefficient) * RawValue) + (1.0 / (FilterCoefficient) * mv.Value);
                     }
@@ -611,7 +616,7 @@ namespace milador.evvodor.controls.model
             // Runs on a worker thread. It uses the snapshot and reads _selectedUnit only to detect
             // a unit change made meanwhile.
             bgw_measure_param p = (bgw_measure_param)e.Argument;
-            if (!e.Cancel && Device != null)
+            if (!((BackgroundWorker)sender).CancellationPending && Device != null)
             {
                 try
                 {
