@@ -15,6 +15,7 @@ namespace milador.evvodor.controls.model
         private readonly MMeasurementModel _source;
         private readonly DateTime _createDt;
         private readonly BackgroundWorker bgw = new BackgroundWorker();
+        private MVUnit _pendingUnit;
 
         public MeasureValue(MeasValue value,double age,string axisName,MVUnit unit,MMeasurementModel source)
         {
@@ -49,6 +50,13 @@ namespace milador.evvodor.controls.model
                 // Only a completed, error-free conversion replaces the value. A cancelled or
                 // failed conversion leaves the old value in the old unit.
                 CommProtValue = e.Result as MeasValue;
+            }
+
+            if (_pendingUnit != null)
+            {
+                var next = _pendingUnit;
+                _pendingUnit = null;
+                bgw.RunWorkerAsync(next);
             }
         }
 
@@ -108,9 +116,16 @@ namespace milador.evvodor.controls.model
                 if (_unit != value)
                 {
                     // The conversion starts before Unit is updated and finishes later, when
-                    // CommProtValue is replaced. A second unit change while a conversion is still
-                    // running makes RunWorkerAsync throw InvalidOperationException.
-                    bgw.RunWorkerAsync(value);
+                    // CommProtValue is replaced. A unit change while a conversion is still
+                    // running is kept and converted once the running conversion completes.
+                    if (bgw.IsBusy)
+                    {
+                        _pendingUnit = value;
+                    }
+                    else
+                    {
+                        bgw.RunWorkerAsync(value);
+                    }
                     SetNotifyValue(ref _unit, value, "Unit");
                 }
             }
