@@ -92,6 +92,9 @@ namespace milador.evvodor.controls.model
         /// </summary>
         private void save()
         {
+            ShowSuccess = false;
+            ShowFail = false;
+            FailMessage = null;
             try
             {
                 if (Device != null && Device.Port != null && Device.Port.SetMeasurementInterval(Device, MeasurementIntervals))
