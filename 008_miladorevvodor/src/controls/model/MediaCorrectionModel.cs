@@ -44,7 +44,7 @@ namespace milador.evvodor.controls.model
             AddLocalizedString("mediacorrection.button.save", "LabelButtonSave");
             ReThrowErrors = false;
 
-            _deviceMeasureCapabilities = Device.MeasureCapabilities;
+            _deviceMeasureCapabilities = Device?.MeasureCapabilities;
 
             if (Device != null)
             {
