@@ -48,7 +48,7 @@ namespace milador.evvodor.controls.model
             AddLocalizedString("minflux.off.label", "FuncOffLabel");
             ReThrowErrors = false;
 
-            _deviceMeasureCapabilities = this.Device.MeasureCapabilities;
+            _deviceMeasureCapabilities = this.Device != null ? this.Device.MeasureCapabilities : null;
 
             _PossibleMvUnits = new System.Collections.ObjectModel.ObservableCollection<milador.evvodor.wrapper.MVCode>();
 
@@ -320,12 +320,12 @@ namespace milador.evvodor.controls.model
             if (oldCode != null && !MVEnumerator.IsDifferentClass(newCode.CommProtMvCode, oldCode.CommProtMvCode))
             {
                 // Passing the new code as the last argument yields the value expressed in the new
-                // unit. Both values are converted the same way so the hysteresis keeps its meaning
-                // against the switch point.
+                // unit. The hysteresis is a difference, so it is converted as a relative value, as
+                // saveDetailValueChanges writes it, and keeps its meaning against the switch point.
                 MeasValue oldValue = new MeasValue(oldCode.CommProtMvCode, MVOrigin.DirectRequest, SwitchPointValue, newCode.CommProtMvCode);
                 SwitchPointValue = oldValue.Value;
 
-                oldValue = new MeasValue(oldCode.CommProtMvCode, MVOrigin.DirectRequest, HysteresisValue, newCode.CommProtMvCode);
+                oldValue = new MeasValue(oldCode.CommProtMvCode, MVOrigin.DirectRequest, HysteresisValue, newCode.CommProtMvCode, true);
                 HysteresisValue = oldValue.Value;
             }
 
