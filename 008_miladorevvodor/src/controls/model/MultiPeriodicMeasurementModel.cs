@@ -161,6 +161,13 @@ namespace milador.evvodor.controls.model
             catch
             {
             }
+            try
+            {
+                MainViewModel.Instance.PropertyChanged -= MainViewModel_PropertyChanged;
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>
@@ -539,11 +546,13 @@ namespace milador.evvodor.controls.model
                 {
                     _FilterCoefficient = 1;
                     NotifyPropertyChanged("FilterCoefficient");
+                    foreach (MMeasurementModel mm in MeasurementLines) mm.FilterCoefficient = 1;
                 }
                 else if (value > 20)
                 {
                     _FilterCoefficient = 20;
                     NotifyPropertyChanged("FilterCoefficient");
+                    foreach (MMeasurementModel mm in MeasurementLines) mm.FilterCoefficient = 20;
                 }
                 else if (SetNotifyValue(ref _FilterCoefficient, value, "FilterCoefficient"))
                 {
