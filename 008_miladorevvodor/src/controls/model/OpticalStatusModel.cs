@@ -66,8 +66,9 @@ namespace milador.evvodor.controls.model
 			set
 			{
 				// SetNotifyValue needs a ref target, so the current value goes through a local
-				// copy; the real store into Range.Min happens only when the value differs.
+				// copy; the real store into Range.Min happens before the change is raised.
 				double OldValue = Range.Min.Value;
+				Range.Min.Value = value;
 
 				if (SetNotifyValue(ref OldValue, value, nameof(RangeFrom)))
 				{
@@ -82,6 +83,7 @@ namespace milador.evvodor.controls.model
 			set
 			{
 				double OldValue = Range.Max.Value;
+				Range.Max.Value = value;
 
 				if (SetNotifyValue(ref OldValue, value, nameof(RangeTo)))
 				{
@@ -400,8 +402,8 @@ namespace milador.evvodor.controls.model
 			SelectedMode = ActiveOpticalStatusMeasurandRangeViewModel;
 
 			Device.Port.GetProcessParameter(Device, 0x000d, 0, 0, 0x00020000, out byte[] InBuf);
-			// InBuf is dereferenced without a null check; any nonzero first byte counts as On.
-			FuncState = (InBuf.Length > 0 && InBuf[0] > 0 ? FuncStateEnum.On : FuncStateEnum.Off);
+			// A missing or empty InBuf counts as Off; any nonzero first byte counts as On.
+			FuncState = (InBuf != null && InBuf.Length > 0 && InBuf[0] > 0 ? FuncStateEnum.On : FuncStateEnum.Off);
 
 			return true;
 		}
