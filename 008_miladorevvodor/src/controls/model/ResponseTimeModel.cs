@@ -60,9 +60,8 @@ namespace milador.evvodor.controls.model
 
             ReThrowErrors = false;
 
-			// Device is read here before the null check below, so that check does not guard this
-			// line.
-			_deviceMeasureCapabilities = Device.MeasureCapabilities;
+			// Without a device there are no measure capabilities to offer.
+			_deviceMeasureCapabilities = Device != null ? Device.MeasureCapabilities : null;
 
 		    if (Device != null)
 		    {
