@@ -496,7 +496,7 @@ namespace milador.evvodor.controls.model
 
                 // throw event
                 UnitChangedEventHandler ue = UnitChanged;
-                if (ue != null)
+                if (ue != null && from != null)
                 {
                     // do not convert to native unit here - done when saving to device!
                     ue(this, new UnitChangedEventArgs
