@@ -20,6 +20,8 @@ namespace milador.evvodor.controls.view
 
         void ShowExceptionControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            for (int i = contentGrid.Children.Count - 1; i >= 0; i--)
+                if (contentGrid.Children[i] is ShowExceptionControl) contentGrid.Children.RemoveAt(i);
             Exception ex = this.DataContext as Exception;
             // Stops at the innermost exception, so the nesting ends when InnerException is null.
             if (ex == null || ex.InnerException==null) return;
