@@ -99,9 +99,9 @@ namespace milador.evvodor.core
 
         private void _okButton_Click(object sender, RoutedEventArgs e)
         {
-            // DialogResult is overwritten only when it already holds a value; while it is null,
-            // the window is closed directly.
-            if (this.DialogResult != null) this.DialogResult = true;
+            // DialogResult is set to true when the window is modal; otherwise the window is
+            // closed directly.
+            try { this.DialogResult = true; } catch (InvalidOperationException) { }
             if (this.DialogResult == null) this.Close();
         }
     }
