@@ -155,7 +155,7 @@ namespace milador.evvodor.core
         {
             // CallerMemberName supplies the calling property's name, e.g. ERROR_PARAM becomes
             // "_error_param".
-            String fieldname = "_" + memberName.ToLower();
+            String fieldname = "_" + memberName.ToLowerInvariant();
             // GetField returns null when no public constant matches, which throws a
             // NullReferenceException here. The text is looked up on every access and never cached,
             // so it follows whichever device is selected at that moment.
