@@ -38,9 +38,8 @@ namespace milador.evvodor.controls.model
             AddLocalizedString("consumptioncounter.warning", "WarningText");
             AddLocalizedString("consumptioncounter.button.save", "LabelButtonSave");
             ReThrowErrors = false;
-            // Reads Device before the null check below, so this constructor assumes Device is
-            // already set by the base constructor.
-            this._deviceMeasureCapabilities = Device.MeasureCapabilities;
+            // Without a device there are no measure capabilities.
+            this._deviceMeasureCapabilities = Device?.MeasureCapabilities;
 
             this._ConsumptionCounterUnits = new ObservableCollection<MVCode>();
             // The two vortex volume flow units are always offered. The device's own current unit

@@ -101,7 +101,7 @@ namespace milador.evvodor.controls.model
             // Validation and save errors are not rethrown to the caller.
             ReThrowErrors = false;
 
-			_deviceMeasureCapabilities = Device.MeasureCapabilities;
+			_deviceMeasureCapabilities = Device?.MeasureCapabilities;
 
 			_StdTemperatureUnits = new ObservableCollection<MVCode>();
 			_StdTemperatureUnits.Add(MVCode.FromCommProtMvCode(QuaviTra.Measurement.MVCode.TEMP));

@@ -56,8 +56,8 @@ namespace milador.evvodor.controls.model
             // Errors raised while the panel works are not rethrown to the caller.
             ReThrowErrors = false;
 
-            // Read once at construction, so the constructor relies on Device already being set.
-            _deviceMeasureCapabilities = Device.MeasureCapabilities;
+            // Read once at construction; without a device there are none.
+            _deviceMeasureCapabilities = Device?.MeasureCapabilities;
         }
 
         public override bool ParseXmlConfig(XPathNavigator stdnavi, XPathNavigator rootNavigator)
