@@ -454,7 +454,7 @@ namespace QuaviTra.CommProt
             measIntervalData = new List<MeasurementIntervalData>();
 
             // we have to use the descriped MVClasses by EE31 index within the XML config file otherwise the list of
-            //  implemented measurment intervals may be wrong (e.g. EE25 #MIV001626#)
+            //  implemented measurment intervals may be wrong (e.g. EE25)
 
             // at first check protocol specific data structure in config of device connector
             const string pathDataStructure = "//CommProt/EE31Protocol/MeasurementIntervals";

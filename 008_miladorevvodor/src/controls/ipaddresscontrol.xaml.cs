@@ -109,7 +109,7 @@ namespace milador.evvodor.controls {
 		#region IDataErrorInfo Members
 
 		/*
-#2404921 Indexer used to validate data fields, primary entry location, called by Validated Binding automatically
+Indexer used to validate data fields, primary entry location, called by Validated Binding automatically
 		*/
 		public string this[string columnname] {
 			// Each TextBox binding with ValidatesOnDataErrors calls this for Value1 to Value4. The

@@ -631,7 +631,7 @@ namespace milador.evvodor.controls.model
 		}
 		#endregion define command button for NewExtendedScanCmd
 
-        #region have the FW Update finding links (#529738)
+        #region have the FW Update finding links
 
 		public string FWUpdateWarningText
         {

@@ -315,7 +315,6 @@ namespace milador.evvodor.controls.model
                 return;
             }
 
-            // see case 4364
             // Wert umrechnen gleicher Gruppe neuer Einheit
             if (oldCode != null && !MVEnumerator.IsDifferentClass(newCode.CommProtMvCode, oldCode.CommProtMvCode))
             {
