@@ -4,7 +4,7 @@ namespace QuaviTra.Measurement
 {
     /// <summary>
     /// Read access to the appSettings of the running program's configuration file (for the app:
-    /// NorveRix.dll.config, made from 007_miladorevvodor/src/App.config), through
+    /// NorveRix.dll.config, made from milador/App.config), through
     /// System.Configuration.ConfigurationManager, which this library references as a package.
     /// </summary>
     public static class AppSettings
