@@ -377,7 +377,7 @@ namespace QuaviTra.Measurement
         EnthalpyBtu = h__BTU_LB,
 
         // EE31 built-in indices 1, 10, 11 and 13 give these codes in both unit systems
-        // (CommProtEE31.10.cs), so they stand apart from the unit-specific codes.
+        // (CommProtEE31.CodeTables.cs), so they stand apart from the unit-specific codes.
         Tdp = 3,
         pamb = 5,
         pv = 11,
@@ -396,7 +396,7 @@ namespace QuaviTra.Measurement
         PA = Pa,
         P_PA = Pa,
         MV_U_PRESSURE_PA = Pa,
-        // norm and process pressure of a flow device, kept by the device in kPa (CommProtEE31.6.cs)
+        // norm and process pressure of a flow device, kept by the device in kPa (CommProtEE31.DisplayAndProcessSettings.cs)
         Pressure = kPa,
         P_A = kPa,
 
