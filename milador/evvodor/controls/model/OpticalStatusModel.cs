@@ -70,10 +70,7 @@ namespace milador.evvodor.controls.model
 				double OldValue = Range.Min.Value;
 				Range.Min.Value = value;
 
-				if (SetNotifyValue(ref OldValue, value, nameof(RangeFrom)))
-				{
-					Range.Min.Value = value;
-				}
+				SetNotifyValue(ref OldValue, value, nameof(RangeFrom));
 			}
 		}
 
@@ -85,10 +82,7 @@ namespace milador.evvodor.controls.model
 				double OldValue = Range.Max.Value;
 				Range.Max.Value = value;
 
-				if (SetNotifyValue(ref OldValue, value, nameof(RangeTo)))
-				{
-					Range.Max.Value = value;
-				}
+				SetNotifyValue(ref OldValue, value, nameof(RangeTo));
 			}
 		}
 
