@@ -546,8 +546,7 @@ namespace milador.evvodor.controls.model
                 string configOfAppl = device.CommProtDevice.SupportedApplications.FirstOrDefault(x => modeValue == (byte)(1 << x.Key)).Value;
                 if (!string.IsNullOrEmpty(configOfAppl))
                 {
-                    RemoveAll(_key_application);
-                    Put(_key_application, new CultureAwareString(configOfAppl));
+                    PutUnique(_key_application, new CultureAwareString(configOfAppl));
                     return true;
                 }
             }
