@@ -570,8 +570,9 @@ namespace QuaviTra.CommProt
                         DiagnosticMsg("setLogSettings/1", "Exception: " + ex.Message);
                 }
 
-                // A NAK or a failed send does not throw here. Only an acknowledged reply shorter
-                // than 2 bytes is rejected.
+                // A NAK or a failed send is reported, as is an acknowledged reply shorter than 2 bytes.
+                if (EE31Result.ACK != res)
+                    throw new CommProtException(this, "exception.NAK.received", dn, dataIn);
                 if ((EE31Result.ACK == res) && (2 > dataIn.Length))
                     throw new CommProtException(this, "exception.invalid.data.received", dn, dataIn);
             }

@@ -171,6 +171,8 @@ ethernet.dns = 192.168.0.2");
                 Assert.Equal(new byte[] { 5 }, data);
                 // the display's limit bar parameter, which this device lacks
                 Assert.False(prot.GetProcessParameter(device, 0x7, 0x4, 0x00, 0x400, out data));
+                // a sampling rate write that this device, without a data logger, refuses
+                Assert.Throws<CommProtException>(() => prot.SetLogSettings(device, new LogSettings { SamplingRate = 120 }));
 
                 Assert.True(prot.SetModeConfiguration(device, EE31ModeConfig.Index.ModeHeatOutput, 1));
                 Assert.True(prot.SetModeConfiguration(device, EE31ModeConfig.Index.UserApplication_EE6x0D, 2));
