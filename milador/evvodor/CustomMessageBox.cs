@@ -239,15 +239,15 @@ namespace milador.evvodor
       var txtYes = new CultureAwareString("basics.yes").StringRepresentation;
       var txtNo = new CultureAwareString("basics.no").StringRepresentation;
       var txtCancel = new CultureAwareString("basics.cancel").StringRepresentation;
+      if (!string.IsNullOrEmpty(message) && message.StartsWith("#CAW:"))
+      {
+        message = new CultureAwareString(message.Substring(5)).StringRepresentation;
+      }
       if (!string.IsNullOrEmpty(areYouSureSuffix))
       {
         if (areYouSureSuffix.StartsWith("#CAW:"))
         {
           areYouSureSuffix = new CultureAwareString(areYouSureSuffix.Substring(5)).StringRepresentation;
-        }
-        if (!string.IsNullOrEmpty(message) && message.StartsWith("#CAW:"))
-        {
-          message = new CultureAwareString(message.Substring(5)).StringRepresentation;
         }
         // Example: "Delete item?" with suffix "Are you sure?" becomes "Delete item?\n\nAre you
         // sure?".
