@@ -61,7 +61,7 @@ namespace milador.evvodor.controls.custom.model
             // that is still running.
             _pageNextCmd = new RelayCommand(a => pageExecution(), a => canContinue());
             _pagePrevButtonCmd = new RelayCommand(a => pagePrev(), a => HasPreviousPage);
-            _wizardOkCmd = new RelayCommand(a => ExecuteAction(), a => canContinue());
+            _wizardOkCmd = new RelayCommand(a => { if (CurrentNode != null && CurrentNode.List != null) pageExecution(); else ExecuteAction(); }, a => canContinue());
         }
 
         public override bool ParseXmlConfig(XPathNavigator stdnavi, XPathNavigator rootNavigator)
