@@ -223,20 +223,20 @@ namespace milador.evvodor.controls.model {
       Nullable<double> tkelvinOf2 = allInput[7];
       Nullable<double> r0Offset = allInput[8];
 
-      // Values are written in pairs, so a pair is sent only when both halves are set. If only one
-      // permission of a pair is granted, for example C76 but not the humidity coefficient, neither
-      // value is written.
-      if(c76.HasValue && humidyCoef.HasValue) {
-        Device.Port.SetHumiditySensorProperties(Device, c76.Value, humidyCoef.Value);
+      // Values are written in pairs, so a pair is sent when either half is set. If only one
+      // permission of a pair is granted, for example C76 but not the humidity coefficient, the
+      // other half is sent as read from the device, since its field cannot be edited.
+      if(c76.HasValue || humidyCoef.HasValue) {
+        Device.Port.SetHumiditySensorProperties(Device, c76 ?? CapacityC76Value, humidyCoef ?? HumidityCoefficientValue);
       }
-      if(offset.HasValue && gain.HasValue) {
-        Device.Port.SetHumiditySensorOffsetGain(Device, offset.Value, gain.Value);
+      if(offset.HasValue || gain.HasValue) {
+        Device.Port.SetHumiditySensorOffsetGain(Device, offset ?? CapacityOffsetValue, gain ?? CapacityGainValue);
       }
-      if(r0.HasValue && tkelvin.HasValue) {
-        Device.Port.SetTemperatureSensorProperties(Device, 1, r0.Value, tkelvin.Value);
+      if(r0.HasValue || tkelvin.HasValue) {
+        Device.Port.SetTemperatureSensorProperties(Device, 1, r0 ?? TemperatureR0Idx1Value, tkelvin ?? TemperatureCoefficientIdx1Value);
       }
-      if(r0Of2.HasValue && tkelvinOf2.HasValue) {
-        Device.Port.SetTemperatureSensorProperties(Device, 2, r0Of2.Value, tkelvinOf2.Value);
+      if(r0Of2.HasValue || tkelvinOf2.HasValue) {
+        Device.Port.SetTemperatureSensorProperties(Device, 2, r0Of2 ?? TemperatureR0Idx2Value, tkelvinOf2 ?? TemperatureCoefficientIdx2Value);
       }
       if(r0Offset.HasValue) {
         Device.Port.SetTemperatureSensorResistanceOffset(Device, r0Offset.Value);
@@ -404,7 +404,7 @@ namespace milador.evvodor.controls.model {
       MessageBoxResult mbr = CustomMessageBox.ShowWarningValidation("#CAW:sensorreplacement.save.warning", "#CAW:sensorreplacement.save.warning.validation");
       if(mbr == MessageBoxResult.OK) {
         // Nine nullable slots, all null by default. A slot stays null when its value may not be
-        // changed, and the worker then skips that write.
+        // changed, and the worker then keeps the value read from the device.
         Nullable<double>[] allInput = new Nullable<double>[9];
         if(this.MayChangeCapacityC76Value) {
           allInput[0] = this.CapacityC76Value;
