@@ -1453,14 +1453,14 @@ namespace CommProt
 
                 // Values are written as four little-endian 16-bit words: offset, gain, ptLo and
                 // ptHi. Offset and points are scaled by nCommaShiftFactor, so 12.34 with factor
-                // 100 becomes 1234. A negative offset is cast to ushort, so it is stored as its
-                // two's-complement word, which the reader decodes again with ToInt16.
-                ByteConverter.AppendToList((ushort)Round(offset * nCommaShiftFactor), txData);
+                // 100 becomes 1234. A negative offset or point goes through int to ushort, so it is
+                // stored as its two's-complement word, which the reader decodes again with ToInt16.
+                ByteConverter.AppendToList((ushort)(int)Round(offset * nCommaShiftFactor), txData);
                 // Gain is stored in fixed point as gain*32768, so 1.0 is stored as 0x8000. A gain
                 // of 2.0 or more does not fit in 16 bits.
                 ByteConverter.AppendToList((ushort)Round(gain * 32768), txData); // cal factor: for gain 0x7FFF = 1.9999 , for gain 0x8000=2 
-                ByteConverter.AppendToList((ushort)Round(ptLo * nCommaShiftFactor), txData);
-                ByteConverter.AppendToList((ushort)Round(ptHi * nCommaShiftFactor), txData);
+                ByteConverter.AppendToList((ushort)(int)Round(ptLo * nCommaShiftFactor), txData);
+                ByteConverter.AppendToList((ushort)(int)Round(ptHi * nCommaShiftFactor), txData);
 
                 this.E2WriteBytesCustomer(device, caOffsGainCfgAddr, txData.ToArray());
             } // supported: customer calibr. offset, gain and point 1 & 2
@@ -1564,12 +1564,12 @@ namespace CommProt
             {
                 calData = new CalData00();
 
-                // The offset is signed, while the gain and both points are unsigned. This matches
-                // the casts in writeCustomerCalData.
+                // The offset is signed and the gain unsigned. The points are signed for temperature,
+                // whose range goes below zero, so that the words writeCustomerCalData stores read back.
                 calData.offset = ByteConverter.ToInt16(data, 0);
                 calData.gain = ByteConverter.ToUInt16(data, 2);
-                calData.ptLo = ByteConverter.ToUInt16(data, 4);
-                calData.ptHi = ByteConverter.ToUInt16(data, 6);
+                calData.ptLo = MVClass.Temp == mvClass ? ByteConverter.ToInt16(data, 4) : ByteConverter.ToUInt16(data, 4);
+                calData.ptHi = MVClass.Temp == mvClass ? ByteConverter.ToInt16(data, 6) : ByteConverter.ToUInt16(data, 6);
 
                 // This undoes the 32768 fixed-point scale used when writing. For example, 0x8000
                 // reads back as a gain of 1.0.
