@@ -573,7 +573,7 @@ namespace QuaviTra.CommProt
                 // A NAK or a failed send is reported, as is an acknowledged reply shorter than 2 bytes.
                 if (EE31Result.ACK != res)
                     throw new CommProtException(this, "exception.NAK.received", dn, dataIn);
-                if ((EE31Result.ACK == res) && (2 > dataIn.Length))
+                if (2 > dataIn.Length)
                     throw new CommProtException(this, "exception.invalid.data.received", dn, dataIn);
             }
         }
